@@ -1,0 +1,3 @@
+using SyneVia.Core.Services;
+
+namespace SyneVia.Core.Models;

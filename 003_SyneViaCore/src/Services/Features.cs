@@ -1,0 +1,11 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using Anthropic;
+using Anthropic.Models.Messages;
+using SyneVia.Core.Configuration;
+using SyneVia.Core.Models;
+using SyneVia.Core.Platform;
+using SyneVia.Core.Security;
+using Microsoft.Data.Sqlite;
+
+namespace SyneVia.Core.Services;

@@ -1,0 +1,6 @@
+using System.Security.Cryptography;
+using SyneVia.Core.Configuration;
+using SyneVia.Core.Models;
+using Microsoft.Data.Sqlite;
+
+namespace SyneVia.Core.Services.IrisBot;

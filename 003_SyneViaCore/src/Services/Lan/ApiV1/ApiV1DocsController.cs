@@ -1,0 +1,3 @@
+using Microsoft.AspNetCore.Http;
+
+namespace SyneVia.Core.Services.Lan.ApiV1;

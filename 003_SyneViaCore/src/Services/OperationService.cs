@@ -1,0 +1,8 @@
+using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Text.Json;
+using SyneVia.Core.Configuration;
+using SyneVia.Core.Models;
+using Microsoft.Data.Sqlite;
+
+namespace SyneVia.Core.Services;

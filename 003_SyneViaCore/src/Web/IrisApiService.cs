@@ -1,0 +1,25 @@
+using System.Collections.Concurrent;
+using System.IO.Compression;
+using System.Net.Http.Headers;
+using System.Net.Mime;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.Features;
+using Microsoft.AspNetCore.Server.Kestrel.Core;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Primitives;
+using Microsoft.Net.Http.Headers;
+using System.Text.Json.Serialization;
+using SyneVia.Core.Configuration;
+using SyneVia.Core.Models;
+using SyneVia.Core.Platform;
+using SyneVia.Core.Security;
+using SyneVia.Core.Services;
+using Microsoft.Data.Sqlite;
+
+namespace SyneVia.Core.Web;

@@ -1,0 +1,10 @@
+using System.Text.Json;
+using SyneVia.Core.Configuration;
+using SyneVia.Core.Models;
+using SyneVia.Core.Platform;
+using SyneVia.Core.Security;
+using SyneVia.Core.Services;
+using Microsoft.Data.Sqlite;
+using CoreEventSource = SyneVia.Core.Models.EventSource;
+
+namespace SyneVia.Core.Web;
