@@ -15,7 +15,6 @@ using SyneVia.Core.Installation;
 using SyneVia.Core.Models;
 using SyneVia.Core.Platform;
 using SyneVia.Core.Security;
-using SyneVia.Core.Storage;
 
 namespace SyneVia.Core.Services;
 

@@ -3,6 +3,5 @@ using SyneVia.Core.Models;
 using SyneVia.Core.Platform;
 using SyneVia.Core.Security;
 using Microsoft.Data.Sqlite;
-using ProcessCommand = SyneVia.Core.Services.ProcessCommand;
 
 namespace SyneVia.Core.Services;

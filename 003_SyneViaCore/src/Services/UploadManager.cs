@@ -8,7 +8,6 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
-using SyneVia.Core.Config;
 using SyneVia.Core.Data;
 using SyneVia.Core.Models;
 using SyneVia.Core.Security;

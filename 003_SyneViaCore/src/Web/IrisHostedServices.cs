@@ -5,6 +5,5 @@ using SyneVia.Core.Platform;
 using SyneVia.Core.Security;
 using SyneVia.Core.Services;
 using Microsoft.Data.Sqlite;
-using CoreEventSource = SyneVia.Core.Models.EventSource;
 
 namespace SyneVia.Core.Web;

@@ -8,7 +8,6 @@
 using System.Net;
 using System.Text.Encodings.Web;
 using System.Text.Json;
-using SyneVia.Core.Data.Repositories;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;

@@ -7,7 +7,6 @@
  * null, so callers can omit them.
  */
 using System.Text.Json.Serialization;
-using SyneVia.Core.Interfaces.Media;
 
 namespace SyneVia.Core.Services.Lan.ApiV1;
 

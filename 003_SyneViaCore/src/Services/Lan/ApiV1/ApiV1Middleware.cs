@@ -71,7 +71,15 @@ internal sealed class ApiV1Middleware(Func<bool>? allowInternet = null)
 
 		// Requests from non-qualifying origins, including their OPTIONS requests, still reach the
 		// API, just without CORS headers.
-		await next();
+		try
+		{
+			await ApiV1Json.BufferBodyAsync(context);
+			await next();
+		}
+		catch (ApiV1Exception exception)
+		{
+			await ApiV1Errors.WriteExceptionAsync(context, exception);
+		}
 	}
 }
 

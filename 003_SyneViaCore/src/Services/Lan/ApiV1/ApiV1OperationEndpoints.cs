@@ -7,7 +7,6 @@
  * handlers' own "root" and not-found errors, goes through ApiV1Errors.MapStorage.
  */
 using SyneVia.Core.Security;
-using SyneVia.Core.Storage;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 

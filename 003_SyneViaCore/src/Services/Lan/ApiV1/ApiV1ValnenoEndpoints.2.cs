@@ -7,6 +7,8 @@
  * carrying an HTTP status, an error code and a user-facing message. Whether a story is running is
  * read from the static ValnenoStoryService.RunningStoryId rather than from per-request state.
  */
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using SyneVia.Core.Services.Valneno;
 
 namespace SyneVia.Core.Services.Lan.ApiV1;
