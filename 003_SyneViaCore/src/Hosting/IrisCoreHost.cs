@@ -167,8 +167,8 @@ public sealed class IrisCoreHost : IAsyncDisposable
         // Built last among the services because it takes many of them, including Thumbnails,
         // Uploads, TransferLimits, Accounts and IrisBot.
         Lan = new LanServer(Files, Users, Sessions, Settings, Activity, Paths, UserRequests, Thumbnails, Uploads,
-            Invitations, metadata: adapters.Metadata, userLimits: TransferLimits,
-            accounts: Accounts, setup: IrisBot);
+            Invitations, metadata: adapters.Metadata, transferLimits: TransferLimits,
+            accounts: Accounts, irisBot: IrisBot);
         // Una carpeta explícita en Ajustes se aplica a las rutas del núcleo.
         if (!string.IsNullOrWhiteSpace(Settings.StorageRoot))
             Paths.SetStorageRoot(Settings.StorageRoot);
@@ -316,7 +316,7 @@ public sealed class IrisCoreHost : IAsyncDisposable
         var name = Settings.ServerName.Trim();
         new LocalNucleoInfo(
                 name.Length == 0 ? "SYNEVIA" : name,
-                SyneVia.Core.Services.Lan.LanIdentity.ComputeServerId(Paths),
+                SyneVia.Core.Services.LanIdentity.ComputeServerId(Paths),
                 Lan.Port,
                 Lan.HttpsPort,
                 Lan.TlsFingerprintSha256,

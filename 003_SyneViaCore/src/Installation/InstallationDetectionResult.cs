@@ -28,7 +28,7 @@ public sealed record InstallationDetectionResult(
     /// result.
     /// </summary>
     public bool RequiresSetup => State is InstallationStateKind.SinInstalacion or InstallationStateKind.InstalacionIncompleta;
-    public bool CanRecover => State is InstallationStateKind.InstalacionRecuperable or InstallationStateKind.BootstrapPerdido;
+    public bool CanRecover => State is InstallationStateKind.BootstrapPerdidoPeroDatosEncontrados;
     public bool IsCorrupt => State == InstallationStateKind.InstalacionCorrupta;
 
     /// <summary>

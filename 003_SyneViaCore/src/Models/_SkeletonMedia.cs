@@ -1,7 +1,7 @@
 // TEMPORARY skeleton (music/valneno/irisbot helper replaces with real types, then deletes this file)
 namespace SyneVia.Core.Models
 {
-public sealed class Playlist {} public sealed class MusicTags {} public sealed class MusicTrack {} public sealed class MusicLibrary {}
+
 }
 namespace SyneVia.Core.Services.Valneno { public sealed class ValnenoService {} public sealed class ChatEntry {} public sealed class ValnenoReply {} public sealed class ValnenoMemory {} public sealed class ValnenoBrainSettings {} }
 namespace SyneVia.Core.Services.IrisBot { public sealed class IrisBotRunner {} }

@@ -2,7 +2,7 @@
  * File-based TLS certificate store used when the Windows store from SyneVia.App is not available
  * (test processes, other platforms). The certificate lives as iris-lan.pfx in the given folder,
  * protected by a random password kept beside it in iris-lan.pin; a missing, unreadable or nearly
- * expired certificate is replaced by a new self-signed one. The pin returned with the certificate
+ * expired certificate is archived and replaced by a new self-signed one. The pin returned with the certificate
  * is its SHA-256 fingerprint, which clients pin.
  */
 using System.Net;
@@ -39,11 +39,10 @@ public sealed class SimpleCertificateStore : ICertificateFileStore
             var certificate = TryLoad();
             if (certificate is null || certificate.NotAfter.ToUniversalTime() <= DateTime.UtcNow.AddDays(RenewalWindowDays))
             {
-                var created = CreateSelfSigned();
-                if (certificate is null) Save(created);
-                else ArchiveAndReplace(created);
+                // Any existing file, unreadable or about to expire, is archived rather than lost.
+                using (var created = CreateSelfSigned())
+                    ArchiveAndReplace(created);
                 certificate?.Dispose();
-                created.Dispose();
                 certificate = TryLoad() ?? throw new CryptographicException("No se pudo releer el certificado TLS recién creado.");
             }
             return (certificate, certificate.GetCertHashString(HashAlgorithmName.SHA256));
@@ -89,19 +88,26 @@ public sealed class SimpleCertificateStore : ICertificateFileStore
         }
     }
 
+    /// <summary>
+    /// Tries the stored password, then none, so a PFX written without password by the program's
+    /// own store in the same folder is read as well.
+    /// </summary>
     private X509Certificate2? TryLoad()
     {
-        if (!File.Exists(CertificatePath) || !File.Exists(PasswordPath))
+        if (!File.Exists(CertificatePath))
             return null;
-        try
+        var password = File.Exists(PasswordPath) ? File.ReadAllText(PasswordPath).Trim() : null;
+        foreach (var candidate in password is null ? new string?[] { null } : [password, null])
         {
-            var certificate = X509CertificateLoader.LoadPkcs12FromFile(CertificatePath, File.ReadAllText(PasswordPath).Trim(),
-                X509KeyStorageFlags.Exportable);
-            if (certificate.HasPrivateKey)
-                return certificate;
-            certificate.Dispose();
+            try
+            {
+                var certificate = X509CertificateLoader.LoadPkcs12FromFile(CertificatePath, candidate, X509KeyStorageFlags.Exportable);
+                if (certificate.HasPrivateKey)
+                    return certificate;
+                certificate.Dispose();
+            }
+            catch (CryptographicException) { }
         }
-        catch (CryptographicException) { }
         return null;
     }
 

@@ -129,7 +129,7 @@ public static class InstallationInitializer
 
         var serverId = ComputeServerId(paths);
         return new InstallationResult(options.DataDir, options.StorageDir, options.BackupDir,
-            certPair.FingerprintSha256, serverId, options.AdminUser);
+            certPair.Pin, serverId, options.AdminUser);
     }
 
     /// <summary>

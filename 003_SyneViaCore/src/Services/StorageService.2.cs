@@ -33,4 +33,7 @@ public enum RestorePhase
     ApplyingFiles,
     ApplyingDatabase,
     Committed,
+    StagingPrepared,
+    Rollback,
+    RollbackComplete,
 }

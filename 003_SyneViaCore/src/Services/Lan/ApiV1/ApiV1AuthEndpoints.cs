@@ -244,7 +244,7 @@ internal sealed class ApiV1AuthEndpoints
         {
             throw new ApiV1Exception(400, "validation_error",
                 "El identificador del dispositivo es obligatorio.",
-                ["device.id debe ser un identificador estable del dispositivo."]);
+                new[] { "device.id debe ser un identificador estable del dispositivo." });
         }
 
         var remote = LanHttp.GetRemoteAddress(context);
@@ -307,7 +307,7 @@ internal sealed class ApiV1AuthEndpoints
         {
             throw new ApiV1Exception(400, "validation_error",
                 "El identificador del dispositivo es obligatorio.",
-                ["device.id debe ser un identificador estable del dispositivo."]);
+                new[] { "device.id debe ser un identificador estable del dispositivo." });
         }
         return new ApiV1DeviceDto(
             device.Id.Trim(),
@@ -359,7 +359,7 @@ internal sealed class ApiV1AuthEndpoints
         }
         // Any non-success status or missing part gives 401; past this guard, the nullable expiry
         // values can be read with .Value.
-        if (refreshed.Status != RefreshStatus.Success || refreshed.User is null || refreshed.Session is null
+        if (refreshed.Status != RefreshStatus.Ok || refreshed.User is null || refreshed.Session is null
             || refreshed.AccessToken is null || refreshed.RefreshToken is null
             || refreshed.AccessExpiresAt is null || refreshed.RefreshExpiresAt is null)
         {

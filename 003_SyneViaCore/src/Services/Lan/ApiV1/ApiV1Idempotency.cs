@@ -47,7 +47,7 @@ internal static class ApiV1Idempotency
                 !char.IsAsciiLetterOrDigit(c) && c is not ('-' or '.' or '_' or ':')))
             throw new ApiV1Exception(400, "validation_error",
                 "Idempotency-Key no es valido.",
-                ["Usa entre 1 y 128 caracteres alfanumericos, '.', '_', ':' o '-'."]);
+                new[] { "Usa entre 1 y 128 caracteres alfanumericos, '.', '_', ':' o '-'." });
 
         var method = context.Request.Method.ToUpperInvariant();
         var path = context.Request.Path.Value ?? string.Empty;
