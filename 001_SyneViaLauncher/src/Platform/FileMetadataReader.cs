@@ -54,6 +54,17 @@ public sealed class FileMetadataReader : IFileMetadataReader
         return new FileMetadata { Sections = sections, Latitude = latitude, Longitude = longitude };
     }
 
+    /// <summary>Installed as MusicService.TagReader: blank tags stay null, so the library falls back to the file name.</summary>
+    public static MusicTags ReadMusicTags(string physicalPath)
+    {
+        using var file = Open(physicalPath);
+        if (file is null) return new MusicTags(null, null, null, null);
+        static string? Clean(string? value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
+        var duration = file.Properties?.Duration;
+        return new MusicTags(Clean(file.Tag.Title), Clean(file.Tag.JoinedPerformers), Clean(file.Tag.Album),
+            duration > TimeSpan.Zero ? duration : null);
+    }
+
     internal static TagLib.File? Open(string path)
     {
         try { return TagLib.File.Create(path); }

@@ -23,7 +23,7 @@ namespace SyneVia.Core.Services
             => $"valneno.voice.{userId:D}";
 
         public static string? GetUploadFileTypes(SettingsService settings, Guid userId)
-            => settings.Get(UploadFileTypesKey(userId), fallback: null);
+            => settings.Get(UploadFileTypesKey(userId), defaultValue: null);
 
         public static void SetUploadFileTypes(SettingsService settings, Guid userId, string? types)
         {
@@ -38,7 +38,7 @@ namespace SyneVia.Core.Services
         }
 
         public static bool GetValnenoVoice(SettingsService settings, Guid userId)
-            => settings.Get(ValnenoVoiceKey(userId), fallback: null) == "1";
+            => settings.Get(ValnenoVoiceKey(userId), defaultValue: null) == "1";
 
         public static void SetValnenoVoice(SettingsService settings, Guid userId, bool on)
             => settings.Set(ValnenoVoiceKey(userId), on ? "1" : "0");

@@ -352,9 +352,9 @@ LIMIT $limit";
                 {
                     _activity.LogException(
                         ex,
-                        module: "users",
+                        component: "users",
                         operation: "request_worker",
-                        severity: "WARNING");
+                        level: "WARNING");
                 }
 
                 try
@@ -454,9 +454,9 @@ WHERE id = $id AND status = 'pending'
                 // Authorization failures are rejected permanently and also logged with the
                 // exception at WARNING.
                 Reject(request, ex.Message, correlationId);
-                _activity.LogException(ex, module: "users", operation: "request.approve",
+                _activity.LogException(ex, component: "users", operation: "request.approve",
                     userId: request.RequestedByUserId, remoteAddress: request.RemoteAddress, correlationId: correlationId,
-                    severity: "WARNING");
+                    level: "WARNING");
                 return true;
             }
             catch (ArgumentException ex)
@@ -525,7 +525,7 @@ WHERE id = $id AND status = 'pending'
                     "request.reject", correlationId);
                 if (exception is not null)
                 {
-                    _activity.LogException(exception, module: "users",
+                    _activity.LogException(exception, component: "users",
                         operation: "request.process", userId: request.RequestedByUserId,
                         remoteAddress: request.RemoteAddress, correlationId: correlationId);
                 }
@@ -544,10 +544,10 @@ WHERE id = $id AND status = 'pending'
                 "request.retry", correlationId);
             if (exception is not null)
             {
-                _activity.LogException(exception, module: "users",
+                _activity.LogException(exception, component: "users",
                     operation: "request.process", userId: request.RequestedByUserId,
                     remoteAddress: request.RemoteAddress, correlationId: correlationId,
-                    severity: "WARNING");
+                    level: "WARNING");
             }
         }
 

@@ -211,7 +211,7 @@ internal sealed class ApiV1AccountEndpoints
         // from Success and Error reaches the client.
         AuthResult result = await _accounts!.VerifyRegistrationAsync(
             body.Email ?? string.Empty, body.Code ?? string.Empty,
-            LanHttp.GetRemoteAddress(context), createSession: true).ConfigureAwait(false);
+            LanHttp.GetRemoteAddress(context), requireApproval: true).ConfigureAwait(false);
         if (!result.Success)
         {
             await WebErrorAsync(context, StatusCodes.Status400BadRequest,
@@ -287,7 +287,7 @@ internal sealed class ApiV1AccountEndpoints
         ApiV1RegisterVerifyRequest request = ApiV1Json.ReadJson<ApiV1RegisterVerifyRequest>(context);
         AuthResult result = await Accounts.VerifyRegistrationAsync(
             request.Email ?? string.Empty, request.Code ?? string.Empty,
-            LanHttp.GetRemoteAddress(context), createSession: true).ConfigureAwait(false);
+            LanHttp.GetRemoteAddress(context), requireApproval: true).ConfigureAwait(false);
         if (!result.Success)
         {
             // The service's error code passes through when it has one, and "validation_error" is

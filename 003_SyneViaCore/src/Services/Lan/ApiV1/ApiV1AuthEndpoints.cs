@@ -144,7 +144,7 @@ internal sealed class ApiV1AuthEndpoints
             var created = CreateAndroidSession(auth.User.Id, device, remote);
             // Re-reads the stored user so the response shows current data, falling back to the
             // object the service returned.
-            var user = _users.GetById(auth.User.Id) ?? auth.User;
+            var registered = _users.GetById(auth.User.Id) ?? auth.User;
             await ApiV1Json.WriteJsonAsync(context, StatusCodes.Status201Created,
                 new ApiV1AuthResponse(
                     "Bearer",
@@ -152,7 +152,7 @@ internal sealed class ApiV1AuthEndpoints
                     created.AccessExpiresAt.UtcDateTime,
                     created.RefreshToken,
                     created.RefreshExpiresAt.UtcDateTime,
-                    ApiV1Mapping.MapUser(user, _users.GetUsedBytes(user.Id)),
+                    ApiV1Mapping.MapUser(registered, _users.GetUsedBytes(registered.Id)),
                     ApiV1Mapping.MapServer(_settings))).ConfigureAwait(false);
             return;
         }

@@ -149,7 +149,7 @@ internal sealed class ApiV1Endpoints
                 IrisBootstrap.CurrentVersion,
                 IrisBootstrap.CurrentVersion,
                 "online",
-                new ApiV1TlsInfo(tls.Enabled, tls.Enabled ? tls.Thumbprint : null),
+                new ApiV1TlsInfo(tls.Enabled, tls.Enabled ? tls.Fingerprint : null),
                 capabilities,
                 new ApiV1Limits(
                     1024L * 1024,
@@ -171,7 +171,7 @@ internal sealed class ApiV1Endpoints
     {
         // Unlike health and info, this route requires a session, though read access is enough, and
         // the check runs before the rate limiter.
-        await ApiV1Auth.RequireAsync(context, _sessions, requireWrite: false).ConfigureAwait(false);
+        await ApiV1Auth.RequireAsync(context, _sessions, false).ConfigureAwait(false);
         if (!await TryAcquireAsync(context, "server.wake_target", WakeTargetRateLimitPerMinute)) return;
         if (await RejectUnexpectedRequestAsync(context)) return;
 

@@ -38,7 +38,7 @@ internal sealed class ApiV1IrisBotEndpoints
     /// acceso.</summary>
     private async Task<(ApiV1Principal Principal, IrisBotServices Services)> RequireAccessAsync(HttpContext context)
     {
-        var principal = await ApiV1Auth.RequireAsync(context, _sessions, apiKeyAsFallback: false).ConfigureAwait(false);
+        var principal = await ApiV1Auth.RequireAsync(context, _sessions, false).ConfigureAwait(false);
         // An inactive account becomes null without querying the service, so it gets the same 403
         // as an account with no access.
         var resolved = principal.User.IsActive ? _bot.GetServices(principal.User.Id) : (IrisBotServices?)null;

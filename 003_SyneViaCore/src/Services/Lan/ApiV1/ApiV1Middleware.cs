@@ -45,7 +45,7 @@ internal sealed class ApiV1Middleware(Func<bool>? allowInternet = null)
 				if (!string.IsNullOrEmpty(origin) && Uri.TryCreate(origin, UriKind.Absolute, out Uri? originUri))
 				{
 					string host = originUri.Host;
-					bool isPrivate = IPAddress.TryParse(host, out IPAddress? ip) && ip.IsPrivate();
+					bool isPrivate = IPAddress.TryParse(host, out IPAddress? ip) && LanHttp.IsPrivateAddress(ip);
 					bool isLocalDomain = host.EndsWith(".local", StringComparison.OrdinalIgnoreCase);
 					bool isSingleLabel = host.Length > 0 && host.IndexOf('.') < 0 && !IPAddress.TryParse(host, out _);
 

@@ -1,0 +1,47 @@
+// Starts the program once for all tests, through the launcher's own start (bootstrap, IrisCoreHost,
+// LAN), on a free port set through the LAN settings. The core's lock allows one host per machine.
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json;
+using SyneVia.Core.Hosting;
+using SyneVia.Launcher;
+
+namespace SyneVia.Tests;
+
+public sealed class ProgramFixture : IAsyncLifetime
+{
+    public string Root { get; } = Path.Combine(Path.GetTempPath(), "synevia-tests-" + Guid.NewGuid().ToString("N"));
+    public IrisCoreHost Host { get; private set; } = null!;
+    public HttpClient Http { get; private set; } = null!;
+
+    public async Task InitializeAsync()
+    {
+        Host = await Program.StartAsync(["--bootstrap", Path.Combine(Root, "bootstrap.json")]);
+        Host.Settings.ServerPort = FreePort();
+        Host.Settings.ServerHttpsPort = FreePort();
+        Host.Settings.ServerEnabled = true;
+        await Host.StartLanIfEnabledAsync();
+        Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Host.Lan.Port}") };
+    }
+
+    public async Task DisposeAsync()
+    {
+        Http.Dispose();
+        await Host.DisposeAsync();
+        try { Directory.Delete(Root, true); } catch (IOException) { }
+    }
+
+    public static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    public static async Task<JsonElement> JsonAsync(HttpResponseMessage response)
+        => (await response.Content.ReadFromJsonAsync<JsonElement>());
+}
+
+[CollectionDefinition("program")]
+public sealed class ProgramCollection : ICollectionFixture<ProgramFixture>;
