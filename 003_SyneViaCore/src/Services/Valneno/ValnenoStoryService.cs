@@ -230,8 +230,8 @@ public sealed class ValnenoStoryService(Data.Database database, ValnenoService v
 
     /// <summary>El cerebro local con el que lee, con su contexto y un tope de respuesta según las palabras.</summary>
     private static OllamaBrain Brain(ValnenoBrainSettings settings, int words) => new(
-        settings.OllamaUrl, settings.OllamaModel, keepAlive: 5, repeatLastN: ContextTokens, repeatPenalty: 0.3,
-        numPredict: (int)(words * 2.6) + 40);
+        settings.OllamaUrl, settings.OllamaModel, keepAliveMinutes: 5, contextTokens: ContextTokens, temperature: 0.3,
+        maxTokens: (int)(words * 2.6) + 40);
 
     /// <summary>Quita los espacios sobrantes de la respuesta.</summary>
     private static string Clean(string text) => text.Trim();
@@ -530,7 +530,7 @@ public sealed class ValnenoStoryService(Data.Database database, ValnenoService v
                 $"Escribe en español, en tercera persona, un resumen de como máximo {words} palabras: de qué hablaron, momentos " +
                 "importantes, cómo se trataban, bromas o planes, discusiones o tensiones, y cómo parecía sentirse cada uno. " +
                 "Sé fiel al texto: no inventes nada ni juzgues a nadie. Solo el resumen, sin títulos ni listas.";
-            string summary = await brain.ReplyAsync(prompt, [new ValnenoTurn(IsUser: true, $"Tramo de {MonthName(period)}:\n\n{content}")], cancellationToken)
+            string summary = await brain.ReplyAsync(prompt, [new ValnenoTurn(FromUser: true, $"Tramo de {MonthName(period)}:\n\n{content}")], cancellationToken)
                 .ConfigureAwait(false);
             // Saved right away, so progress survives a pause and PendingChunks moves on to the
             // next chunk.
@@ -565,7 +565,7 @@ public sealed class ValnenoStoryService(Data.Database database, ValnenoService v
                     "No inventes nada. Sin títulos ni listas.";
                 // Joined in seq order, so the model reads the month from start to end.
                 string text = string.Join("\n\n", parts.Select(p => p.Summary));
-                monthSummary = Clean(await brain.ReplyAsync(prompt, [new ValnenoTurn(IsUser: true, text)], cancellationToken).ConfigureAwait(false));
+                monthSummary = Clean(await brain.ReplyAsync(prompt, [new ValnenoTurn(FromUser: true, text)], cancellationToken).ConfigureAwait(false));
             }
             SaveMonth(storyId, group.Key, detailed, monthSummary);
             ValnenoPower.Touch();
@@ -592,7 +592,7 @@ public sealed class ValnenoStoryService(Data.Database database, ValnenoService v
             $"Con estos resúmenes mes a mes, escribe la historia de la amistad entre {owner} y {person} en español, en tercera " +
             "persona, en 400 a 600 palabras: cómo empezó, sus etapas, los momentos más importantes, cuándo y cómo empezó a " +
             "enfriarse, qué pasó al final y qué señales hubo. Sé fiel a los resúmenes y no juzgues a nadie. Sin títulos ni listas.";
-        string story = await storyBrain.ReplyAsync(storyPrompt, [new ValnenoTurn(IsUser: true, monthsText)], cancellationToken).ConfigureAwait(false);
+        string story = await storyBrain.ReplyAsync(storyPrompt, [new ValnenoTurn(FromUser: true, monthsText)], cancellationToken).ConfigureAwait(false);
 
         using SqliteConnection connection = database.Open();
         using SqliteCommand command = connection.CreateCommand();

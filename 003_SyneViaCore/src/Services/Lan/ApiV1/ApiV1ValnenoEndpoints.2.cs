@@ -102,13 +102,13 @@ internal sealed class ApiV1ValnenoEndpoints
     /// puede mostrar "Abrir Valneno" en vez de una opción inútil.</summary>
     private ApiV1ValnenoStateDto State()
     {
-        // Power is fixed to Awake here. BusyWithStoryId is the global running id, and unlike
+        // Awake is read from ValnenoPower here. ReadingStoryId is the global running id, and unlike
         // StoriesAsync it is not filtered to the caller's stories.
         return new ApiV1ValnenoStateDto(
-            Power: ValnenoPower.Awake,
+            Awake: ValnenoPower.Awake,
             IdleMinutes: _valneno.GetIdleMinutes(),
             Brain: _valneno.CreateBrain().Label,
-            BusyWithStoryId: ValnenoStoryService.RunningStoryId);
+            ReadingStoryId: ValnenoStoryService.RunningStoryId);
     }
 
     private async Task StoriesAsync(HttpContext context)
