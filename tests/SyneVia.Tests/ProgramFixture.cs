@@ -5,6 +5,7 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
 using SyneVia.Core.Hosting;
+using SyneVia.Core.Models;
 using SyneVia.Launcher;
 
 namespace SyneVia.Tests;
@@ -21,6 +22,9 @@ public sealed class ProgramFixture : IAsyncLifetime
         Host.Settings.ServerPort = FreePort();
         Host.Settings.ServerHttpsPort = FreePort();
         Host.Settings.ServerEnabled = true;
+        // The installer's storage choice: a folder for the users' files.
+        Host.Settings.StorageRoot = Directory.CreateDirectory(Path.Combine(Root, "Storage")).FullName;
+        Host.ReloadConfiguration();
         await Host.StartLanIfEnabledAsync();
         Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Host.Lan.Port}") };
     }
@@ -31,6 +35,26 @@ public sealed class ProgramFixture : IAsyncLifetime
         await Host.DisposeAsync();
         try { Directory.Delete(Root, true); } catch (IOException) { }
     }
+
+    public const string Password = "Clave-Segura-2026!";
+
+    /// <summary>Creates an active account as the installer does and signs in over the API.</summary>
+    public async Task<HttpClient> SignInAsync(string username, UserRole role = UserRole.User)
+    {
+        await Host.Users.CreateUserAsync(username, username, Password, role, null, null, $"{username}@example.test");
+        var login = await LoginAsync(username, Password);
+        var token = (await JsonAsync(login)).GetProperty("accessToken").GetString();
+        var client = new HttpClient { BaseAddress = Http.BaseAddress };
+        client.DefaultRequestHeaders.Authorization = new("Bearer", token);
+        return client;
+    }
+
+    public Task<HttpResponseMessage> LoginAsync(string username, string password) =>
+        Http.PostAsJsonAsync("/api/v1/auth/login", new
+        {
+            username, password,
+            device = new { id = "device-" + username, name = "Test", platform = "android", appVersion = "1.0" },
+        });
 
     public static int FreePort()
     {
