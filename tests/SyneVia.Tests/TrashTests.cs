@@ -1,0 +1,22 @@
+using System.Net;
+using System.Net.Http.Json;
+
+namespace SyneVia.Tests;
+
+[Collection("program")]
+public sealed class TrashTests(ProgramFixture program)
+{
+    [Fact]
+    public async Task DeletedFolderGoesToTrashAndIsRestored()
+    {
+        using var client = await program.SignInAsync("pablo");
+        await client.PostAsJsonAsync("/api/v1/folders", new { path = "", name = "Viejo" });
+        var deleted = await ProgramFixture.JsonAsync(await client.DeleteAsync("/api/v1/files?path=Viejo"));
+        var id = deleted.GetProperty("trashId").ToString();
+        Assert.Contains("Viejo", await client.GetStringAsync("/api/v1/trash"));
+        Assert.DoesNotContain("Viejo", await client.GetStringAsync("/api/v1/files?path="));
+        Assert.True((await client.PostAsync($"/api/v1/trash/{id}/restore", null)).IsSuccessStatusCode);
+        Assert.Contains("Viejo", await client.GetStringAsync("/api/v1/files?path="));
+        Assert.False((await client.DeleteAsync("/api/v1/files?path=")).IsSuccessStatusCode);
+    }
+}
