@@ -23,6 +23,18 @@ class Handler(BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(body)
 
+    def read_body(self):
+        if "chunked" not in (self.headers.get("Transfer-Encoding") or "").lower():
+            return self.rfile.read(int(self.headers.get("Content-Length") or 0))
+        data = b""
+        while True:
+            size = int(self.rfile.readline().split(b";")[0].strip() or b"0", 16)
+            if size == 0:
+                self.rfile.readline()
+                return data
+            data += self.rfile.read(size)
+            self.rfile.readline()
+
     def do_GET(self):
         if self.path == "/api/tags":
             self.send_json(200, {"models": [{"name": m if ":" in m else m + ":latest"} for m in MODELS]})
@@ -32,7 +44,7 @@ class Handler(BaseHTTPRequestHandler):
     def do_POST(self):
         if self.path != "/api/chat":
             return self.send_json(404, {"error": "not found"})
-        request = json.loads(self.rfile.read(int(self.headers.get("Content-Length") or 0)) or b"{}")
+        request = json.loads(self.read_body() or b"{}")
         model = request.get("model", "")
         if model.split(":")[0] not in [m.split(":")[0] for m in MODELS]:
             return self.send_json(404, {"error": "model '%s' not found" % model})
