@@ -56,6 +56,18 @@ public sealed class ProgramFixture : IAsyncLifetime
             device = new { id = "device-" + username, name = "Test", platform = "android", appVersion = "1.0" },
         });
 
+    /// <summary>Uploads a file in one part through the resumable upload API; returns its path.</summary>
+    public static async Task<string> UploadAsync(HttpClient client, string name, byte[] data, string folder = "")
+    {
+        var created = await client.PostAsJsonAsync("/api/v1/uploads", new { fileName = name, size = data.Length, targetPath = folder, conflictPolicy = "fail" });
+        var id = (await JsonAsync(created)).GetProperty("uploadId").GetString();
+        var part = new ByteArrayContent(data);
+        part.Headers.ContentRange = new(0, data.Length - 1, data.Length);
+        (await client.PatchAsync($"/api/v1/uploads/{id}", part)).EnsureSuccessStatusCode();
+        var done = (await client.PostAsync($"/api/v1/uploads/{id}/complete", null)).EnsureSuccessStatusCode();
+        return (await JsonAsync(done)).GetProperty("item").GetProperty("path").GetString()!;
+    }
+
     public static int FreePort()
     {
         using var listener = new TcpListener(IPAddress.Loopback, 0);
