@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Text.Json;
 using SyneVia.Core.Hosting;
 using SyneVia.Core.Models;
+using SyneVia.Core.Services;
 using SyneVia.Launcher;
 
 namespace SyneVia.Tests;
@@ -38,12 +39,15 @@ public sealed class ProgramFixture : IAsyncLifetime
 
     public const string Password = "Clave-Segura-2026!";
 
-    /// <summary>Creates an active account as the installer does and signs in over the API.</summary>
+    /// <summary>
+    /// Creates an active account as the installer does and opens a device session for it as the
+    /// login route does (the route itself allows 10 logins a minute per address).
+    /// </summary>
     public async Task<HttpClient> SignInAsync(string username, UserRole role = UserRole.User)
     {
-        await Host.Users.CreateUserAsync(username, username, Password, role, null, null, $"{username}@example.test");
-        var login = await LoginAsync(username, Password);
-        var token = (await JsonAsync(login)).GetProperty("accessToken").GetString();
+        var user = await Host.Users.CreateUserAsync(username, username, Password, role, null, null, $"{username}@example.test");
+        var token = Host.Sessions.CreateDeviceSession(user.Id, "127.0.0.1",
+            new DeviceSessionInfo { Id = "device-" + username, Name = "Test", Platform = "android", AppVersion = "1.0" }).AccessToken;
         var client = new HttpClient { BaseAddress = Http.BaseAddress };
         client.DefaultRequestHeaders.Authorization = new("Bearer", token);
         return client;

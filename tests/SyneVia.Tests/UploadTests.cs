@@ -18,7 +18,7 @@ public sealed class UploadTests(ProgramFixture program)
     [Fact]
     public async Task FileSentInPartsIsWrittenUnderTheStorageRoot()
     {
-        using var client = await program.SignInAsync("marta");
+        using var client = await program.SignInAsync("mateo");
         var data = Encoding.UTF8.GetBytes("hola desde una subida reanudable");
         var sha = Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
         var created = await client.PostAsJsonAsync("/api/v1/uploads", new { fileName = "nota.txt", size = data.Length, sha256 = sha, targetPath = "", conflictPolicy = "fail", contentType = "text/plain" });

@@ -61,7 +61,8 @@ public sealed class SmtpEmailSender : IEmailSender
         var port = _settings.SmtpPort;
         var security = _settings.SmtpSecurity;
         var username = _settings.SmtpUsername.Trim();
-        var password = _secretProtector.Unprotect(_settings.Get("auth.smtp.password_protected", null)) ?? string.Empty;
+        // A server without login has no stored password to unprotect.
+        var password = username.Length == 0 ? string.Empty : _secretProtector.Unprotect(_settings.Get("auth.smtp.password_protected", null)) ?? string.Empty;
 
         // One 45-second budget covers the whole exchange, not each command; the linked source also
         // honours the caller's token.
