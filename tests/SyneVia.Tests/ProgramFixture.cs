@@ -57,7 +57,8 @@ public sealed class ProgramFixture : IAsyncLifetime
         Http.PostAsJsonAsync("/api/v1/auth/login", new
         {
             username, password,
-            device = new { id = "device-" + username, name = "Test", platform = "android", appVersion = "1.0" },
+            // Another device than SignInAsync's: a login from the same device replaces its session.
+            device = new { id = "phone-" + username, name = "Test", platform = "android", appVersion = "1.0" },
         });
 
     /// <summary>Uploads a file in one part through the resumable upload API; returns its path.</summary>
