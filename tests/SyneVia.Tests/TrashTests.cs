@@ -19,4 +19,19 @@ public sealed class TrashTests(ProgramFixture program)
         Assert.Contains("Viejo", await client.GetStringAsync("/api/v1/files?path="));
         Assert.False((await client.DeleteAsync("/api/v1/files?path=")).IsSuccessStatusCode);
     }
+
+    [Fact]
+    public async Task TrashedItemIsPurgedAndTheTrashEmptied()
+    {
+        using var client = await program.SignInAsync("olga");
+        foreach (var name in new[] { "A", "B", "C" }) await client.PostAsJsonAsync("/api/v1/folders", new { path = "", name });
+        var id = (await ProgramFixture.JsonAsync(await client.DeleteAsync("/api/v1/files?path=A"))).GetProperty("trashId").ToString();
+        await client.DeleteAsync("/api/v1/files?path=B");
+        await client.DeleteAsync("/api/v1/files?path=C");
+        Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"/api/v1/trash/{id}")).StatusCode);
+        Assert.False((await client.PostAsync($"/api/v1/trash/{id}/restore", null)).IsSuccessStatusCode);
+        var emptied = await ProgramFixture.JsonAsync(await client.DeleteAsync("/api/v1/trash"));
+        Assert.Equal(2, emptied.GetProperty("count").GetInt32());
+        Assert.Equal(0, (await ProgramFixture.JsonAsync(await client.GetAsync("/api/v1/summary"))).GetProperty("trashCount").GetInt32());
+    }
 }

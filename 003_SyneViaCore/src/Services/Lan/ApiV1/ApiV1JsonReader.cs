@@ -1,7 +1,8 @@
 /*
  * JSON in and out for the version 1 API. BufferBodyAsync keeps a JSON request body (at most
  * MaxJsonBodyBytes) under "iris.api.v1.body" so that handlers read it synchronously and the
- * idempotency hash sees the same bytes; WriteJsonAsync writes a reply in the web (camelCase) form.
+ * idempotency hash sees the same bytes; WriteJsonAsync writes a reply in the web (camelCase) form
+ * and hands it to ApiV1Idempotency for replay.
  */
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -52,7 +53,10 @@ internal static class ApiV1Json
         context.Response.StatusCode = statusCode;
         context.Response.ContentType = "application/json; charset=utf-8";
         ApiV1Errors.ApplyHeaders(context, ApiV1Errors.GetOrCreateCorrelationId(context));
-        await JsonSerializer.SerializeAsync(context.Response.Body, value, value?.GetType() ?? typeof(object), Options, context.RequestAborted).ConfigureAwait(false);
+        // The bytes are handed to ApiV1Idempotency, which stores them when the request carries a key.
+        var body = JsonSerializer.SerializeToUtf8Bytes(value, value?.GetType() ?? typeof(object), Options);
+        ApiV1Idempotency.Capture(context, statusCode, body);
+        await context.Response.Body.WriteAsync(body, context.RequestAborted).ConfigureAwait(false);
     }
 
     private static ApiV1Exception TooLarge()
