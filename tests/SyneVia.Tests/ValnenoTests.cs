@@ -56,6 +56,26 @@ public sealed class ValnenoTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AnthropicBrainAnswersThroughItsBaseUrl()
+    {
+        using var client = await _program.SignInAsync("pilar");
+        var settings = _program.Host.Settings;
+        settings.Set(ValnenoService.KeyProvider, "anthropic");
+        settings.Set(ValnenoService.KeyAnthropicUrl, settings.Get(ValnenoService.KeyOllamaUrl));
+        settings.Set(ValnenoService.KeyAnthropicModel, "claude-prueba");
+        try
+        {
+            settings.Set(ValnenoService.KeyAnthropicKey, "");
+            Assert.Equal(HttpStatusCode.ServiceUnavailable, (await client.PostAsync("/api/v1/valneno/wake", null)).StatusCode);
+            settings.Set(ValnenoService.KeyAnthropicKey, "clave-de-prueba");
+            Assert.True((await client.PostAsync("/api/v1/valneno/wake", null)).IsSuccessStatusCode);
+            var reply = await ProgramFixture.JsonAsync(await client.PostAsJsonAsync("/api/v1/valneno/chat", new { message = "qué tal la nube", source = "app" }));
+            Assert.Contains("qué tal la nube", reply.GetProperty("text").GetString());
+        }
+        finally { settings.Set(ValnenoService.KeyProvider, "local"); }
+    }
+
+    [Fact]
     public async Task ChatExportBecomesAStoryThatIsReadToTheEnd()
     {
         using var client = await _program.SignInAsync("oscar");

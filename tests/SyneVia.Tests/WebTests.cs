@@ -1,0 +1,68 @@
+using System.Net;
+using System.Net.Http.Json;
+using SyneVia.Core.Models;
+
+namespace SyneVia.Tests;
+
+[Collection("program")]
+public sealed class WebTests(ProgramFixture program)
+{
+    /// <summary>Creates an account and signs a cookie-holding browser client in through /api/login.</summary>
+    private async Task<HttpClient> BrowserAsync(string username)
+    {
+        await program.Host.Users.CreateUserAsync(username, username, ProgramFixture.Password, UserRole.User, null, null, $"{username}@example.test");
+        var client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = program.Http.BaseAddress };
+        var login = await client.PostAsJsonAsync("/api/login", new { username, password = ProgramFixture.Password });
+        client.DefaultRequestHeaders.Add("X-Iris-CSRF", (await ProgramFixture.JsonAsync(login)).GetProperty("csrfToken").GetString());
+        return client;
+    }
+
+    [Fact]
+    public async Task PageAndItsAssetsAreServed()
+    {
+        var page = await program.Http.GetStringAsync("/");
+        foreach (var asset in new[] { "/app.css", "/app.js", "/fx.css", "/fx.js", "/sky.js" })
+        {
+            Assert.Contains(asset, page);
+            Assert.True((await program.Http.GetAsync(asset)).IsSuccessStatusCode, asset);
+        }
+        Assert.Contains("/api/login", await program.Http.GetStringAsync("/app.js"));
+    }
+
+    [Fact]
+    public async Task BrowserUploadsDownloadsTrashesAndRestoresAFile()
+    {
+        using var client = await BrowserAsync("vera");
+        Assert.Contains("\"username\":\"vera\"", await client.GetStringAsync("/api/me"));
+        Assert.True((await client.PostAsJsonAsync("/api/folder", new { path = "", name = "Notas" })).IsSuccessStatusCode);
+        var data = "hola desde el navegador"u8.ToArray();
+        var form = new MultipartFormDataContent { { new ByteArrayContent(data), "file", "nota.txt" } };
+        Assert.True((await client.PostAsync("/api/upload?path=Notas", form)).IsSuccessStatusCode);
+        Assert.Contains("Notas/nota.txt", await client.GetStringAsync("/api/files?path=Notas"));
+        Assert.Equal(data, await client.GetByteArrayAsync("/api/download?path=Notas/nota.txt"));
+
+        var trashed = await ProgramFixture.JsonAsync(await client.PostAsJsonAsync("/api/trash", new { path = "Notas/nota.txt" }));
+        Assert.DoesNotContain("nota.txt", await client.GetStringAsync("/api/files?path=Notas"));
+        Assert.Contains("nota.txt", await client.GetStringAsync("/api/trash"));
+        Assert.True((await client.PostAsJsonAsync("/api/trash/restore", new { id = trashed.GetProperty("id").GetGuid() })).IsSuccessStatusCode);
+        Assert.Contains("nota.txt", await client.GetStringAsync("/api/files?path=Notas"));
+
+        Assert.True((await client.PostAsync("/api/logout", null)).IsSuccessStatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/me")).StatusCode);
+    }
+
+    [Fact]
+    public async Task BrowserApiRefusesStrangersAndEscapes()
+    {
+        Assert.Equal(HttpStatusCode.Unauthorized, (await program.Http.GetAsync("/api/files?path=")).StatusCode);
+        using var client = await BrowserAsync("walter");
+        var wrong = await program.Http.PostAsJsonAsync("/api/login", new { username = "walter", password = "otra-clave-mala" });
+        Assert.Equal(HttpStatusCode.Unauthorized, wrong.StatusCode);
+
+        // Without the CSRF header a change is refused even with the cookie.
+        client.DefaultRequestHeaders.Remove("X-Iris-CSRF");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsJsonAsync("/api/folder", new { path = "", name = "X" })).StatusCode);
+        foreach (var url in new[] { "/api/files?path=../..", "/api/download?path=../../bootstrap.json" })
+            Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync(url)).StatusCode);
+    }
+}
