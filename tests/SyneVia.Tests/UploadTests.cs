@@ -21,7 +21,7 @@ public sealed class UploadTests(ProgramFixture program)
         using var client = await program.SignInAsync("mateo");
         var data = Encoding.UTF8.GetBytes("hola desde una subida reanudable");
         var sha = Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
-        var created = await client.PostAsJsonAsync("/api/v1/uploads", new { fileName = "nota.txt", size = data.Length, sha256 = sha, targetPath = "", conflictPolicy = "fail", contentType = "text/plain" });
+        var created = await client.PostAsJsonAsync("/api/v1/uploads", new { fileName = "reanudable.txt", size = data.Length, sha256 = sha, targetPath = "", conflictPolicy = "fail", contentType = "text/plain" });
         Assert.True(created.StatusCode == HttpStatusCode.Created, await created.Content.ReadAsStringAsync());
         var id = (await ProgramFixture.JsonAsync(created)).GetProperty("uploadId").GetString();
 
@@ -35,7 +35,7 @@ public sealed class UploadTests(ProgramFixture program)
         Assert.Contains("\"receivedBytes\":" + data.Length, await client.GetStringAsync($"/api/v1/uploads/{id}"));
         var done = await client.PostAsJsonAsync($"/api/v1/uploads/{id}/complete", new { sha256 = sha });
         Assert.True(done.StatusCode == HttpStatusCode.Created, await done.Content.ReadAsStringAsync());
-        var written = Directory.GetFiles(program.Host.Settings.StorageRoot, "nota.txt", SearchOption.AllDirectories);
+        var written = Directory.GetFiles(program.Host.Settings.StorageRoot, "reanudable.txt", SearchOption.AllDirectories);
         Assert.Equal(data, await File.ReadAllBytesAsync(Assert.Single(written)));
     }
 

@@ -334,6 +334,21 @@ public sealed class IrisCoreHost : IAsyncDisposable
         // Fire-and-forget; StartLanIfEnabledAsync swallows its own errors.
         _ = StartLanIfEnabledAsync();
         StartMaintenanceOnce();
+        // Automatic backups: RunAutoBackupIfDueAsync decides each minute whether one is due, until
+        // DisposeAsync cancels the background token.
+        var token = _backgroundCts.Token;
+        _ = Task.Run(async () =>
+        {
+            while (!token.IsCancellationRequested)
+            {
+                try
+                {
+                    await RunAutoBackupIfDueAsync().ConfigureAwait(false);
+                    await Task.Delay(TimeSpan.FromMinutes(1), token).ConfigureAwait(false);
+                }
+                catch { }
+            }
+        });
     }
 
     /// <summary>Lanza una sola vez el mantenimiento no esencial.</summary>

@@ -1,0 +1,79 @@
+using System.Net.Http.Json;
+using System.Text;
+using SyneVia.Core.Hosting;
+using SyneVia.Core.Services;
+using SyneVia.Launcher;
+
+namespace SyneVia.Tests;
+
+[Collection("program")]
+public sealed class BackupTests(ProgramFixture program)
+{
+    [Fact]
+    public async Task ManualBackupVerifiesAndACorruptCopyIsRefusedWithTheServerKeptUp()
+    {
+        using var client = await program.SignInAsync("quique");
+        await ProgramFixture.UploadAsync(client, "factura.txt", Encoding.UTF8.GetBytes("factura 2026"));
+        var zip = await program.Host.Backups.CreateAsync(Path.Combine(program.Root, "Copias"), includeFiles: true);
+        var verification = program.Host.Backups.Verify(zip);
+        Assert.True(verification.IsValid, string.Join(" ", verification.Errors));
+        Assert.True(verification.FileCount >= 1);
+
+        var corrupt = Path.Combine(program.Root, "rota.zip");
+        var bytes = await File.ReadAllBytesAsync(zip);
+        await File.WriteAllBytesAsync(corrupt, bytes[..(bytes.Length / 2)]);
+        var result = await program.Host.RestoreBackupAsync(corrupt);
+        Assert.False(result.Success);
+        Assert.False(result.RequiresRecovery);
+        Assert.Equal("ok", (await ProgramFixture.JsonAsync(await program.Http.GetAsync("/api/v1/health"))).GetProperty("status").GetString());
+        Assert.True((await client.PostAsJsonAsync("/api/v1/folders", new { path = "", name = "Sigue" })).IsSuccessStatusCode);
+    }
+
+    [Fact]
+    public async Task AutomaticBackupRunsWhenDueAndWaitsForItsInterval()
+    {
+        var settings = program.Host.Settings;
+        var destination = Path.Combine(program.Root, "Automaticas");
+        settings.AutoBackupDestination = destination;
+        settings.AutoBackupIntervalHours = 24;
+        Assert.Equal(AutoBackupResult.NotDue, (await program.Host.RunAutoBackupIfDueAsync()).Result);
+        settings.AutoBackupEnabled = true;
+        try
+        {
+            Assert.Equal(AutoBackupResult.Succeeded, (await program.Host.RunAutoBackupIfDueAsync()).Result);
+            Assert.Single(Directory.GetFiles(destination));
+            Assert.Equal(AutoBackupResult.NotDue, (await program.Host.RunAutoBackupIfDueAsync()).Result);
+            Assert.False(AutoBackupSchedule.IsDue(settings, DateTimeOffset.UtcNow.AddHours(23)));
+            Assert.True(AutoBackupSchedule.IsDue(settings, DateTimeOffset.UtcNow.AddHours(25)));
+        }
+        finally { settings.AutoBackupEnabled = false; }
+    }
+}
+
+/// <summary>A restore replaces the program's data, so it runs on a program of its own.</summary>
+[CollectionDefinition("restore")]
+public sealed class RestoreCollection : ICollectionFixture<ProgramFixture>;
+
+[Collection("restore")]
+public sealed class RestoreTests(ProgramFixture program)
+{
+    [Fact]
+    public async Task RestoredBackupBringsBackFilesAndAccountsAfterTheRestart()
+    {
+        using var client = await program.SignInAsync("rosa");
+        var path = await ProgramFixture.UploadAsync(client, "receta.txt", Encoding.UTF8.GetBytes("gazpacho"));
+        var zip = await program.Host.Backups.CreateAsync(Path.Combine(program.Root, "Copias"), includeFiles: true);
+        await client.DeleteAsync($"/api/v1/files?path={path}");
+        await client.DeleteAsync("/api/v1/trash");
+
+        var result = await program.Host.RestoreBackupAsync(zip);
+        Assert.True(result.Success, result.Error);
+        Assert.True(program.Host.RestorePendingRestart);
+        await program.Host.DisposeAsync();
+
+        await using var restarted = await Program.StartAsync(["--bootstrap", Path.Combine(program.Root, "bootstrap.json")]);
+        await restarted.StartLanIfEnabledAsync();
+        var user = restarted.Users.GetByUsername("rosa")!;
+        Assert.Equal("gazpacho", await File.ReadAllTextAsync(restarted.Files.ResolveReadPath(user.Id, path)));
+    }
+}
