@@ -19,7 +19,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
-using SyneVia.Core.Files;
+using SyneVia.Core.Configuration;
 
 namespace SyneVia.Client.Api;
 

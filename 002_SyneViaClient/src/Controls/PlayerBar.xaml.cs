@@ -124,7 +124,7 @@ public partial class PlayerBar : UserControl
         ShuffleButton.Foreground = _player.Shuffle ? accent : muted;
         ShuffleButton.ToolTip = _player.Shuffle ? "Aleatorio activado" : "Aleatorio desactivado";
 
-        RepeatButton.Foreground = _player.Repeat == RepeatMode.None ? muted : accent;
+        RepeatButton.Foreground = _player.Repeat == RepeatMode.Off ? muted : accent;
         RepeatButton.Content = _player.Repeat == RepeatMode.One ? "\uE8ED" : "\uE8EE";
         RepeatButton.ToolTip = _player.Repeat switch
         {

@@ -62,7 +62,7 @@ public partial class MoveDialog : Window
         ErrorText.Text = string.Empty;
         try
         {
-            var listing = await IrisEndpoints.ListAsync(_session.Api, path, null, null, "name", false, 0, 500, default);
+            var listing = await IrisEndpoints.ListAsync(_session.Api, path, null, null, "name", false, 0, 200, default);
             // The server's path becomes the current path, so "/docs/fotos/" becomes "docs/fotos";
             // if the call throws, the previous folder stays current.
             _currentPath = listing.CurrentPath.Trim('/');

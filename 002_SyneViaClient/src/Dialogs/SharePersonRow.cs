@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using SyneVia.Client.Api;
 using SyneVia.Client.Services;
-using SyneVia.Client.Settings;
 
 namespace SyneVia.Client.Dialogs;
 

@@ -9,6 +9,7 @@
 using System.Windows;
 using SyneVia.Client.Api;
 using SyneVia.Client.Services;
+using SyneVia.Client.ViewModels;
 using SyneVia.Client.Views;
 using Microsoft.Win32;
 
@@ -221,8 +222,8 @@ public partial class SharedWithMeDialog : Window
                 // A shared folder at the root has no Item, so a placeholder FileItem named after
                 // the row and dated with the share's creation time stands for the share's top in
                 // the download.
-                var folder = row.Item ?? new FileItem(row.Name, string.Empty, true, 0, "other", string.Empty, row.Share.CreatedAt);
-                await FileActions.DownloadAsync(_session, new TreeNode<FileItem>(folder), row.Share.Id);
+                var folder = row.Item ?? new FileItem(row.Name, string.Empty, true, 0, "other", string.Empty, row.Share.CreatedAt, false, string.Empty);
+                await FileActions.DownloadAsync(_session, [folder], row.Share.Id);
                 return;
             }
 

@@ -210,6 +210,8 @@ public sealed class AudioPlayerService
 		StateChanged?.Invoke(this, EventArgs.Empty);
 	}
 
+	public bool CanGoNext => NextIndex() is not null;
+
 	public void Next()
 	{
 		if (NextIndex() is { } index) PlayIndex(index);

@@ -48,7 +48,7 @@ public static partial class ClientUpdater
         {
             // Only a 404 counts as nothing published; any other failure of the request propagates
             // to the caller.
-            release = await api.SendAsync<ClientRelease>(HttpMethod.Get, "/api/v1/app/windows", ct: ct);
+            release = await api.SendAsync<ClientRelease>(HttpMethod.Get, "/api/v1/app/windows", null, ct);
         }
         catch (IrisApiException ex) when (ex.Status == 404)
         {
@@ -457,6 +457,30 @@ public static partial class ClientUpdater
         catch (Exception)
         {
             // Si no arranca, no hay nada más que hacer aquí.
+        }
+    }
+
+    /// <summary>
+    /// A folder that is briefly locked (an antivirus scan, Explorer) is tried again for a few
+    /// seconds; the last failure reaches the caller.
+    /// </summary>
+    private static void MoveWithRetry(string source, string destination)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                Directory.Move(source, destination);
+                return;
+            }
+            catch (IOException) when (attempt < 10)
+            {
+                Thread.Sleep(500);
+            }
+            catch (UnauthorizedAccessException) when (attempt < 10)
+            {
+                Thread.Sleep(500);
+            }
         }
     }
 

@@ -41,7 +41,7 @@ internal static class FileShell
         }
         catch (Exception ex)
         {
-            UiNotifications.Error("No se pudo abrir el archivo.", ex);
+            UiNotifications.ReportError("No se pudo abrir el archivo.", ex);
         }
     }
 
@@ -110,7 +110,7 @@ internal static class FileShell
 
         if (paths.Count == 0)
         {
-            UiNotifications.Error("No se pudo bajar el archivo para copiarlo.", null);
+            UiNotifications.Error("No se pudo bajar el archivo para copiarlo.");
             return;
         }
 
@@ -125,7 +125,7 @@ internal static class FileShell
         }
         catch (Exception ex)
         {
-            UiNotifications.Error("No se pudo copiar al portapapeles.", ex);
+            UiNotifications.ReportError("No se pudo copiar al portapapeles.", ex);
         }
     }
 
@@ -167,7 +167,7 @@ internal static class FileShell
         }
         catch (Exception ex)
         {
-            UiNotifications.Error("No se pudo abrir el selector de aplicaciones de Windows.", ex);
+            UiNotifications.ReportError("No se pudo abrir el selector de aplicaciones de Windows.", ex);
         }
     }
 }

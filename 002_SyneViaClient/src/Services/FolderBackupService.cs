@@ -166,7 +166,7 @@ public sealed class FolderBackupService : IDisposable
                 // Only Done or Skipped record the new stamp; failed files keep their old stamp, or
                 // none, and are retried on the next pass.
                 var final = await pair.Item.Finished;
-                if (final is TransferState.Done or TransferState.Skipped)
+                if (final is TransferState.Done or TransferState.AlreadyThere)
                 {
                     state[pair.Relative] = pair.Stamp;
                 }

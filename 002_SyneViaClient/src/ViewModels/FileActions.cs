@@ -6,6 +6,7 @@
  * created or queued until the plan is complete and, if folders were selected, confirmed. The
  * naming helpers keep local paths distinct within the batch and away from existing files.
  */
+using System.IO;
 using System.Windows;
 using Microsoft.Win32;
 using SyneVia.Client.Api;

@@ -10,6 +10,7 @@
  * through EnqueuePathsAsync, which may ask for a type filter and then maps each local file to a
  * remote folder with CollectUploads.
  */
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
@@ -1094,7 +1095,7 @@ public partial class FilesView : UserControl
     {
         // Only uploads that have ended in Completed or Failed trigger a refresh; downloads and
         // other states are ignored.
-        if (!item.IsUpload || item.State is not (TransferState.Completed or TransferState.Failed))
+        if (!item.IsUpload || item.State is not (TransferState.Done or TransferState.Failed))
         {
             return;
         }

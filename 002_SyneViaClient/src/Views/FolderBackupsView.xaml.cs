@@ -247,7 +247,7 @@ public partial class FolderBackupsView : UserControl
 
         var types = new FileTypesDialog("¿Qué tipos de archivo copiar?",
             "De la carpeta elegida se copiarán solo los tipos que marques. Sin marcar ninguno, se copia todo.",
-            "Añadir carpeta") { Owner = Window.GetWindow(this) };
+            "Añadir carpeta", []) { Owner = Window.GetWindow(this) };
         if (types.ShowDialog() != true) return;
 
         // Chosen types are sorted ordinally and joined with ';'. For example, {png, jpg} is stored
@@ -283,7 +283,7 @@ public partial class FolderBackupsView : UserControl
     private void Remove(FolderBackupRule rule)
     {
         if (!ConfirmDialog.Show(Window.GetWindow(this), "Dejar de copiar",
-            $"«{rule.LocalFolder}» ya no se copiará. Lo ya copiado se queda en el núcleo.", "Dejar de copiar", destructive: true))
+            $"«{rule.LocalFolder}» ya no se copiará. Lo ya copiado se queda en el núcleo.", "Dejar de copiar", danger: true))
             return;
 
         ClientSettings.Current.FolderBackups.Remove(rule);

@@ -228,7 +228,7 @@ public partial class HomeView : UserControl
     {
         // Fetches the 30 newest entries for an empty path, drops directories and keeps 8, so fewer
         // than 8 files appear when most of those 30 entries are folders.
-        var response = await IrisEndpoints.ListAsync(_session.Api, "", sort: "date", desc: true, pageSize: 30);
+        var response = await IrisEndpoints.ListAsync(_session.Api, "", sort: "date", desc: true, limit: 30);
         _recent = response.Items.Where(x => !x.IsDirectory).Take(8)
             .Select(x => new FileItemViewModel(x)).ToList();
         RecentList.ItemsSource = _recent;

@@ -200,7 +200,7 @@ public partial class MainWindow : Window
             {
                 "home" => CreateHome(),
                 "valneno" => CreateValneno(),
-                "files" => new FilesView(_session),
+                "files" => new FilesView(_session, null),
                 "favorites" => CreateFavorites(),
                 "gallery" => new GalleryView(_session),
                 "cleanup" => CreateCleanup(),
@@ -283,7 +283,7 @@ public partial class MainWindow : Window
         // Navigate sets the radio and title. The plain FilesView it creates is then replaced by
         // one opened at path.
         Navigate("files");
-        try { ContentHost.Content = new FilesView(_session, path: path); }
+        try { ContentHost.Content = new FilesView(_session, null, path); }
         catch (Exception ex) { UiNotifications.Error("No se pudo abrir la carpeta: " + ex.Message); }
     }
 
@@ -574,11 +574,11 @@ public partial class MainWindow : Window
         // are active, and declining either leaves the session untouched.
         if (!Dialogs.ConfirmDialog.Show(this, "Cerrar sesión",
                 "Se cerrará tu sesión en este equipo y volverás a la pantalla de entrada. Las copias de carpetas se detienen hasta que vuelvas a entrar.",
-                "Cerrar sesión", destructive: false)) return;
+                "Cerrar sesión", danger: false)) return;
         if (_session.Transfers.ActiveCount > 0
             && !Dialogs.ConfirmDialog.Show(this, "Transferencias en curso",
                 "Hay transferencias en curso y se cortarán. Las subidas siguen la próxima vez que las reintentes.",
-                "Cerrar sesión igual", destructive: true)) return;
+                "Cerrar sesión igual", danger: true)) return;
         // Flag, then cleanup, then callback; the flag lets Window_Closing pass if the window is
         // closed during sign-out.
         _signingOut = true;
@@ -908,7 +908,7 @@ public partial class MainWindow : Window
         if (_session.Transfers.ActiveCount > 0 &&
             !Dialogs.ConfirmDialog.Show(this, "Transferencias en curso",
                 "Hay transferencias en curso. Si cierras, se cortan (las subidas siguen la próxima vez que las reintentes).",
-                "Cerrar igual", destructive: true))
+                "Cerrar igual", danger: true))
         {
             e.Cancel = true;
             return;

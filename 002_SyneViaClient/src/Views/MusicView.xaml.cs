@@ -7,6 +7,10 @@
  * instead flips the local flag and redraws. Playback goes to the main window's player as a queue
  * of files plus the chosen one.
  */
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
 using SyneVia.Client.Api;
 using SyneVia.Client.Dialogs;
 using SyneVia.Client.Services;

@@ -180,7 +180,7 @@ public partial class TransfersView : UserControl
         var items = _session.Transfers.Items.ToList();
         ActiveCountText.Text = items.Count(i => i.State == TransferState.Running).ToString("N0");
         QueuedCountText.Text = items.Count(i => i.State == TransferState.Waiting).ToString("N0");
-        CompletedCountText.Text = items.Count(i => i.State is TransferState.Completed or TransferState.Cancelled).ToString("N0");
+        CompletedCountText.Text = items.Count(i => i.State is TransferState.Done or TransferState.Canceled).ToString("N0");
         FailedCountText.Text = items.Count(i => i.State == TransferState.Failed).ToString("N0");
 
         // These flags mirror the empty checks in ClearFinished_Click and CancelAll_Click.

@@ -188,7 +188,7 @@ public partial class TrashView
             : $"{selected.Count} elementos se eliminarán definitivamente. Esta acción no se puede deshacer.";
         // A cancelled dialog returns before any request is sent.
         if (!ConfirmDialog.Show(Window.GetWindow(this), "Eliminar definitivamente", message,
-            "Eliminar definitivamente", destructive: true))
+            "Eliminar definitivamente", danger: true))
         {
             return;
         }
@@ -234,7 +234,7 @@ public partial class TrashView
         if (!ConfirmDialog.Show(Window.GetWindow(this), "Vaciar la papelera",
             $"Se eliminarán definitivamente {total} elementos ({Ui.FormatBytes(totalSize)}).\n\n" +
             "Esta acción no se puede deshacer. Los archivos que no estén en la papelera no se modifican.",
-            "Vaciar papelera", destructive: true))
+            "Vaciar papelera", danger: true))
         {
             return;
         }
