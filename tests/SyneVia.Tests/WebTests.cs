@@ -65,4 +65,20 @@ public sealed class WebTests(ProgramFixture program)
         foreach (var url in new[] { "/api/files?path=../..", "/api/download?path=../../bootstrap.json" })
             Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync(url)).StatusCode);
     }
+
+    [Fact]
+    public async Task IrisBotWebRoutesFollowTheGrant()
+    {
+        using var client = await BrowserAsync("xenia");
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/api/iris-bot/estado")).StatusCode);
+        var xenia = program.Host.Users.GetByUsername("xenia")!;
+        await program.Host.IrisBot.SetAccessAsync(Guid.Empty, xenia.Id, true);
+        var status = await ProgramFixture.JsonAsync(await client.GetAsync("/api/iris-bot/estado"));
+        Assert.False(status.GetProperty("canControl").GetBoolean());
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsync("/api/iris-bot/iniciar", null)).StatusCode);
+
+        await program.Host.IrisBot.SetServicesAsync(Guid.Empty, xenia.Id, SyneVia.Core.Services.IrisBot.IrisBotServices.Everything);
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/api/iris-bot/detener", null)).StatusCode);
+        Assert.Contains("\"posicion\":", await client.GetStringAsync("/api/iris-bot/registro?desde=0"));
+    }
 }
