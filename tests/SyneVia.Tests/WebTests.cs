@@ -8,9 +8,9 @@ namespace SyneVia.Tests;
 public sealed class WebTests(ProgramFixture program)
 {
     /// <summary>Creates an account and signs a cookie-holding browser client in through /api/login.</summary>
-    private async Task<HttpClient> BrowserAsync(string username)
+    private async Task<HttpClient> BrowserAsync(string username, UserRole role = UserRole.User)
     {
-        await program.Host.Users.CreateUserAsync(username, username, ProgramFixture.Password, UserRole.User, null, null, $"{username}@example.test");
+        await program.Host.Users.CreateUserAsync(username, username, ProgramFixture.Password, role, null, null, $"{username}@example.test");
         var client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = program.Http.BaseAddress };
         var login = await client.PostAsJsonAsync("/api/login", new { username, password = ProgramFixture.Password });
         client.DefaultRequestHeaders.Add("X-Iris-CSRF", (await ProgramFixture.JsonAsync(login)).GetProperty("csrfToken").GetString());
@@ -80,5 +80,24 @@ public sealed class WebTests(ProgramFixture program)
         await program.Host.IrisBot.SetServicesAsync(Guid.Empty, xenia.Id, SyneVia.Core.Services.IrisBot.IrisBotServices.Everything);
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/api/iris-bot/detener", null)).StatusCode);
         Assert.Contains("\"posicion\":", await client.GetStringAsync("/api/iris-bot/registro?desde=0"));
+    }
+
+    [Fact]
+    public async Task AdminsAccountRequestIsApprovedInTheBackgroundAndListed()
+    {
+        using var user = await BrowserAsync("yolanda");
+        var request = new { username = "bea", displayName = "Bea", password = ProgramFixture.Password, role = "user", quotaBytes = 1L << 30 };
+        Assert.Equal(HttpStatusCode.Forbidden, (await user.PostAsJsonAsync("/api/user-requests", request)).StatusCode);
+        using var admin = await BrowserAsync("alba", UserRole.Admin);
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync("/api/user-requests", request with { role = "owner" })).StatusCode);
+        Assert.Equal(HttpStatusCode.Accepted, (await admin.PostAsJsonAsync("/api/user-requests", request)).StatusCode);
+
+        var status = "";
+        for (var i = 0; i < 40 && status != "approved"; i++, await Task.Delay(250))
+            status = (await ProgramFixture.JsonAsync(await admin.GetAsync("/api/user-requests"))).GetProperty("requests")[0].GetProperty("status").GetString();
+        Assert.Equal("approved", status);
+        Assert.Contains("\"bea\"", await admin.GetStringAsync("/api/users"));
+        using var bea = new HttpClient { BaseAddress = program.Http.BaseAddress };
+        Assert.True((await bea.PostAsJsonAsync("/api/login", new { username = "bea", password = ProgramFixture.Password })).IsSuccessStatusCode);
     }
 }
