@@ -37,6 +37,7 @@ public sealed class FileTests(ProgramFixture program)
         await client.PatchAsJsonAsync("/api/v1/files", new { path = "Archivo/final.txt", newName = "copia.txt" });
         var moved = await client.PostAsJsonAsync("/api/v1/files/move", new { path = "Trabajo/final.txt", destination = "Archivo" });
         Assert.Equal("Archivo/final.txt", PathOf(await ProgramFixture.JsonAsync(moved)));
+        Assert.Equal("texto", await client.GetStringAsync("/api/v1/files/content?path=Archivo/final.txt"));
         var list = await client.GetStringAsync("/api/v1/files?path=Archivo");
         Assert.Contains("copia.txt", list);
         Assert.DoesNotContain("final.txt", await client.GetStringAsync("/api/v1/files?path=Trabajo"));

@@ -23,6 +23,7 @@ public sealed class ShareTests(ProgramFixture program)
         var incoming = (await ProgramFixture.JsonAsync(await recipient.GetAsync("/api/v1/shares"))).GetProperty("incoming");
         Assert.Equal(id, incoming[0].GetProperty("id").GetString());
         Assert.Contains("plan.txt", await recipient.GetStringAsync($"/api/v1/shares/{id}/files"));
+        Assert.Equal("el plan", await recipient.GetStringAsync($"/api/v1/shares/{id}/content"));
         // Only its owner and recipient can see or revoke it; for anyone else it does not exist.
         using var stranger = await program.SignInAsync("ciro");
         Assert.Equal(HttpStatusCode.NotFound, (await stranger.GetAsync($"/api/v1/shares/{id}/files")).StatusCode);

@@ -53,4 +53,24 @@ public sealed class UploadTests(ProgramFixture program)
         Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"/api/v1/uploads/{other}")).StatusCode);
         Assert.False((await client.PatchAsync($"/api/v1/uploads/{other}", Part(data, 0, data.Length - 1))).IsSuccessStatusCode);
     }
+
+    [Fact]
+    public async Task PartsBeyondTheUsersParallelTransferLimitAreRefused()
+    {
+        using var client = await program.SignInAsync("pau");
+        var pau = program.Host.Users.GetByUsername("pau")!;
+        program.Host.TransferLimits.SetLimit(null, pau.Id, "pau", 1);
+        var data = Encoding.UTF8.GetBytes("limitado");
+        var created = await client.PostAsJsonAsync("/api/v1/uploads", new { fileName = "l.txt", size = data.Length, conflictPolicy = "fail" });
+        var id = (await ProgramFixture.JsonAsync(created)).GetProperty("uploadId").GetString();
+        using (program.Host.TransferLimits.TryAcquire(pau.Id))
+        {
+            var refused = await client.PatchAsync($"/api/v1/uploads/{id}", Part(data, 0, data.Length - 1));
+            Assert.Equal(HttpStatusCode.TooManyRequests, refused.StatusCode);
+            Assert.Equal(1, (await ProgramFixture.JsonAsync(refused)).GetProperty("details").GetProperty("maxParallel").GetInt32());
+        }
+        Assert.Equal(HttpStatusCode.Accepted, (await client.PatchAsync($"/api/v1/uploads/{id}", Part(data, 0, data.Length - 1))).StatusCode);
+        Assert.Contains(id!, await client.GetStringAsync("/api/v1/uploads?status=active"));
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("/api/v1/uploads?status=Active")).StatusCode);
+    }
 }
