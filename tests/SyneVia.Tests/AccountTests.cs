@@ -51,6 +51,13 @@ public sealed class AccountTests(ProgramFixture program)
         var refresh = await program.Http.PostAsJsonAsync("/api/v1/auth/refresh", new { refreshToken = other.GetProperty("refreshToken").GetString() });
         Assert.Equal(HttpStatusCode.Unauthorized, refresh.StatusCode);
 
+        // Closing all other sessions keeps the caller's.
+        var julia = program.Host.Users.GetByUsername("julia")!;
+        var tablet = program.Host.Sessions.CreateDeviceSession(julia.Id, "127.0.0.1", new() { Id = "tablet-julia", Name = "Tablet", Platform = "android", AppVersion = "1.0" });
+        Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync("/api/v1/auth/sessions")).StatusCode);
+        Assert.Null(program.Host.Sessions.ValidateAccessToken(tablet.AccessToken));
+        Assert.Equal(1, (await ProgramFixture.JsonAsync(await client.GetAsync("/api/v1/auth/sessions"))).GetProperty("items").GetArrayLength());
+
         Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("/api/v1/auth/logout", null)).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/v1/auth/me")).StatusCode);
     }
