@@ -38,5 +38,16 @@ public sealed class GuestLinkTests(ProgramFixture program)
         Assert.Equal(HttpStatusCode.Forbidden, wrong.StatusCode);
         var right = await program.Http.PostAsync($"/s/{token}", new FormUrlEncodedContent(new Dictionary<string, string> { ["password"] = "abre-sesamo" }));
         Assert.Equal("secreto", await right.Content.ReadAsStringAsync());
+
+        // Once its time is up the link is gone.
+        using (var connection = program.Host.Database.Open())
+        using (var command = connection.CreateCommand())
+        {
+            command.CommandText = "UPDATE guest_links SET expires_at = $past WHERE token = $token";
+            command.Parameters.AddWithValue("$past", DateTimeOffset.UtcNow.AddMinutes(-1).ToString("O"));
+            command.Parameters.AddWithValue("$token", token);
+            Assert.Equal(1, command.ExecuteNonQuery());
+        }
+        Assert.Equal(HttpStatusCode.NotFound, (await program.Http.GetAsync($"/s/{token}")).StatusCode);
     }
 }
