@@ -80,6 +80,7 @@ public static class InstallationInitializer
         var paths = new IrisPaths(platformPaths, options.DataDir, certDir);
         paths.SetStorageRoot(options.StorageDir);
         paths.EnsureStorageRoot();
+        settings.StorageRoot = paths.StorageRoot;
 
         var activity = new ActivityService(db);
         var accounts = new UserService(db, settings, activity, paths);
@@ -125,6 +126,7 @@ public static class InstallationInitializer
             UpdatedAt = DateTimeOffset.UtcNow
         }.Save(bootstrapPath);
 
+        settings.SetupCompleted = true;
         InstallationMarker.Create(options.DataDir, bootstrapPath).Save(options.DataDir);
 
         var serverId = ComputeServerId(paths);
