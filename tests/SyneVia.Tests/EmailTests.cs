@@ -76,4 +76,18 @@ public sealed class EmailTests : IDisposable
         Assert.Equal(HttpStatusCode.Unauthorized, (await _program.LoginAsync("hugo", ProgramFixture.Password)).StatusCode);
         Assert.True((await _program.LoginAsync("hugo", newPassword)).IsSuccessStatusCode);
     }
+
+    [Fact]
+    public async Task WebSignUpNeedsTheTermsAndIsConfirmedWithTheMailedCode()
+    {
+        var http = _program.Http;
+        var body = new { username = "ivan", email = "ivan@example.test", password = ProgramFixture.Password, firstName = "Iván", lastName = "Gil", acceptTerms = false };
+        Assert.Equal(HttpStatusCode.BadRequest, (await http.PostAsJsonAsync("/api/registro", body)).StatusCode);
+        var registered = await http.PostAsJsonAsync("/api/registro", body with { acceptTerms = true });
+        Assert.True(registered.IsSuccessStatusCode, await registered.Content.ReadAsStringAsync());
+        Assert.True((await http.PostAsJsonAsync("/api/registro/reenviar", new { email = "ivan@example.test" })).IsSuccessStatusCode);
+        var confirmed = await http.PostAsJsonAsync("/api/registro/confirmar", new { email = "ivan@example.test", code = CodeSentTo("ivan@example.test") });
+        Assert.True(confirmed.IsSuccessStatusCode, await confirmed.Content.ReadAsStringAsync());
+        Assert.Equal("pending", _program.Host.Users.GetByUsername("ivan")!.Status);
+    }
 }

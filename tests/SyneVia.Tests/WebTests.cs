@@ -100,4 +100,31 @@ public sealed class WebTests(ProgramFixture program)
         using var bea = new HttpClient { BaseAddress = program.Http.BaseAddress };
         Assert.True((await bea.PostAsJsonAsync("/api/login", new { username = "bea", password = ProgramFixture.Password })).IsSuccessStatusCode);
     }
+
+    [Fact]
+    public async Task BrowserRenamesMovesDescribesAndEmptiesTheTrash()
+    {
+        using var client = await BrowserAsync("carmen");
+        await client.PostAsJsonAsync("/api/folder", new { path = "", name = "Viajes" });
+        var form = new MultipartFormDataContent { { new ByteArrayContent("ruta"u8.ToArray()), "file", "plan.txt" } };
+        await client.PostAsync("/api/upload?path=Viajes", form);
+        Assert.True((await client.PostAsJsonAsync("/api/rename", new { path = "Viajes/plan.txt", newName = "ruta.txt" })).IsSuccessStatusCode);
+        await client.PostAsJsonAsync("/api/folder", new { path = "", name = "Hecho" });
+        Assert.True((await client.PostAsJsonAsync("/api/move", new { path = "Viajes/ruta.txt", destination = "Hecho" })).IsSuccessStatusCode);
+        Assert.Contains("ruta.txt", await client.GetStringAsync("/api/details?path=Hecho/ruta.txt"));
+        Assert.Contains("lan.login", await client.GetStringAsync("/api/activity"));
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/api/avatar")).StatusCode);
+
+        var first = await ProgramFixture.JsonAsync(await client.PostAsJsonAsync("/api/trash", new { path = "Hecho/ruta.txt" }));
+        await client.PostAsJsonAsync("/api/trash", new { path = "Viajes" });
+        Assert.Equal(2, (await ProgramFixture.JsonAsync(await client.GetAsync("/api/summary"))).GetProperty("trashCount").GetInt32());
+        Assert.True((await client.PostAsJsonAsync("/api/trash/purge", new { id = first.GetProperty("id").GetGuid() })).IsSuccessStatusCode);
+        Assert.Equal(1, (await ProgramFixture.JsonAsync(await client.PostAsync("/api/trash/empty", null))).GetProperty("count").GetInt32());
+
+        // A changed password signs the browser out.
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/password", new { currentPassword = "mala-clave-123", newPassword = "Nueva-Clave-Web-2027!" })).StatusCode);
+        var changed = await ProgramFixture.JsonAsync(await client.PostAsJsonAsync("/api/password", new { currentPassword = ProgramFixture.Password, newPassword = "Nueva-Clave-Web-2027!" }));
+        Assert.True(changed.GetProperty("reauthenticate").GetBoolean());
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/me")).StatusCode);
+    }
 }
