@@ -69,6 +69,10 @@ public sealed class RestoreTests(ProgramFixture program)
         var result = await program.Host.RestoreBackupAsync(zip);
         Assert.True(result.Success, result.Error);
         Assert.True(program.Host.RestorePendingRestart);
+        // Until the restart the write gate holds every write.
+        Assert.True(program.Host.WriteGate.IsSealed);
+        var rosa = program.Host.Users.GetByUsername("rosa")!;
+        await Assert.ThrowsAsync<WriteBlockedException>(() => program.Host.Files.CreateFolderAsync(rosa.Id, "", "Nueva", null));
         await program.Host.DisposeAsync();
 
         await using var restarted = await Program.StartAsync(["--bootstrap", Path.Combine(program.Root, "bootstrap.json")]);
