@@ -53,6 +53,18 @@ public sealed class EmailTests : IDisposable
         Assert.True(verified.StatusCode == HttpStatusCode.Accepted, await verified.Content.ReadAsStringAsync());
         Assert.Equal("pending", (await ProgramFixture.JsonAsync(verified)).GetProperty("status").GetString());
         Assert.False((await _program.LoginAsync("gema", ProgramFixture.Password)).IsSuccessStatusCode);
+        // A code past its time is refused as expired.
+        await http.PostAsJsonAsync("/api/v1/auth/register/email", new { username = "lidia", email = "lidia@example.test", password = ProgramFixture.Password });
+        using (var connection = _program.Host.Database.Open())
+        using (var command = connection.CreateCommand())
+        {
+            command.CommandText = "UPDATE pending_registrations SET expires_at = $past WHERE email = $email";
+            command.Parameters.AddWithValue("$past", DateTimeOffset.UtcNow.AddMinutes(-1).ToString("O"));
+            command.Parameters.AddWithValue("$email", "lidia@example.test");
+            Assert.Equal(1, command.ExecuteNonQuery());
+        }
+        var expired = await http.PostAsJsonAsync("/api/v1/auth/register/verify", new { email = "lidia@example.test", code = CodeSentTo("lidia@example.test") });
+        Assert.Equal("expired_code", (await ProgramFixture.JsonAsync(expired)).GetProperty("code").GetString());
         // The same username can't register again.
         var again = await http.PostAsJsonAsync("/api/v1/auth/register/email", new { username = "gema", email = "otra@example.test", password = ProgramFixture.Password });
         Assert.False(again.IsSuccessStatusCode);
