@@ -31,4 +31,20 @@ public sealed class ShareTests(ProgramFixture program)
         Assert.Equal(HttpStatusCode.NoContent, (await owner.DeleteAsync($"/api/v1/shares/{id}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await recipient.GetAsync($"/api/v1/shares/{id}/files")).StatusCode);
     }
+
+    [Fact]
+    public async Task SharedFolderShowsItsPhotosThumbnailToTheRecipient()
+    {
+        using var owner = await program.SignInAsync("dani");
+        using var recipient = await program.SignInAsync("eva");
+        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
+        await ProgramFixture.UploadAsync(owner, "foto.png", png, "Album");
+        var share = await ProgramFixture.JsonAsync(await owner.PostAsJsonAsync("/api/v1/shares", new { path = "Album", username = "eva" }));
+        var id = share.GetProperty("id").GetString();
+        Assert.Contains("foto.png", await recipient.GetStringAsync($"/api/v1/shares/{id}/files"));
+        var thumbnail = await recipient.GetAsync($"/api/v1/shares/{id}/thumbnail?path=foto.png");
+        Assert.Equal("image/png", thumbnail.Content.Headers.ContentType?.MediaType);
+        // Paths can't leave the shared folder.
+        Assert.False((await recipient.GetAsync($"/api/v1/shares/{id}/files?path=../..")).IsSuccessStatusCode);
+    }
 }
