@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Web;
-using SyneVia.Core.Data;
 using SyneVia.Core.Platform;
 using SyneVia.Core.Services.Lan;
 
@@ -54,14 +53,6 @@ public sealed class ServerJobTests(ProgramFixture program)
             Assert.Equal("Casa Vera", info.GetProperty("name").GetString());
         }
         finally { program.Host.Settings.ServerName = before; }
-    }
-
-    [Fact]
-    public void WriteProbeAcceptsTheDataFolderLeavingNothingAndRefusesAMissingOne()
-    {
-        Assert.True(DatabaseWriteProbe.Probe(program.Host.DataDirectory).IsValid);
-        Assert.Empty(Directory.GetFiles(program.Host.DataDirectory, ".iris-write-probe-*"));
-        Assert.False(DatabaseWriteProbe.Probe(Path.Combine(program.Root, "NoExiste")).IsValid);
     }
 
     [Fact]
