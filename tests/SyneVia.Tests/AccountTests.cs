@@ -74,9 +74,8 @@ public sealed class AccountTests(ProgramFixture program)
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/v1/auth/password", new { currentPassword = ProgramFixture.Password, newPassword = "Nueva-Clave-2027!" })).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await program.LoginAsync("kike", "Nueva-Clave-2027!")).StatusCode);
 
-        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PutAsync("/api/v1/avatar", new ByteArrayContent([1, 2, 3]))).StatusCode);
-        Assert.True((await client.PutAsync("/api/v1/avatar", new ByteArrayContent(png))).IsSuccessStatusCode);
+        Assert.True((await client.PutAsync("/api/v1/avatar", new ByteArrayContent(ProgramFixture.Png))).IsSuccessStatusCode);
         Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/api/v1/avatar")).StatusCode);
         Assert.True((await client.DeleteAsync("/api/v1/avatar")).IsSuccessStatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/api/v1/avatar")).StatusCode);

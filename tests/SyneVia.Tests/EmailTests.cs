@@ -19,7 +19,7 @@ public sealed class EmailTests : IDisposable
         _program = program;
         _mailFolder = Path.Combine(program.Root, "mail-" + Guid.NewGuid().ToString("N"));
         var port = ProgramFixture.FreePort();
-        var stub = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/smtp/smtp_stub.py"));
+        var stub = ProgramFixture.StubPath("smtp/smtp_stub.py");
         _smtp = Process.Start(new ProcessStartInfo("python3", $"\"{stub}\" {port} \"{_mailFolder}\"") { RedirectStandardOutput = true })!;
         _smtp.StandardOutput.ReadLine(); // listening
         program.Host.Settings.SmtpHost = "127.0.0.1";

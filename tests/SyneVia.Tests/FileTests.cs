@@ -55,8 +55,7 @@ public sealed class FileTests(ProgramFixture program)
     public async Task PhotoHasDetailsThumbnailAndGoesToFavoritesAndGallery()
     {
         using var client = await program.SignInAsync("manu");
-        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
-        var path = await ProgramFixture.UploadAsync(client, "playa.png", png);
+        var path = await ProgramFixture.UploadAsync(client, "playa.png", ProgramFixture.Png);
         var details = await ProgramFixture.JsonAsync(await client.GetAsync($"/api/v1/files/details?path={path}"));
         Assert.Equal("android", details.GetProperty("origin").GetProperty("source").GetString());
         var thumbnail = await client.GetAsync($"/api/v1/files/thumbnail?path={path}");

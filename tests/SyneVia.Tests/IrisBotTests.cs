@@ -42,7 +42,7 @@ public sealed class IrisBotTests(ProgramFixture program)
 
         // The bot stand-in, in a folder of its own, on free ports set in the bot's settings.
         var folder = Directory.CreateDirectory(Path.Combine(program.Root, "IrisBot")).FullName;
-        var stub = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/irisbot"));
+        var stub = ProgramFixture.StubPath("irisbot");
         File.Copy(Path.Combine(stub, "iniciar_unificado.py"), Path.Combine(folder, "iniciar_unificado.py"));
         Directory.CreateDirectory(Path.Combine(folder, "iris_control"));
         bot.SetBotDirectory(folder);

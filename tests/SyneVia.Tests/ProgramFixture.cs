@@ -73,6 +73,13 @@ public sealed class ProgramFixture : IAsyncLifetime
         return (await JsonAsync(done)).GetProperty("item").GetProperty("path").GetString()!;
     }
 
+    /// <summary>A 1x1 PNG image.</summary>
+    public static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
+
+    /// <summary>Full path of a stand-in under the repository's stubs/ folder.</summary>
+    public static string StubPath(string relative) =>
+        Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs", relative));
+
     public static int FreePort()
     {
         using var listener = new TcpListener(IPAddress.Loopback, 0);

@@ -37,8 +37,7 @@ public sealed class ShareTests(ProgramFixture program)
     {
         using var owner = await program.SignInAsync("dani");
         using var recipient = await program.SignInAsync("eva");
-        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
-        await ProgramFixture.UploadAsync(owner, "foto.png", png, "Album");
+        await ProgramFixture.UploadAsync(owner, "foto.png", ProgramFixture.Png, "Album");
         var share = await ProgramFixture.JsonAsync(await owner.PostAsJsonAsync("/api/v1/shares", new { path = "Album", username = "eva" }));
         var id = share.GetProperty("id").GetString();
         Assert.Contains("foto.png", await recipient.GetStringAsync($"/api/v1/shares/{id}/files"));

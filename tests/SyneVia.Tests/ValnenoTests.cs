@@ -18,7 +18,7 @@ public sealed class ValnenoTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         var port = ProgramFixture.FreePort();
-        var stub = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/ollama/ollama_stub.py"));
+        var stub = ProgramFixture.StubPath("ollama/ollama_stub.py");
         _ollama = Process.Start(new ProcessStartInfo("python3", $"\"{stub}\" {port} gemma3") { RedirectStandardError = true })!;
         _program.Host.Settings.Set(ValnenoService.KeyOllamaUrl, $"http://127.0.0.1:{port}");
         _program.Host.Settings.Set(ValnenoService.KeyOllamaModel, "gemma3");

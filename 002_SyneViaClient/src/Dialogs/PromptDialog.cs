@@ -5,6 +5,7 @@
  */
 using System.Windows;
 using System.Windows.Controls;
+using SyneVia.Client.Services;
 
 namespace SyneVia.Client.Dialogs;
 
@@ -21,8 +22,7 @@ public sealed class PromptDialog : Window
         ResizeMode = ResizeMode.NoResize;
         ShowInTaskbar = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        SetResourceReference(BackgroundProperty, "WindowBackgroundBrush");
-        SetResourceReference(ForegroundProperty, "TextBrush");
+        Ui.Themed(this);
 
         var titleText = new TextBlock { Text = title, Margin = new Thickness(0, 0, 0, 6) };
         titleText.SetResourceReference(StyleProperty, "SectionTitleText");
