@@ -32,21 +32,17 @@ public sealed class BackupTests(ProgramFixture program)
     [Fact]
     public async Task AutomaticBackupRunsWhenDueAndWaitsForItsInterval()
     {
+        // The first start turns daily automatic backups on into its Backups folder, and the
+        // background services take the first one at once.
         var settings = program.Host.Settings;
-        var destination = Path.Combine(program.Root, "Automaticas");
-        settings.AutoBackupDestination = destination;
-        settings.AutoBackupIntervalHours = 24;
+        var destination = Path.Combine(program.Root, "Backups");
+        Assert.Equal(destination, settings.AutoBackupDestination);
+        for (var i = 0; i < 200 && AutoBackupSchedule.IsDue(settings, DateTimeOffset.UtcNow); i++)
+            await Task.Delay(100);
+        Assert.Single(Directory.GetFiles(destination));
         Assert.Equal(AutoBackupResult.NotDue, (await program.Host.RunAutoBackupIfDueAsync()).Result);
-        settings.AutoBackupEnabled = true;
-        try
-        {
-            Assert.Equal(AutoBackupResult.Succeeded, (await program.Host.RunAutoBackupIfDueAsync()).Result);
-            Assert.Single(Directory.GetFiles(destination));
-            Assert.Equal(AutoBackupResult.NotDue, (await program.Host.RunAutoBackupIfDueAsync()).Result);
-            Assert.False(AutoBackupSchedule.IsDue(settings, DateTimeOffset.UtcNow.AddHours(23)));
-            Assert.True(AutoBackupSchedule.IsDue(settings, DateTimeOffset.UtcNow.AddHours(25)));
-        }
-        finally { settings.AutoBackupEnabled = false; }
+        Assert.False(AutoBackupSchedule.IsDue(settings, DateTimeOffset.UtcNow.AddHours(23)));
+        Assert.True(AutoBackupSchedule.IsDue(settings, DateTimeOffset.UtcNow.AddHours(25)));
     }
 }
 

@@ -1,5 +1,6 @@
-// Starts the program once for all tests, through the launcher's own start (bootstrap, IrisCoreHost,
-// LAN), on a free port set through the LAN settings. The core's lock allows one host per machine.
+// Starts the program once for all tests, through the launcher's own first start (administrator typed
+// in on standard input, provisioning, IrisCoreHost, LAN), then moves the LAN to free ports through
+// the LAN settings. The core's lock allows one host per machine.
 using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
@@ -19,14 +20,12 @@ public sealed class ProgramFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        Console.SetIn(new StringReader($"{Admin}\n{Password}\n"));
         Host = await Program.StartAsync(["--bootstrap", Path.Combine(Root, "bootstrap.json")]);
+        await Host.PauseLanAsync();
         Host.Settings.ServerPort = FreePort();
         Host.Settings.ServerHttpsPort = FreePort();
-        Host.Settings.ServerEnabled = true;
-        // The installer's storage choice: a folder for the users' files.
-        Host.Settings.StorageRoot = Directory.CreateDirectory(Path.Combine(Root, "Storage")).FullName;
-        Host.ReloadConfiguration();
-        await Host.StartLanIfEnabledAsync();
+        await Host.ResumeLanAsync();
         Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Host.Lan.Port}") };
     }
 
@@ -38,6 +37,8 @@ public sealed class ProgramFixture : IAsyncLifetime
     }
 
     public const string Password = "Clave-Segura-2026!";
+    /// <summary>The administrator that the first start asks for.</summary>
+    public const string Admin = "admin";
 
     /// <summary>
     /// Creates an active account as the installer does and opens a device session for it as the
