@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Text;
 using SyneVia.Core.Hosting;
+using SyneVia.Core.Models;
 using SyneVia.Core.Services;
 using SyneVia.Launcher;
 
@@ -79,5 +80,38 @@ public sealed class RestoreTests(ProgramFixture program)
         await restarted.StartLanIfEnabledAsync();
         var user = restarted.Users.GetByUsername("rosa")!;
         Assert.Equal("gazpacho", await File.ReadAllTextAsync(restarted.Files.ResolveReadPath(user.Id, path)));
+    }
+}
+
+/// <summary>The start that recovers a restore left half done runs on a program of its own.</summary>
+[CollectionDefinition("recovery")]
+public sealed class RecoveryCollection : ICollectionFixture<ProgramFixture>;
+
+[Collection("recovery")]
+public sealed class RestoreRecoveryTests(ProgramFixture program)
+{
+    [Fact]
+    public async Task RestoreWhoseRollbackFailedIsRolledBackByTheNextStart()
+    {
+        using var client = await program.SignInAsync("tomas");
+        var path = await ProgramFixture.UploadAsync(client, "nota.txt", Encoding.UTF8.GetBytes("original"));
+        var zip = await program.Host.Backups.CreateAsync(Path.Combine(program.Root, "Copias"), includeFiles: true);
+        var target = program.Host.Files.ResolveReadPath(program.Host.Users.GetByUsername("tomas")!.Id, path);
+        // Once staged, a folder takes the file's place: the restore can't apply it nor put it back.
+        var result = await program.Host.RestoreBackupAsync(zip, new Staged(() => { File.Delete(target); Directory.CreateDirectory(target); }));
+        Assert.True(result.RequiresRecovery, result.Error);
+        var journal = Path.Combine(program.Host.DataDirectory, "restore", "journal.json");
+        Assert.True(File.Exists(journal));
+        Directory.Delete(target);
+        await program.Host.DisposeAsync();
+
+        await using var restarted = await Program.StartAsync(["--bootstrap", Path.Combine(program.Root, "bootstrap.json")]);
+        Assert.False(File.Exists(journal));
+        Assert.Equal("original", await File.ReadAllTextAsync(target));
+    }
+
+    private sealed class Staged(Action act) : IProgress<ProgressReport>
+    {
+        public void Report(ProgressReport value) => act();
     }
 }

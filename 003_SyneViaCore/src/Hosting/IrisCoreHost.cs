@@ -87,6 +87,9 @@ public sealed class IrisCoreHost : IAsyncDisposable
         var probe = DatabaseWriteProbe.Probe(dataDirectory);
         if (!probe.IsValid)
             throw new InvalidOperationException(probe.Message);
+        var recovery = RestoreRecovery.RecoverIfNeeded(dataDirectory);
+        if (!recovery.Success)
+            throw new InvalidOperationException(recovery.Error);
         // The bootstrap records the directory in memory here, but it is only written to disk after
         // the database initializes, so a failed Initialize leaves the saved bootstrap unchanged.
         Bootstrap.DataDirectory = dataDirectory;
