@@ -71,6 +71,9 @@ public sealed class AccountTests(ProgramFixture program)
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PutAsJsonAsync("/api/v1/auth/profile", new { username = "kike", firstName = "", lastName = "Sanz" })).StatusCode);
 
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/v1/auth/password", new { currentPassword = "no-es-esta", newPassword = "Nueva-Clave-2027!" })).StatusCode);
+        var weak = await ProgramFixture.JsonAsync(await client.PostAsJsonAsync("/api/v1/auth/password", new { currentPassword = ProgramFixture.Password, newPassword = "corta" }));
+        Assert.Equal("invalid_password", weak.GetProperty("code").GetString());
+        Assert.Contains("al menos", weak.GetProperty("error").GetString());
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/v1/auth/password", new { currentPassword = ProgramFixture.Password, newPassword = "Nueva-Clave-2027!" })).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await program.LoginAsync("kike", "Nueva-Clave-2027!")).StatusCode);
 

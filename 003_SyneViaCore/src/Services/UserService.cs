@@ -246,8 +246,8 @@ public sealed class UserService
     }
 
     /// <summary>
-    /// Replaces the password after checking the current one (InvalidOperationException when wrong
-    /// or unchanged; ArgumentException when the new one breaks the rules). Clears
+    /// Replaces the password after checking the current one (InvalidOperationException when wrong,
+    /// unchanged or when the new one breaks the rules). Clears
     /// must_change_password and ends every session of the user except keepSessionId.
     /// </summary>
     public async Task ChangePasswordAsync(
@@ -258,7 +258,8 @@ public sealed class UserService
             throw new InvalidOperationException("La contraseña actual no es correcta.");
         if (string.Equals(currentPassword, newPassword, StringComparison.Ordinal))
             throw new InvalidOperationException("La nueva contraseña debe ser distinta de la actual.");
-        ValidatePassword(newPassword, user.Username, _settings.ServerName);
+        try { ValidatePassword(newPassword, user.Username, _settings.ServerName); }
+        catch (ArgumentException ex) { throw new InvalidOperationException(ex.Message, ex); }
         var hash = await Task.Run(() => PasswordHasher.Hash(newPassword)).ConfigureAwait(false);
 
         using (var connection = _database.Open())
