@@ -44,8 +44,9 @@ public sealed class MusicTests(ProgramFixture program)
         Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsJsonAsync("/api/v1/music/plays", new { path })).StatusCode);
         var created = await ProgramFixture.JsonAsync(await client.PostAsJsonAsync("/api/v1/music/playlists", new { name = "Tarde" }));
         var id = created.GetProperty("id").GetString();
-        await client.PostAsJsonAsync($"/api/v1/music/playlists/{id}/tracks", new { paths = new[] { path } });
-        await client.PutAsJsonAsync($"/api/v1/music/playlists/{id}", new { name = "Noche" });
+        var added = await ProgramFixture.JsonAsync(await client.PostAsJsonAsync($"/api/v1/music/playlists/{id}/tracks", new { paths = new[] { path } }));
+        Assert.NotEqual(created.GetProperty("updatedAt").GetString(), added.GetProperty("updatedAt").GetString());
+        var renamed = await ProgramFixture.JsonAsync(await client.PutAsJsonAsync($"/api/v1/music/playlists/{id}", new { name = "Noche" }));
 
         var library = await ProgramFixture.JsonAsync(await client.GetAsync("/api/v1/music"));
         Assert.True(library.GetProperty("tracks")[0].GetProperty("liked").GetBoolean());
@@ -53,6 +54,7 @@ public sealed class MusicTests(ProgramFixture program)
         var playlist = library.GetProperty("playlists")[0];
         Assert.Equal("Noche", playlist.GetProperty("name").GetString());
         Assert.Equal(path, playlist.GetProperty("paths")[0].GetString());
+        Assert.Equal(renamed.GetProperty("updatedAt").GetString(), playlist.GetProperty("updatedAt").GetString());
 
         Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"/api/v1/music/playlists/{id}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.DeleteAsync($"/api/v1/music/playlists/{id}")).StatusCode);

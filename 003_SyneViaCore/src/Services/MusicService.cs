@@ -444,7 +444,8 @@ public sealed class MusicService
         // Setting updated_at moves the renamed list to the front of GetPlaylists.
         command.CommandText = "UPDATE playlists SET name = $name, updated_at = $now WHERE id = $id";
         command.Parameters.AddWithValue("$name", clean);
-        command.Parameters.AddWithValue("$now", DbExtensions.Fmt(DateTimeOffset.UtcNow));
+        existing.UpdatedAt = DateTimeOffset.UtcNow;
+        command.Parameters.AddWithValue("$now", DbExtensions.Fmt(existing.UpdatedAt));
         command.Parameters.AddWithValue("$id", playlistId.ToString());
         command.ExecuteNonQuery();
         existing.Name = clean;
@@ -474,7 +475,8 @@ public sealed class MusicService
             command.Parameters.AddWithValue("$id", playlistId.ToString());
             command.ExecuteNonQuery();
         }
-        var now = DbExtensions.Fmt(DateTimeOffset.UtcNow);
+        existing.UpdatedAt = DateTimeOffset.UtcNow;
+        var now = DbExtensions.Fmt(existing.UpdatedAt);
         // Positions run from 0 to n - 1 in input order, which is the order GetPlaylists reads
         // back.
         for (var index = 0; index < wanted.Count; index++)
@@ -497,7 +499,7 @@ public sealed class MusicService
             command.ExecuteNonQuery();
         }
         transaction.Commit();
-        // The returned object reflects the new contents without another read.
+        // The returned object reflects the new contents and updated_at without another read.
         existing.Paths = wanted;
         return existing;
     }
