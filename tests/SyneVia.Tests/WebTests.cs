@@ -27,6 +27,8 @@ public sealed class WebTests(ProgramFixture program)
             Assert.True((await program.Http.GetAsync(asset)).IsSuccessStatusCode, asset);
         }
         Assert.Contains("/api/login", await program.Http.GetStringAsync("/app.js"));
+        foreach (var icon in new[] { "/favicon.ico", "/favicon-16.png", "/favicon-32.png", "/apple-touch-icon.png", "/iris-logo.png" })
+            Assert.True((await program.Http.GetAsync(icon)).IsSuccessStatusCode, icon);
     }
 
     [Fact]
