@@ -91,7 +91,7 @@ public sealed class PreviewWindow : Window
                 var local = await _session.LocalCopyAsync(item, _shareId);
                 view = new MediaElement { Source = new Uri(local), LoadedBehavior = MediaState.Play, Stretch = Stretch.Uniform };
             }
-            else if (item.HasThumbnail && await _session.Thumbnails.GetAsync(item, 1600, _shareId) is { } image)
+            else if (item.HasThumbnail && await _session.Thumbnails.GetAsync(item, 720, _shareId) is { } image)
             {
                 view = new Image { Source = image, Stretch = Stretch.Uniform };
             }

@@ -31,6 +31,8 @@ public sealed class TransferItem : INotifyPropertyChanged
     /// <summary>Para una subida, la carpeta de destino; para una descarga, la ruta del archivo.</summary>
     public string RemotePath { get; }
     public Guid? ShareId { get; }
+    /// <summary>Una subida que sustituye un archivo que el llamador ya mandó a la papelera.</summary>
+    internal bool Overwrite { get; init; }
     public string Name => Path.GetFileName(IsUpload ? LocalPath : RemotePath);
     public DateTime CreatedAt { get; } = DateTime.UtcNow;
     public long Size { get; private set; }
@@ -103,12 +105,14 @@ public sealed class TransferManager
 
     /// <summary>
     /// The core knows only the "rename" and "fail" conflict policies, so an upload that replaces a
-    /// file (overwrite) relies on the caller having moved the old one to the trash first.
+    /// file (overwrite) relies on the caller having moved the old one to the trash first and is
+    /// sent with "rename"; any other upload is sent with "fail" and an existing name ends as
+    /// AlreadyThere.
     /// </summary>
     public TransferItem Upload(string localPath, string remoteFolder, bool overwrite = false)
     {
         if (!File.Exists(localPath)) throw new FileNotFoundException("No se encontró el archivo para subir.", localPath);
-        return Start(new TransferItem(true, localPath, remoteFolder, new FileInfo(localPath).Length, null));
+        return Start(new TransferItem(true, localPath, remoteFolder, new FileInfo(localPath).Length, null) { Overwrite = overwrite });
     }
 
     public TransferItem Download(string remotePath, string localPath, long size, Guid? shareId = null)
@@ -210,7 +214,7 @@ public sealed class TransferManager
                 size = item.Size,
                 sha256 = sha,
                 targetPath = item.RemotePath.Trim('/'),
-                conflictPolicy = "rename",
+                conflictPolicy = item.Overwrite ? "rename" : "fail",
                 contentType = "application/octet-stream",
                 sourcePath = item.LocalPath,
                 sourceModifiedAt = new DateTimeOffset(File.GetLastWriteTimeUtc(item.LocalPath), TimeSpan.Zero),
