@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text;
+using System.Text.Json;
 using SyneVia.Core.Services.Valneno;
 
 namespace SyneVia.Tests;
@@ -56,6 +57,18 @@ public sealed class ValnenoTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AnsweredChatWakesValnenoAndTheHistoryShowsNoBrainProblem()
+    {
+        using var client = await _program.SignInAsync("ramon");
+        Assert.True((await client.PostAsync("/api/v1/valneno/sleep", null)).IsSuccessStatusCode);
+        var reply = await ProgramFixture.JsonAsync(await client.PostAsJsonAsync("/api/v1/valneno/chat", new { message = "¿sigues ahí?", source = "app" }));
+        Assert.False(reply.GetProperty("asleep").GetBoolean(), reply.ToString());
+        Assert.True((await ProgramFixture.JsonAsync(await client.GetAsync("/api/v1/valneno/state"))).GetProperty("awake").GetBoolean());
+        var history = await ProgramFixture.JsonAsync(await client.GetAsync("/api/v1/valneno/messages"));
+        Assert.Equal(JsonValueKind.Null, history.GetProperty("brainProblem").ValueKind);
+    }
+
+    [Fact]
     public async Task AnthropicBrainAnswersThroughItsBaseUrl()
     {
         using var client = await _program.SignInAsync("pilar");
@@ -106,4 +119,5 @@ public sealed class ValnenoTests : IAsyncLifetime
         Assert.True((await client.DeleteAsync($"/api/v1/valneno/stories/{id}")).IsSuccessStatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync($"/api/v1/valneno/stories/{id}/start", null)).StatusCode);
     }
+
 }

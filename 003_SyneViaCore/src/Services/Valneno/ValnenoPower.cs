@@ -10,7 +10,7 @@ public static class ValnenoPower
     private static int _holds;
     private static long _lastTouch = DateTime.UtcNow.Ticks;
 
-    public static bool Awake { get; private set; }
+    public static bool Awake { get; internal set; }
     public static DateTime LastActivity => new(Interlocked.Read(ref _lastTouch), DateTimeKind.Utc);
 
     public static void Hold() { Interlocked.Increment(ref _holds); Awake = true; Touch(); }

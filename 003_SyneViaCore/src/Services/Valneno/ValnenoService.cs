@@ -45,12 +45,12 @@ public sealed class ValnenoService(Data.Database database, SettingsService setti
             ? new AnthropicBrain(s.AnthropicKey, s.AnthropicModel, s.AnthropicUrl)
             : new OllamaBrain(s.OllamaUrl, s.OllamaModel);
 
-    /// <summary>Empty when the brain answers, otherwise the problem. <paramref name="wake"/> also marks Valneno awake.</summary>
-    public async Task<string> CheckBrainAsync(bool wake, CancellationToken cancellationToken)
+    /// <summary>Null when the brain answers, otherwise the problem. <paramref name="wake"/> also marks Valneno awake.</summary>
+    public async Task<string?> CheckBrainAsync(bool wake, CancellationToken cancellationToken)
     {
         var problem = await CreateBrain().CheckAsync(cancellationToken).ConfigureAwait(false) ?? string.Empty;
         if (wake && problem.Length == 0) await ValnenoPower.WakeAsync(GetBrainSettings(), cancellationToken).ConfigureAwait(false);
-        return problem;
+        return problem.Length == 0 ? null : problem;
     }
 
     public Task WakeAsync(CancellationToken cancellationToken) => ValnenoPower.WakeAsync(GetBrainSettings(), cancellationToken);
@@ -154,6 +154,7 @@ public sealed class ValnenoService(Data.Database database, SettingsService setti
             await ValnenoPower.SleepAsync().ConfigureAwait(false);
             return new ValnenoReply("Estoy dormido: " + ex.Message, "sleepy", [], true);
         }
+        ValnenoPower.Awake = true;
         ValnenoPower.Touch();
         const string mood = "neutral";
         Store(user.Id, "assistant", text, source, mood);
