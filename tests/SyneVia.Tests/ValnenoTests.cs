@@ -120,4 +120,22 @@ public sealed class ValnenoTests : IAsyncLifetime
         Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync($"/api/v1/valneno/stories/{id}/start", null)).StatusCode);
     }
 
+    [Fact]
+    public async Task StoryPausedRightAfterStartEndsPaused()
+    {
+        using var client = await _program.SignInAsync("sara");
+        var chat = "12/3/24, 10:15 - Sara: ¿Cenamos?\n12/3/24, 10:17 - Leo: Vale\n";
+        var path = await ProgramFixture.UploadAsync(client, "chat.txt", Encoding.UTF8.GetBytes(chat));
+        var created = await client.PostAsJsonAsync("/api/v1/valneno/stories", new { paths = new[] { path }, title = "Cena", person = "Leo", me = "Sara", other = "Leo" });
+        var id = (await ProgramFixture.JsonAsync(created)).GetProperty("id").GetInt64();
+        Assert.True((await client.PostAsync($"/api/v1/valneno/stories/{id}/start", null)).IsSuccessStatusCode);
+        Assert.Equal(HttpStatusCode.Accepted, (await client.PostAsync($"/api/v1/valneno/stories/{id}/pause", null)).StatusCode);
+        var story = default(JsonElement);
+        for (var i = 0; i < 40 && (i == 0 || story.GetProperty("status").GetString() == "processing"); i++)
+        {
+            await Task.Delay(250);
+            story = (await ProgramFixture.JsonAsync(await client.GetAsync("/api/v1/valneno/stories"))).GetProperty("stories")[0];
+        }
+        Assert.True(story.GetProperty("status").GetString() == "paused", story.ToString());
+    }
 }

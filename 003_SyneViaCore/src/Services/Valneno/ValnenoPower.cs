@@ -21,6 +21,8 @@ public static class ValnenoPower
     public static async Task WakeAsync(ValnenoBrainSettings settings, CancellationToken cancellationToken)
     {
         var problem = await ValnenoService.CreateBrain(settings).CheckAsync(cancellationToken).ConfigureAwait(false);
+        // A cancelled check reads as an unreachable brain, so a cancelled token ends as a cancellation.
+        cancellationToken.ThrowIfCancellationRequested();
         if (!string.IsNullOrEmpty(problem)) throw new InvalidOperationException(problem);
         Awake = true;
         Touch();

@@ -509,9 +509,10 @@ public sealed class ValnenoStoryService(Data.Database database, ValnenoService v
         ValnenoBrainSettings settings = valneno.GetBrainSettings() with { Provider = "local" };
         await ValnenoPower.WakeAsync(settings, cancellationToken).ConfigureAwait(false);
         // A separate instance used only for CheckAsync. A non-null result is an error message, and
-        // it ends the job as an error before any chunk is read.
+        // it ends the job as an error before any chunk is read, unless a pause cancelled the check.
         var probe = new OllamaBrain(settings.OllamaUrl, settings.OllamaModel, 10, 8192, 0.8, null);
         string? error = await probe.CheckAsync(cancellationToken).ConfigureAwait(false);
+        cancellationToken.ThrowIfCancellationRequested();
         if (error is not null) {
             throw new InvalidOperationException(error);
         }
