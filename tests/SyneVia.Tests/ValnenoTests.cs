@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text;
+using System.Text.Json;
 using SyneVia.Core.Services.Valneno;
 
 namespace SyneVia.Tests;
@@ -56,6 +57,18 @@ public sealed class ValnenoTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AnsweredChatWakesValnenoAndTheHistoryShowsNoBrainProblem()
+    {
+        using var client = await _program.SignInAsync("ramon");
+        Assert.True((await client.PostAsync("/api/v1/valneno/sleep", null)).IsSuccessStatusCode);
+        var reply = await ProgramFixture.JsonAsync(await client.PostAsJsonAsync("/api/v1/valneno/chat", new { message = "¿sigues ahí?", source = "app" }));
+        Assert.False(reply.GetProperty("asleep").GetBoolean(), reply.ToString());
+        Assert.True((await ProgramFixture.JsonAsync(await client.GetAsync("/api/v1/valneno/state"))).GetProperty("awake").GetBoolean());
+        var history = await ProgramFixture.JsonAsync(await client.GetAsync("/api/v1/valneno/messages"));
+        Assert.Equal(JsonValueKind.Null, history.GetProperty("brainProblem").ValueKind);
+    }
+
+    [Fact]
     public async Task AnthropicBrainAnswersThroughItsBaseUrl()
     {
         using var client = await _program.SignInAsync("pilar");
@@ -105,5 +118,24 @@ public sealed class ValnenoTests : IAsyncLifetime
         Assert.Equal(HttpStatusCode.Accepted, (await client.PostAsync($"/api/v1/valneno/stories/{id}/pause", null)).StatusCode);
         Assert.True((await client.DeleteAsync($"/api/v1/valneno/stories/{id}")).IsSuccessStatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync($"/api/v1/valneno/stories/{id}/start", null)).StatusCode);
+    }
+
+    [Fact]
+    public async Task StoryPausedRightAfterStartEndsPaused()
+    {
+        using var client = await _program.SignInAsync("sara");
+        var chat = "12/3/24, 10:15 - Sara: ¿Cenamos?\n12/3/24, 10:17 - Leo: Vale\n";
+        var path = await ProgramFixture.UploadAsync(client, "chat.txt", Encoding.UTF8.GetBytes(chat));
+        var created = await client.PostAsJsonAsync("/api/v1/valneno/stories", new { paths = new[] { path }, title = "Cena", person = "Leo", me = "Sara", other = "Leo" });
+        var id = (await ProgramFixture.JsonAsync(created)).GetProperty("id").GetInt64();
+        Assert.True((await client.PostAsync($"/api/v1/valneno/stories/{id}/start", null)).IsSuccessStatusCode);
+        Assert.Equal(HttpStatusCode.Accepted, (await client.PostAsync($"/api/v1/valneno/stories/{id}/pause", null)).StatusCode);
+        var story = default(JsonElement);
+        for (var i = 0; i < 40 && (i == 0 || story.GetProperty("status").GetString() == "processing"); i++)
+        {
+            await Task.Delay(250);
+            story = (await ProgramFixture.JsonAsync(await client.GetAsync("/api/v1/valneno/stories"))).GetProperty("stories")[0];
+        }
+        Assert.True(story.GetProperty("status").GetString() == "paused", story.ToString());
     }
 }

@@ -10,7 +10,7 @@ public static class ValnenoPower
     private static int _holds;
     private static long _lastTouch = DateTime.UtcNow.Ticks;
 
-    public static bool Awake { get; private set; }
+    public static bool Awake { get; internal set; }
     public static DateTime LastActivity => new(Interlocked.Read(ref _lastTouch), DateTimeKind.Utc);
 
     public static void Hold() { Interlocked.Increment(ref _holds); Awake = true; Touch(); }
@@ -21,6 +21,8 @@ public static class ValnenoPower
     public static async Task WakeAsync(ValnenoBrainSettings settings, CancellationToken cancellationToken)
     {
         var problem = await ValnenoService.CreateBrain(settings).CheckAsync(cancellationToken).ConfigureAwait(false);
+        // A cancelled check reads as an unreachable brain, so a cancelled token ends as a cancellation.
+        cancellationToken.ThrowIfCancellationRequested();
         if (!string.IsNullOrEmpty(problem)) throw new InvalidOperationException(problem);
         Awake = true;
         Touch();
