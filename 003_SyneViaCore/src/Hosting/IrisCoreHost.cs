@@ -2,7 +2,7 @@
  * Composes the storage server's services around one data directory while holding a process-wide
  * host lock, and manages the LAN server's lifecycle, restores, automatic backups and maintenance.
  * Create takes the lock and then runs the private constructor, which checks the data directory,
- * resolves the certificate folder, initializes the database, saves the bootstrap, builds the
+ * recovers a restore left half done, resolves the certificate folder, initializes the database, saves the bootstrap, builds the
  * services in dependency order and starts the user-request loop. After that, callers use
  * StartBackgroundServices to start the LAN and a single maintenance pass. LAN start and pause
  * share a semaphore and a paused flag, and once a restore has succeeded, LAN start, maintenance
