@@ -75,12 +75,12 @@ public static class Program
     {
         Console.WriteLine("Primer arranque de SYNEVIA: crea la cuenta de administrador.");
         options.AdminUser = Ask("Usuario administrador: ").Trim();
-        var password = Ask("Contraseña: ");
+        string password;
         while (true)
         {
+            password = Ask("Contraseña: ");
             try { PasswordPolicy.Validate(password, options.AdminUser, options.ServerName); break; }
             catch (ArgumentException ex) { Console.WriteLine(ex.Message); }
-            password = Ask("Contraseña: ");
         }
         InstallationInitializer.Initialize(options, password);
         return IrisBootstrap.Load(Path.Combine(PlatformFactory.Paths.GetConfigDirectory(), "bootstrap.json"));
