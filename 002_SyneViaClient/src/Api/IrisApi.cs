@@ -148,7 +148,8 @@ public sealed class IrisApi : IDisposable
         {
             string? token = RefreshToken;
             if (token != null)
-                await SendAsync(HttpMethod.Post, "/api/v1/auth/logout", new RefreshRequest(token), CancellationToken.None);
+                (await SendRawAsync(() => CreateJson(HttpMethod.Post, "/api/v1/auth/logout",
+                    new RefreshRequest(RefreshToken ?? token)), CancellationToken.None)).Dispose();
         }
         catch
         {
@@ -275,6 +276,7 @@ public sealed class IrisApi : IDisposable
                 && (error.Code == "access_token_expired" || _accessToken == null);
             // Retries only an authenticated first attempt whose 401 says access_token_expired or
             // was sent with no access token. create() runs again so content is rebuilt.
+            bool refreshTried = retryable && RefreshToken != null;
             if (retryable && await RefreshCoreAsync(ct))
             {
                 attempt++;
@@ -282,7 +284,7 @@ public sealed class IrisApi : IDisposable
             }
 
             // Reached when no refresh happened, it failed, or the retry was refused again.
-            if (authenticated && error.Status == 401) SessionLost?.Invoke();
+            if (authenticated && error.Status == 401 && !refreshTried) SessionLost?.Invoke();
             throw error;
         }
     }
