@@ -77,6 +77,11 @@ public partial class IntroOverlay : UserControl
         Visibility = Visibility.Collapsed;
         // Clearing the clip lets a later Layout build a new veil when the overlay is shown again.
         Curtain.Clip = null;
+        _hole.BeginAnimation(EllipseGeometry.RadiusXProperty, null);
+        _hole.BeginAnimation(EllipseGeometry.RadiusYProperty, null);
+        _logoScale.BeginAnimation(ScaleTransform.ScaleXProperty, null);
+        _logoScale.BeginAnimation(ScaleTransform.ScaleYProperty, null);
+        Logo.BeginAnimation(UIElement.OpacityProperty, null);
     }
 
     private void Layout()
