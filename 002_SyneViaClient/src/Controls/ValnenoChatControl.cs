@@ -59,6 +59,8 @@ public sealed class ValnenoChatControl : UserControl
     /// OnConversationChanged and LoadHistoryAsync all check it.
     /// </summary>
     private bool _busy;
+    // Set when a history load was skipped because the panel was busy, so the next change reloads.
+    private bool _historyPending;
 
     /// <summary>Raised with Valneno's mood whenever it changes.</summary>
     public event Action<string>? MoodChanged;
@@ -268,18 +270,19 @@ public sealed class ValnenoChatControl : UserControl
     /// </summary>
     private void OnConversationChanged(ValnenoChatControl? sender)
     {
-        if (!ReferenceEquals(sender, this) && !_busy) _ = LoadHistoryAsync();
+        if ((!ReferenceEquals(sender, this) || _historyPending) && !_busy) _ = LoadHistoryAsync();
     }
 
     private async Task LoadHistoryAsync()
     {
+        _historyPending = false;
         try
         {
             var history = await IrisEndpoints.ValnenoHistoryAsync(_session.Api);
             ValnenoPower.Set(history.Awake);
             // Checked after the await because a send or greeting may have started during the
             // fetch; clearing now would drop its bubbles. The power state is still applied.
-            if (_busy) return;
+            if (_busy) { _historyPending = true; return; }
             _messages.Children.Clear();
             // An empty history shows a local welcome bubble, which does not come from the server.
             if (history.Messages.Count == 0)
@@ -291,6 +294,7 @@ public sealed class ValnenoChatControl : UserControl
         catch (Exception exception)
         {
             // Any failure replaces the whole list with one bubble that describes the error.
+            if (_busy) { _historyPending = true; return; }
             _messages.Children.Clear();
             _messages.Children.Add(Bubble(false, "No pude leer nuestra conversación: " + Ui.Describe(exception)));
         }
