@@ -101,8 +101,8 @@ public sealed class ValnenoFace : UserControl
         _canvas.Children.Add(shine);
 
         // Ojos y parpadeo.
-        _eyes.Children.Add(Eye(68));
-        _eyes.Children.Add(Eye(112));
+        _eyes.Children.Add(Eye(76));
+        _eyes.Children.Add(Eye(122));
         // The blink scale runs before the look offset, so the offset moves the eyes by its full
         // amount and is never squashed.
         _eyes.RenderTransform = new TransformGroup { Children = { _blink, _look } };
