@@ -46,6 +46,7 @@ public sealed class QrScanDialog : Window
     /// </summary>
     private int _decoding;
     private bool _closed;
+    private int _starts;
 
     public QrScanDialog()
     {
@@ -148,9 +149,10 @@ public sealed class QrScanDialog : Window
     {
         // Releases any earlier camera first, so switching cameras never leaves two readers
         // running.
+        var id = ++_starts;
         await StopAsync();
         // The window may have closed while StopAsync was awaited, so the camera is not reopened.
-        if (_closed) return;
+        if (_closed || id != _starts) return;
         _status.Text = "Encendiendo la cámara…";
 
         try
@@ -165,6 +167,7 @@ public sealed class QrScanDialog : Window
                 StreamingCaptureMode = StreamingCaptureMode.Video,
                 MemoryPreference = MediaCaptureMemoryPreference.Cpu
             });
+            if (_closed || id != _starts) { capture.Dispose(); return; }
             // Stored before the later steps, so if they throw, the next StopAsync still disposes
             // this capture.
             _capture = capture;
@@ -173,6 +176,7 @@ public sealed class QrScanDialog : Window
                 ?? throw new InvalidOperationException("La cámara no ofrece imagen en color.");
 
             var reader = await capture.CreateFrameReaderAsync(source, Windows.Media.MediaProperties.MediaEncodingSubtypes.Bgra8);
+            if (_closed || id != _starts) { reader.Dispose(); return; }
             // Realtime mode gives the newest frame and drops stale ones, which fits the
             // skip-while-busy handling.
             reader.AcquisitionMode = MediaFrameReaderAcquisitionMode.Realtime;
