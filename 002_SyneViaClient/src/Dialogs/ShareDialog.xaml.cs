@@ -137,7 +137,7 @@ public partial class ShareDialog : Window
     private void PeopleList_MouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
         var row = Selected;
-        if (row is not null && row.Share is null)
+        if (row is not null && row.Share is null && ShareButton.IsEnabled)
             Share_Click(sender, e);
     }
 
