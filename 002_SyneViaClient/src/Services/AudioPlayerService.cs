@@ -51,6 +51,8 @@ public sealed class AudioPlayerService
 	private int _volume = 70;
 	private bool _muted;
 	private bool _preferencesLoaded;
+	/// <summary>Tracks that failed one after another since the last one that opened.</summary>
+	private int _failedInRow;
 
 	public event EventHandler? TrackChanged;
 	public event EventHandler? StateChanged;
@@ -65,7 +67,7 @@ public sealed class AudioPlayerService
 		_folder = Path.Combine(ClientSettings.Folder, "Musica", serverId.ToString("N"));
 		Directory.CreateDirectory(_folder);
 		_player.Volume = _volume / 100.0;
-		_player.MediaOpened += (_, _) => StateChanged?.Invoke(this, EventArgs.Empty);
+		_player.MediaOpened += (_, _) => { _failedInRow = 0; StateChanged?.Invoke(this, EventArgs.Empty); };
 		_player.MediaEnded += (_, _) => OnEnded();
 		_player.MediaFailed += (_, e) => OnFailed(e.ErrorException?.Message);
 		// Debounce: each SetVolume restarts the timer, so the save runs once, 450 ms after the
@@ -137,6 +139,7 @@ public sealed class AudioPlayerService
 		var index = queue.FindIndex(x => SamePath(x, start));
 		if (index < 0) { queue = [start]; index = 0; }
 		_queue = queue;
+		_failedInRow = 0;
 		// Shuffle stays on across a new queue, reshuffled with the chosen track first.
 		if (_shuffleOrder is not null) _shuffleOrder = ShuffledFrom(index);
 		PlayIndex(index);
@@ -390,7 +393,8 @@ public sealed class AudioPlayerService
 		// the message is null.
 		PlaybackFailed?.Invoke(this, $"No se pudo reproducir «{name}». {message}".Trim());
 		// Saltarse la rota y seguir: si todas lo fueran, se para.
-		if (_queue.Count > 1 && NextIndex() is { } index && index != CurrentIndex) PlayIndex(index);
+		_failedInRow++;
+		if (_queue.Count > 1 && _failedInRow < _queue.Count && NextIndex() is { } index && index != CurrentIndex) PlayIndex(index);
 		else { IsPlaying = false; StateChanged?.Invoke(this, EventArgs.Empty); }
 	}
 
