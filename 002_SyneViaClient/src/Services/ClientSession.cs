@@ -121,8 +121,9 @@ public sealed class ClientSession : IDisposable
 
 	public void Dispose()
 	{
-		// Backups stop and the player is stopped before the connection they use is disposed.
+		// Backups stop, transfers stop and the player is stopped before the connection they use is disposed.
 		Backups.Dispose();
+		Transfers.Dispose();
 		Player.Stop();
 		Api.Dispose();
 	}

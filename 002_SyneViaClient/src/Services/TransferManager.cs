@@ -123,6 +123,12 @@ public sealed class TransferManager
         try { item.Cancellation.Cancel(); } catch (ObjectDisposedException) { }
     }
 
+    /// <summary>Cancels every transfer, so none keeps running once the session's connection is disposed.</summary>
+    public void Dispose()
+    {
+        foreach (var item in Items.ToList()) Cancel(item);
+    }
+
     public void Retry(TransferItem item)
     {
         if (!item.CanRetry) return;
