@@ -168,6 +168,7 @@ public partial class SettingsView : UserControl
         {
             var prefs = await IrisEndpoints.PreferencesAsync(_session.Api);
             VoiceCheck.IsChecked = prefs.ValnenoVoice;
+            VoiceCheck.IsEnabled = true;
         }
         catch
         {
