@@ -133,8 +133,8 @@ public partial class ValnenoView : UserControl
 
     private void UpdatePower()
     {
-        // An idle time of 30 shows "30 min". Any value of 60 or more, such as 90, shows "1 hora".
-        var wait = _idleMinutes >= 60 ? "1 hora" : $"{_idleMinutes} min";
+        // An idle time of 30 shows "30 min". Exactly 60 shows "1 hora"; any other value, such as 90, shows "90 min".
+        var wait = _idleMinutes == 60 ? "1 hora" : $"{_idleMinutes} min";
         PowerText.Text = ValnenoPower.Awake
             ? "Despierto. Se dormirá tras " + wait + " sin hablar."
             : "Durmiendo: no ocupa memoria. Se despierta al hablarle.";
