@@ -63,9 +63,12 @@ public sealed class RestoreTests(ProgramFixture program)
         await client.DeleteAsync($"/api/v1/files?path={path}");
         await client.DeleteAsync("/api/v1/trash");
 
+        Assert.NotNull(LocalNucleoInfo.Load());
         var result = await program.Host.RestoreBackupAsync(zip);
         Assert.True(result.Success, result.Error);
         Assert.True(program.Host.RestorePendingRestart);
+        // The LAN stays down until the restart, so local apps no longer find it.
+        Assert.Null(LocalNucleoInfo.Load());
         // Until the restart the write gate holds every write.
         Assert.True(program.Host.WriteGate.IsSealed);
         var rosa = program.Host.Users.GetByUsername("rosa")!;

@@ -292,7 +292,7 @@ public sealed class IrisCoreHost : IAsyncDisposable
         {
             // Any of these conditions returns early, so repeated calls while the server is running
             // are harmless.
-            if (RestorePendingRestart || LanPaused || !Settings.ServerEnabled || Lan.IsRunning)
+            if (RestorePendingRestart || Volatile.Read(ref _restoresRunning) > 0 || LanPaused || !Settings.ServerEnabled || Lan.IsRunning)
                 return;
             // A failure here is swallowed by the catch, which leaves the LAN stopped and publishes
             // no discovery file.
@@ -380,7 +380,11 @@ public sealed class IrisCoreHost : IAsyncDisposable
             // The callback handed to BackupService stops the LAN directly, without taking
             // _lanStartGate and without setting the paused flag.
             result = await Backups.RestoreAsync(zipPath, progress, cancellationToken,
-                async _ => await Lan.StopAsync().ConfigureAwait(false)).ConfigureAwait(false);
+                async _ =>
+                {
+                    await Lan.StopAsync().ConfigureAwait(false);
+                    LocalNucleoInfo.Delete();
+                }).ConfigureAwait(false);
         }
         finally
         {
