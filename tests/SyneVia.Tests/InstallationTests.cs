@@ -72,6 +72,7 @@ public sealed class InstalledStartTests
             var bootstrapPath = Path.Combine(root, "config", "bootstrap.json");
             var detected = new InstallationDetector().Detect(bootstrapPath, options.DataDir);
             Assert.Equal(InstallationStateKind.InstalacionSana, detected.State);
+            Assert.Equal(InstallationStateKind.InstalacionSana, new InstallationDetector().Detect(bootstrapPath).State);
             Assert.False(InstallationDetector.IsProvisionedFirstRun(IrisBootstrap.Load(bootstrapPath)));
 
             new SettingsService(new Database(options.DataDir), PlatformFactory.SecretProtector).ServerPort = ProgramFixture.FreePort();

@@ -3,9 +3,9 @@
  * and the data directory itself, whose database is checked by InstallationValidator and whose
  * marker is read by InstallationMarker. Detect picks the sources from the arguments it gets and
  * falls back to the default bootstrap path. The data-directory check rates a complete installation
- * only as bootstrap lost but data found. Only when Detect receives both paths and both results
- * look complete does MergeResults report it as healthy, or as multiple installations when the two
- * point at different folders.
+ * only as bootstrap lost but data found. A readable bootstrap whose folder holds complete data is
+ * reported as healthy; when Detect receives both paths and both results look complete, MergeResults
+ * reports it as healthy, or as multiple installations when the two point at different folders.
  */
 using SyneVia.Core.Configuration;
 
@@ -117,8 +117,9 @@ public sealed class InstallationDetector : IInstallationDetector
 
         // The bootstrap side is a SinInstalacion placeholder, so MergeResults takes its first
         // branch whenever the data result is anything else and returns the data state with the
-        // bootstrap path and install directory attached.
-        return MergeResults(
+        // bootstrap path and install directory attached. Complete data reached through the
+        // bootstrap means the bootstrap is not lost, so that state becomes healthy.
+        var merged = MergeResults(
             new InstallationDetectionResult(
                 InstallationStateKind.SinInstalacion,
                 dataDir,
@@ -126,6 +127,9 @@ public sealed class InstallationDetector : IInstallationDetector
                 bootstrap.InstallDirectory,
                 null, false, false, null, null, null, [], []),
             dataResult);
+        return merged.State == InstallationStateKind.BootstrapPerdidoPeroDatosEncontrados
+            ? merged with { State = InstallationStateKind.InstalacionSana }
+            : merged;
     }
 
     public InstallationDetectionResult DetectFromDataDirectory(string dataDirectory)
