@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Security.Cryptography;
 
 namespace SyneVia.Tests;
 
@@ -18,6 +19,20 @@ public sealed class TrashTests(ProgramFixture program)
         Assert.True((await client.PostAsync($"/api/v1/trash/{id}/restore", null)).IsSuccessStatusCode);
         Assert.Contains("Viejo", await client.GetStringAsync("/api/v1/files?path="));
         Assert.False((await client.DeleteAsync("/api/v1/files?path=")).IsSuccessStatusCode);
+    }
+
+    [Fact]
+    public async Task PhotoTrashedInsideARenamedFolderIsRestoredWhereItWas()
+    {
+        using var client = await program.SignInAsync("ximena");
+        var path = await ProgramFixture.UploadAsync(client, "faro.png", ProgramFixture.Png, "Cajon");
+        var id = (await ProgramFixture.JsonAsync(await client.DeleteAsync($"/api/v1/files?path={path}"))).GetProperty("trashId").ToString();
+        (await client.PatchAsJsonAsync("/api/v1/files", new { path = "Cajon", newName = "Baul" })).EnsureSuccessStatusCode();
+        Assert.True((await client.PostAsync($"/api/v1/trash/{id}/restore", null)).IsSuccessStatusCode);
+        // The photo keeps its catalog row, hash included, rather than being indexed anew.
+        var photo = (await ProgramFixture.JsonAsync(await client.GetAsync("/api/v1/gallery?kind=photos"))).GetProperty("items")[0];
+        Assert.Equal("Cajon/faro.png", photo.GetProperty("path").GetString());
+        Assert.Equal(Convert.ToHexString(SHA256.HashData(ProgramFixture.Png)), photo.GetProperty("sha256").GetString(), ignoreCase: true);
     }
 
     [Fact]

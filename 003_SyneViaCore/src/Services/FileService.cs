@@ -783,8 +783,8 @@ public sealed class FileService
         {
             read.Transaction = transaction;
             read.CommandText = isDirectory
-                ? "SELECT id, relative_path FROM files WHERE user_id = $userId AND (relative_path = $old OR relative_path LIKE $pattern ESCAPE '\\')"
-                : "SELECT id, relative_path FROM files WHERE user_id = $userId AND relative_path = $old";
+                ? "SELECT id, relative_path FROM files WHERE user_id = $userId AND deleted_at IS NULL AND (relative_path = $old OR relative_path LIKE $pattern ESCAPE '\\')"
+                : "SELECT id, relative_path FROM files WHERE user_id = $userId AND deleted_at IS NULL AND relative_path = $old";
             read.Parameters.AddWithValue("$userId", userId.ToString());
             read.Parameters.AddWithValue("$old", oldRelative);
             if (isDirectory)
