@@ -149,11 +149,12 @@ public static class InstallationInitializer
             try
             {
                 var json = File.ReadAllText(identityFile);
-                var doc = System.Text.Json.JsonDocument.Parse(json);
+                using var doc = System.Text.Json.JsonDocument.Parse(json);
                 if (doc.RootElement.TryGetProperty("installId", out var idEl))
                 {
-                    var idStr = idEl.GetString() ?? Guid.NewGuid().ToString();
-                    return Guid.Parse(idStr);
+                    var idStr = idEl.GetString();
+                    if (idStr != null)
+                        return Guid.Parse(idStr);
                 }
             }
             catch { }
