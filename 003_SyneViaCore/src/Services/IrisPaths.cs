@@ -158,7 +158,7 @@ public sealed class IrisPaths : IPlatformPaths
         // Trailing separators are trimmed so later combinations produce one form: a folder given
         // as Iris\ and as Iris resolve to the same StorageRoot. Existence is not checked here;
         // HasStorage does that.
-        StorageRoot = Path.GetFullPath(storageRoot).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        StorageRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(storageRoot));
     }
 
     /// <summary>
