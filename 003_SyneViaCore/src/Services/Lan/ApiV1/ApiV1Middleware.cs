@@ -53,7 +53,7 @@ internal sealed class ApiV1Middleware(Func<bool>? allowInternet = null)
 					{
 						// Echoes the exact request origin instead of "*".
 						context.Response.Headers.AccessControlAllowOrigin = origin;
-						context.Response.Headers.AccessControlAllowMethods = "GET, POST, OPTIONS";
+						context.Response.Headers.AccessControlAllowMethods = "GET, POST, PUT, PATCH, DELETE, OPTIONS";
 						context.Response.Headers.AccessControlAllowHeaders = "Content-Type, X-API-Key, Authorization";
 
 						// A preflight from an accepted origin ends here without calling next, and
