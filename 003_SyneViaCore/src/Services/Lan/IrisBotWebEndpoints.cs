@@ -306,7 +306,7 @@ internal sealed class IrisBotWebEndpoints
 
 		// The leading slash makes the path absolute against PanelUri. Example: rest "chat/x" with
 		// query "?a=1" becomes /chat/x?a=1 on the panel's host and port.
-		var target = new Uri(_bot.PanelUri, "/" + (rest ?? string.Empty) + context.Request.QueryString.Value);
+		var target = new Uri(_bot.PanelUri, "/" + (rest ?? string.Empty).TrimStart('/', '\\') + context.Request.QueryString.Value);
 		using var request = new HttpRequestMessage(new HttpMethod(context.Request.Method), target);
 
 		// A body is attached only when one is declared. Bodiless requests therefore have no
