@@ -290,7 +290,6 @@ internal sealed class LanHost : IAsyncDisposable
         {
             // Any failure, including one during the housekeeping after start, rolls the state back
             // and is rethrown wrapped, naming both ports.
-            _tlsState.SetInactive();
             tlsCertificate?.Dispose();
             if (app is not null)
             {
@@ -302,10 +301,14 @@ internal sealed class LanHost : IAsyncDisposable
 
             lock (_stateGate)
             {
-                _app = null;
-                _tlsCertificate?.Dispose();
-                _tlsCertificate = null;
-                _fingerprintSha256 = null;
+                if (ReferenceEquals(_app, app))
+                {
+                    _tlsState.SetInactive();
+                    _app = null;
+                    _tlsCertificate?.Dispose();
+                    _tlsCertificate = null;
+                    _fingerprintSha256 = null;
+                }
             }
 
             throw new InvalidOperationException(
