@@ -24,7 +24,9 @@ public static class LanHttp
     /// remote address.
     /// </summary>
     public static string GetRemoteAddress(HttpContext context)
-        => context.Connection.RemoteIpAddress?.MapToIPv4().ToString() ?? "desconocido";
+        => context.Connection.RemoteIpAddress is { } ip
+            ? (ip.IsIPv4MappedToIPv6 ? ip.MapToIPv4() : ip).ToString()
+            : "desconocido";
 
     /// <summary>
     /// Adopta la IP real del cliente cuando la solicitud llega por una entrada retransmisora
