@@ -123,7 +123,13 @@ public sealed class MigrationService
                 var parent = Path.GetDirectoryName(target)!;
                 // Only directories this loop creates are recorded, so the rollback never removes a
                 // folder that was already there.
-                if (!Directory.Exists(parent)) { Directory.CreateDirectory(parent); createdDirectories.Add(parent); }
+                if (!Directory.Exists(parent))
+                {
+                    for (var missing = parent; !Directory.Exists(missing) && missing.Length > destination.Length; missing = Path.GetDirectoryName(missing)!)
+                        createdDirectories.Add(missing);
+                    Directory.CreateDirectory(parent);
+                }
+                copiedFiles.Add(target);
                 var sourceHash = await CopyAndHashAsync(file, target, cancellationToken).ConfigureAwait(false);
                 // The target is read back from disk and hashed on its own, so the check compares
                 // what is stored against what was read.
@@ -133,7 +139,7 @@ public sealed class MigrationService
                 // Timestamps are copied best-effort, and a failure here doesn't stop the
                 // migration.
                 try { File.SetLastWriteTimeUtc(target, File.GetLastWriteTimeUtc(file)); File.SetCreationTimeUtc(target, File.GetCreationTimeUtc(file)); } catch { }
-                copiedFiles.Add(target); copied += new FileInfo(file).Length;
+                copied += new FileInfo(file).Length;
                 var seconds = (DateTimeOffset.UtcNow - started).TotalSeconds;
                 // Speed is the average in bytes per second since the loop started, and zero before
                 // any time has passed.
