@@ -81,7 +81,9 @@ public static class RestoreRecovery
         // case-insensitive compare, so "C:\Data\" and "c:\data" match. A journal copied from
         // another installation is refused, not applied.
         var expectedDirectory = Path.GetFullPath(dataDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-        var journalDirectory = Path.GetFullPath(journal.DataDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        var journalDirectory = string.IsNullOrWhiteSpace(journal.DataDirectory)
+            ? null
+            : Path.GetFullPath(journal.DataDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         if (!string.Equals(expectedDirectory, journalDirectory, StringComparison.OrdinalIgnoreCase))
         {
             RestoreJournalStore.WriteLog(dataDirectory,
