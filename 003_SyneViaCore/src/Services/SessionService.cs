@@ -208,8 +208,8 @@ public sealed class SessionService
         if (!string.IsNullOrWhiteSpace(device.Id))
         {
             // Runs before the count, so logging in again from a device with a known id frees that
-            // device's own slot instead of counting against the limit. The match uses device.Id as
-            // sent, before Trim.
+            // device's own slot instead of counting against the limit. The match uses device.Id
+            // after Trim, as it is stored.
             using var replace = connection.CreateCommand();
             replace.Transaction = transaction;
             replace.CommandText =
@@ -218,7 +218,7 @@ public sealed class SessionService
                 WHERE user_id = $userId AND kind = 'android' AND device_id = $deviceId
                 """;
             replace.Parameters.AddWithValue("$userId", userId.ToString());
-            replace.Parameters.AddWithValue("$deviceId", device.Id);
+            replace.Parameters.AddWithValue("$deviceId", Trim(device.Id, 128));
             replace.ExecuteNonQuery();
         }
 
@@ -393,7 +393,7 @@ public sealed class SessionService
             WHERE id = $id
             """;
         update.Parameters.AddWithValue("$now", now.Fmt());
-        update.Parameters.AddWithValue("$ip", (object?)session.RemoteAddress ?? DBNull.Value);
+        update.Parameters.AddWithValue("$ip", (object?)session.LastIp ?? DBNull.Value);
         update.Parameters.AddWithValue("$id", session.Id.ToString());
         update.ExecuteNonQuery();
 
