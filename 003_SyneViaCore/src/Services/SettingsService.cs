@@ -94,6 +94,10 @@ public sealed class SettingsService
     /// The lock guards only _cache; all database calls run outside it.
     /// </summary>
     private readonly object _gate = new();
+    /// <summary>
+    /// Serializes each database write or reload together with its cache update.
+    /// </summary>
+    private readonly object _writeGate = new();
 
     public SettingsService(Database database, ISecretProtector? secretProtector = null)
     {
@@ -110,18 +114,21 @@ public sealed class SettingsService
     /// </summary>
     public void Reload()
     {
-        using var connection = _database.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = "SELECT key, value FROM settings";
-        using var reader = command.ExecuteReader();
-        // The cache is cleared and refilled inside one lock, so a concurrent Get waits and never
-        // sees a half-filled dictionary.
-        lock (_gate)
+        lock (_writeGate)
         {
-            _cache.Clear();
-            while (reader.Read())
+            using var connection = _database.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "SELECT key, value FROM settings";
+            using var reader = command.ExecuteReader();
+            // The cache is cleared and refilled inside one lock, so a concurrent Get waits and never
+            // sees a half-filled dictionary.
+            lock (_gate)
             {
-                _cache[reader.GetString(0)] = reader.GetString(1);
+                _cache.Clear();
+                while (reader.Read())
+                {
+                    _cache[reader.GetString(0)] = reader.GetString(1);
+                }
             }
         }
     }
@@ -176,21 +183,24 @@ public sealed class SettingsService
             return;
         }
 
-        using var connection = _database.Open();
-        using var command = connection.CreateCommand();
-        // The upsert keeps a single row per key, replacing the value when the key already exists.
-        command.CommandText = """
-            INSERT INTO settings(key, value) VALUES ($key, $value)
-            ON CONFLICT(key) DO UPDATE SET value = excluded.value
-            """;
-        command.Parameters.AddWithValue("$key", key);
-        command.Parameters.AddWithValue("$value", value);
-        command.ExecuteNonQuery();
-        // The cache is updated only after the database write returns. If the write throws, the
-        // cache keeps its previous value.
-        lock (_gate)
+        lock (_writeGate)
         {
-            _cache[key] = value;
+            using var connection = _database.Open();
+            using var command = connection.CreateCommand();
+            // The upsert keeps a single row per key, replacing the value when the key already exists.
+            command.CommandText = """
+                INSERT INTO settings(key, value) VALUES ($key, $value)
+                ON CONFLICT(key) DO UPDATE SET value = excluded.value
+                """;
+            command.Parameters.AddWithValue("$key", key);
+            command.Parameters.AddWithValue("$value", value);
+            command.ExecuteNonQuery();
+            // The cache is updated only after the database write returns. If the write throws, the
+            // cache keeps its previous value.
+            lock (_gate)
+            {
+                _cache[key] = value;
+            }
         }
     }
 
@@ -213,14 +223,17 @@ public sealed class SettingsService
     /// </summary>
     public void Remove(string key)
     {
-        using var connection = _database.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = "DELETE FROM settings WHERE key = $key";
-        command.Parameters.AddWithValue("$key", key);
-        command.ExecuteNonQuery();
-        lock (_gate)
+        lock (_writeGate)
         {
-            _cache.Remove(key);
+            using var connection = _database.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "DELETE FROM settings WHERE key = $key";
+            command.Parameters.AddWithValue("$key", key);
+            command.ExecuteNonQuery();
+            lock (_gate)
+            {
+                _cache.Remove(key);
+            }
         }
     }
 
