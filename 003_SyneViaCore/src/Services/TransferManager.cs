@@ -36,6 +36,10 @@ public sealed class TransferJob : INotifyPropertyChanged
     /// the speed computed in UpdateProgress.
     /// </summary>
     internal Stopwatch Clock { get; } = new();
+    /// <summary>
+    /// Bytes already on disk when a download resumes; left out of the speed in UpdateProgress.
+    /// </summary>
+    internal long ResumedFrom { get; set; }
 
     private long _transferred;
     /// <summary>
@@ -262,11 +266,18 @@ public sealed class TransferManager : IDisposable
 
             if (job.Kind == TransferKind.Upload)
             {
+                var progressGate = new object();
+                var finished = false;
                 var progress = new Progress<long>(bytes =>
                 {
-                    UpdateProgress(job, bytes);
+                    lock (progressGate)
+                    {
+                        if (finished) return;
+                        UpdateProgress(job, bytes);
+                    }
                 });
                 await _files.UploadAsync(job.UserId, job.SourcePath, job.TargetFolder, progress, job.Cancellation.Token).ConfigureAwait(false);
+                lock (progressGate) finished = true;
             }
             else
             {
@@ -318,6 +329,7 @@ public sealed class TransferManager : IDisposable
             }
         }
         job.Transferred = startOffset;
+        job.ResumedFrom = startOffset;
 
         await using (var source = new FileStream(job.SourcePath, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous))
         await using (var destination = new FileStream(partPath, startOffset > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous))
@@ -349,7 +361,7 @@ public sealed class TransferManager : IDisposable
         // figure; 5,000,000 bytes after 2.5 seconds gives 2,000,000 per second.
         if (elapsed > 0.2)
         {
-            job.BytesPerSecond = bytes / elapsed;
+            job.BytesPerSecond = (bytes - job.ResumedFrom) / elapsed;
         }
         Notify(job);
     }
