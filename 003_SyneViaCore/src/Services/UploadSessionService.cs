@@ -277,14 +277,22 @@ public sealed class UploadSessionService
         {
             // Expirar toma los locks del upload y de la cuenta; debe pasar por el
             // protocolo de cierre como el resto de escrituras de subida.
-            lock (GetLock(uploadId))
-            using (_writeGate.BeginWrite("expirar una sesión de subida"))
+            var uploadLock = GetLock(uploadId);
+            uploadLock.Wait();
+            try
             {
-                // The row is reloaded after taking the lock, because it may have changed between
-                // the first read and now.
-                record = Load(userId, uploadId) ?? throw new UploadNotFoundException();
-                if (record.Status == StatusActive && record.ExpiresAt <= DateTimeOffset.UtcNow)
-                    record = Expire(record, "La sesion de subida expiro.");
+                using (_writeGate.BeginWrite("expirar una sesión de subida"))
+                {
+                    // The row is reloaded after taking the lock, because it may have changed between
+                    // the first read and now.
+                    record = Load(userId, uploadId) ?? throw new UploadNotFoundException();
+                    if (record.Status == StatusActive && record.ExpiresAt <= DateTimeOffset.UtcNow)
+                        record = Expire(record, "La sesion de subida expiro.");
+                }
+            }
+            finally
+            {
+                uploadLock.Release();
             }
         }
 
@@ -838,7 +846,20 @@ public sealed class UploadSessionService
         }
 
         foreach (var record in expired)
-            Expire(record, "La sesion de subida expiro.");
+        {
+            var uploadLock = GetLock(record.Id);
+            uploadLock.Wait();
+            try
+            {
+                var current = Load(record.UserId, record.Id);
+                if (current is not null && current.Status == StatusActive && current.ExpiresAt <= DateTimeOffset.UtcNow)
+                    Expire(current, "La sesion de subida expiro.");
+            }
+            finally
+            {
+                uploadLock.Release();
+            }
+        }
 
         return expired.Count;
     }
