@@ -300,7 +300,7 @@ public static class RestoreRecovery
         if (journal.Files.Count == 0)
             return;
 
-        var root = Path.GetFullPath(journal.StorageRoot).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(journal.StorageRoot));
         if (!Directory.Exists(root))
             throw new DirectoryNotFoundException("No está disponible la unidad de almacenamiento necesaria para revertir los archivos restaurados.");
 
@@ -652,7 +652,7 @@ internal static class RestoreFileSystem
     /// </summary>
     public static string ResolveStorageTarget(string storageRoot, string normalizedRelativePath)
     {
-        var root = Path.GetFullPath(storageRoot).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(storageRoot));
         var osRelativePath = normalizedRelativePath.Replace('/', Path.DirectorySeparatorChar);
         var target = Path.GetFullPath(Path.Combine(root, osRelativePath));
         if (!IsUnder(root, target))
