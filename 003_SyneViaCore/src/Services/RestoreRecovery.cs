@@ -81,7 +81,9 @@ public static class RestoreRecovery
         // case-insensitive compare, so "C:\Data\" and "c:\data" match. A journal copied from
         // another installation is refused, not applied.
         var expectedDirectory = Path.GetFullPath(dataDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-        var journalDirectory = Path.GetFullPath(journal.DataDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        var journalDirectory = string.IsNullOrWhiteSpace(journal.DataDirectory)
+            ? null
+            : Path.GetFullPath(journal.DataDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         if (!string.Equals(expectedDirectory, journalDirectory, StringComparison.OrdinalIgnoreCase))
         {
             RestoreJournalStore.WriteLog(dataDirectory,
@@ -298,7 +300,7 @@ public static class RestoreRecovery
         if (journal.Files.Count == 0)
             return;
 
-        var root = Path.GetFullPath(journal.StorageRoot).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(journal.StorageRoot));
         if (!Directory.Exists(root))
             throw new DirectoryNotFoundException("No está disponible la unidad de almacenamiento necesaria para revertir los archivos restaurados.");
 
@@ -650,7 +652,7 @@ internal static class RestoreFileSystem
     /// </summary>
     public static string ResolveStorageTarget(string storageRoot, string normalizedRelativePath)
     {
-        var root = Path.GetFullPath(storageRoot).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(storageRoot));
         var osRelativePath = normalizedRelativePath.Replace('/', Path.DirectorySeparatorChar);
         var target = Path.GetFullPath(Path.Combine(root, osRelativePath));
         if (!IsUnder(root, target))
