@@ -119,7 +119,7 @@ public sealed class MigrationService
                 var target = Path.Combine(destination, relative.Replace('/', Path.DirectorySeparatorChar));
                 // Checks that the resolved target still lies under the destination before anything
                 // is written.
-                if (!PathGuardPath(destination, target)) throw new UnauthorizedAccessException("Ruta de migracion no permitida.");
+                if (!IsInsideRoot(destination, target)) throw new UnauthorizedAccessException("Ruta de migracion no permitida.");
                 var parent = Path.GetDirectoryName(target)!;
                 // Only directories this loop creates are recorded, so the rollback never removes a
                 // folder that was already there.
@@ -213,7 +213,7 @@ public sealed class MigrationService
     /// <summary>
     /// Any exception while resolving the path counts as outside the root.
     /// </summary>
-    private static bool PathGuardPath(string root, string candidate)
+    private static bool IsInsideRoot(string root, string candidate)
     {
         try { return Path.GetFullPath(candidate).StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase); }
         catch { return false; }

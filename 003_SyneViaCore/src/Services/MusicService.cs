@@ -33,6 +33,8 @@ public sealed class MusicService
     /// CreatePlaylist checks this count of playlists per user before inserting a new one.
     /// </summary>
     public const int MaxPlaylists = 200;
+    /// <summary>Clean shortens a tag or a name taken from the file name to this many characters.</summary>
+    private const int MaxTagLength = 200;
     /// <summary>
     /// SetPlaylistTracks enforces this limit after paths are normalised and empty ones are dropped,
     /// so AddToPlaylist is bound by it as well.
@@ -116,7 +118,7 @@ public sealed class MusicService
         // Counts the tag reads done in this call. Once it reaches MaxTagReadsPerCall, any further
         // uncached or stale files get null tags and show name-derived values until a later call
         // reads them.
-        var readsLeft = 0;
+        var readsDone = 0;
         var fresh = new List<(string Path, string Stamp, MusicTags? Tags)>();
         var tracks = new List<MusicTrack>(audio.Count);
         foreach (var item in audio)
@@ -128,9 +130,9 @@ public sealed class MusicService
             if (tagCache.TryGetValue(item.RelativePath, out var cached) && cached.Stamp == stamp)
                 tags = new MusicTags(cached.Title, cached.Artist, cached.Album,
                     cached.DurationMs > 0 ? TimeSpan.FromMilliseconds(cached.DurationMs) : null);
-            else if (TagReader != null && readsLeft < MaxTagReadsPerCall)
+            else if (TagReader != null && readsDone < MaxTagReadsPerCall)
             {
-                readsLeft++;
+                readsDone++;
                 // A failed or null read becomes all-null tags. These are still added to fresh, so
                 // the file is not read again until its stamp changes.
                 try { tags = TagReader(_files.ResolveReadPath(userId, item.RelativePath)) ?? new MusicTags(null, null, null, null); }
@@ -162,17 +164,17 @@ public sealed class MusicService
     {
         // "Artista - Canción.mp3" si no hay etiquetas; si faltan datos, lo que
         // se saque del nombre del archivo y la carpeta.
-        var nameParts = Path.GetFileNameWithoutExtension(item.Name).Trim();
+        var baseName = Path.GetFileNameWithoutExtension(item.Name).Trim();
         string? artistFromName = null;
-        var titleFromName = nameParts;
+        var titleFromName = baseName;
         // Requiring separator > 0 keeps a name that starts with " - " whole. For "Artist - Song",
         // separator is 6, so the artist is "Artist" and the title starts at 6 + 3, which gives
         // "Song".
-        var separator = nameParts.IndexOf(" - ", StringComparison.Ordinal);
+        var separator = baseName.IndexOf(" - ", StringComparison.Ordinal);
         if (separator > 0)
         {
-            artistFromName = nameParts[..separator].Trim();
-            titleFromName = nameParts[(separator + 3)..].Trim();
+            artistFromName = baseName[..separator].Trim();
+            titleFromName = baseName[(separator + 3)..].Trim();
         }
 
         // For "Music/Rock/song.mp3" the folder is "Music/Rock" and folderName is "Rock". A file at
@@ -199,7 +201,7 @@ public sealed class MusicService
     private static string? Clean(string? value)
     {
         var trimmed = value?.Trim();
-        return string.IsNullOrEmpty(trimmed) ? null : trimmed[..Math.Min(trimmed.Length, MaxPlaylists)];
+        return string.IsNullOrEmpty(trimmed) ? null : trimmed[..Math.Min(trimmed.Length, MaxTagLength)];
     }
 
     /// <summary>

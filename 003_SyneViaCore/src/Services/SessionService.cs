@@ -567,11 +567,11 @@ public sealed class SessionService
             transaction.Commit();
         }
 
-        using (var escape = connection.CreateCommand())
+        using (var probe = connection.CreateCommand())
         {
-            escape.CommandText = "SELECT id FROM sessions WHERE id = $id LIMIT 1";
-            escape.Parameters.AddWithValue("$id", sessionId);
-            escape.ExecuteScalar();
+            probe.CommandText = "SELECT id FROM sessions WHERE id = $id LIMIT 1";
+            probe.Parameters.AddWithValue("$id", sessionId);
+            probe.ExecuteScalar();
         }
 
         // The session is re-read through GetSessionById on a separate connection after the commit.
