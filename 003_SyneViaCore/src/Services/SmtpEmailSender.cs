@@ -41,7 +41,7 @@ public sealed class SmtpEmailSender : IEmailSender
         !string.IsNullOrWhiteSpace(_settings.SmtpHost) &&
         EmailAddress.IsValid(_settings.MailFromAddress, out _) &&
         (string.IsNullOrWhiteSpace(_settings.SmtpUsername) ||
-         !string.IsNullOrEmpty(_secretProtector.Unprotect(_settings.Get("auth.smtp.password_protected", null))));
+         !string.IsNullOrEmpty(_secretProtector.Unprotect(_settings.Get(SettingsService.KeySmtpPasswordProtected, null))));
 
     /// <summary>
     /// Validation happens before any network traffic, so an unconfigured sender or a bad recipient
@@ -62,7 +62,7 @@ public sealed class SmtpEmailSender : IEmailSender
         var security = _settings.SmtpSecurity;
         var username = _settings.SmtpUsername.Trim();
         // A server without login has no stored password to unprotect.
-        var password = username.Length == 0 ? string.Empty : _secretProtector.Unprotect(_settings.Get("auth.smtp.password_protected", null)) ?? string.Empty;
+        var password = username.Length == 0 ? string.Empty : _secretProtector.Unprotect(_settings.Get(SettingsService.KeySmtpPasswordProtected, null)) ?? string.Empty;
 
         // One 45-second budget covers the whole exchange, not each command; the linked source also
         // honours the caller's token.

@@ -127,7 +127,7 @@ public sealed class StorageService
         _paths.SetStorageRoot(validation.Path);
         if (createLayout) _paths.EnsureStorageRoot();
         _settings.StorageRoot = validation.Path;
-        _settings.Set("app.internal_data_directory", _paths.DataDirectory);
+        _settings.Set(SettingsService.KeyInternalDataDirectory, _paths.DataDirectory);
     }
 
     public void ReloadStorageFromSettings()

@@ -139,7 +139,7 @@ namespace SyneVia.Core.Services
             }
             else if (quotaBytes <= 0)
             {
-                quotaBytes = 10L * 1024L * 1024L * 1024L;
+                quotaBytes = UserService.DefaultQuotaBytes;
             }
 
             // A caller-supplied id makes repeated calls return the same request; Guid.Empty counts
