@@ -149,8 +149,7 @@ public sealed class LanServer : IAsyncDisposable
                     {
                         // The cast runs inside the try, so an object of the wrong type is also
                         // reported as a LanTlsException.
-                        var store = ctor.Invoke(new object?[] { certDir });
-                        return (ICertificateFileStore)store!;
+                        return (ICertificateFileStore)ctor.Invoke(new object?[] { certDir })!;
                     }
                 }
             }

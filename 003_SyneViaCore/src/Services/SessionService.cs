@@ -968,11 +968,10 @@ public sealed class SessionService
     /// </summary>
     private static LanSession ReadSession(SqliteDataReader reader, string tokenHash, User? user)
     {
-        var userId = Guid.Parse(reader.GetString(reader.GetOrdinal("user_id")));
         return new LanSession
         {
             Id = Guid.Parse(reader.GetString(reader.GetOrdinal("id"))),
-            UserId = userId,
+            UserId = Guid.Parse(reader.GetString(reader.GetOrdinal("user_id"))),
             Username = user?.Username ?? reader.GetString(reader.GetOrdinal("username")),
             TokenHash = tokenHash,
             CsrfToken = reader.GetString(reader.GetOrdinal("csrf_token")),

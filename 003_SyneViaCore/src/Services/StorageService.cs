@@ -172,7 +172,7 @@ FROM files
         using var reader = command.ExecuteReader();
         if (reader.Read())
         {
-            stats.UsedByIrisBytes = Convert.ToInt64(reader.GetInt64(0));
+            stats.UsedByIrisBytes = reader.GetInt64(0);
             // Counts above the Int32 range would throw OverflowException here.
             stats.Files = Convert.ToInt32(reader.GetInt64(1));
             stats.Photos = Convert.ToInt32(reader.GetInt64(2));
@@ -181,7 +181,7 @@ FROM files
             stats.Audio = Convert.ToInt32(reader.GetInt64(5));
             stats.Archives = Convert.ToInt32(reader.GetInt64(6));
             stats.Others = Convert.ToInt32(reader.GetInt64(7));
-            stats.TrashBytes = Convert.ToInt64(reader.GetInt64(8));
+            stats.TrashBytes = reader.GetInt64(8);
         }
         return stats;
     }

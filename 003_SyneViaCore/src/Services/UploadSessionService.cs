@@ -988,8 +988,7 @@ public sealed class UploadSessionService
 
             // The reservation is taken while holding _gate, so checking the map and adding to it
             // happen as one step with respect to other users of _reserved.
-            var reservation = _files.ReserveUploadQuota(record.UserId, record.Size);
-            _reserved[record.Id] = reservation;
+            _reserved[record.Id] = _files.ReserveUploadQuota(record.UserId, record.Size);
         }
     }
 
