@@ -514,8 +514,7 @@ public partial class MainWindow : Window
         if (nav is not null)
         {
             // Llevar a esa parte de IRIS trae la ventana al frente (saliendo del escritorio si hace falta).
-            var app = (App)Application.Current;
-            app.ShowFromTray();
+            ((App)Application.Current).ShowFromTray();
             SetNowPlayingOpen(false); // la cabina de música se cierra al cambiar de sección
             Navigate(nav);
             return;

@@ -606,8 +606,7 @@ public partial class MusicView : UserControl
         // separator appears only after at least one list.
         foreach (var list in _library?.Playlists ?? [])
         {
-            var target = list;
-            add.Items.Add(Item(target.Name, () => AddToPlaylist(target, track)));
+            add.Items.Add(Item(list.Name, () => AddToPlaylist(list, track)));
         }
         if (add.Items.Count > 0) add.Items.Add(new Separator());
         // Creates a new list that starts with this one track.

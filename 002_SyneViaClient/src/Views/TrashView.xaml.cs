@@ -37,13 +37,9 @@ public sealed class TrashItemViewModel(TrashItem item)
     public string SizeText => Ui.FormatBytes(Item.Size);
 
     /// <summary>
-    /// Folders get "Carpeta". Files get the classifier's category lowercased, and the var pattern
-    /// simply hands that category to CategoryLabel.
+    /// Folders get "Carpeta". Files get the label of the classifier's category, lowercased.
     /// </summary>
-    public string TypeText { get; } = item.IsDirectory ? "Carpeta" : FileClassifier.Classify(item.Name).ToString().ToLowerInvariant() switch
-    {
-        var c => Ui.CategoryLabel(c),
-    };
+    public string TypeText { get; } = item.IsDirectory ? "Carpeta" : Ui.CategoryLabel(FileClassifier.Classify(item.Name).ToString().ToLowerInvariant());
 
     /// <summary>
     /// Folders pass "other" as the category and rely on the directory flag.
