@@ -30,12 +30,12 @@ public static class CertificateLocation
         Action<string>? log = null)
     {
         // Example: "D:\Iris" resolves to "D:\Iris\tls".
-        var resolvedData = Path.Combine(Path.GetFullPath(dataDirectory), "tls");
-        var targetFile = Path.Combine(resolvedData, CertificateFileName);
+        var targetDirectory = Path.Combine(Path.GetFullPath(dataDirectory), "tls");
+        var targetFile = Path.Combine(targetDirectory, CertificateFileName);
 
         // An existing target always wins, so a successful migration is never repeated.
         if (File.Exists(targetFile))
-            return resolvedData;
+            return targetDirectory;
 
         // Legacy only means a directory that is not the current target.
         var legacyFull = string.IsNullOrWhiteSpace(legacyDirectory) ? null : Path.GetFullPath(legacyDirectory);
@@ -43,9 +43,9 @@ public static class CertificateLocation
         // "d:\iris\tls".
         if (legacyFull != null &&
             string.Equals(legacyFull.TrimEnd(Path.DirectorySeparatorChar),
-                          resolvedData.TrimEnd(Path.DirectorySeparatorChar),
+                          targetDirectory.TrimEnd(Path.DirectorySeparatorChar),
                           StringComparison.OrdinalIgnoreCase))
-            return resolvedData;
+            return targetDirectory;
 
         bool permitted;
         // A check that throws is treated as no permission support.
@@ -55,22 +55,22 @@ public static class CertificateLocation
         if (!permitted)
         {
             // The key must stay readable: keep using the current location.
-            log?.Invoke($"La unidad de datos no admite permisos NTFS; el certificado TLS sigue en {legacyFull ?? resolvedData}.");
+            log?.Invoke($"La unidad de datos no admite permisos NTFS; el certificado TLS sigue en {legacyFull ?? targetDirectory}.");
             // With no legacy folder given, this falls back to the target folder.
-            return legacyFull ?? resolvedData;
+            return legacyFull ?? targetDirectory;
         }
 
         var source = legacyFull == null ? null : Path.Combine(legacyFull, CertificateFileName);
         // No legacy certificate means nothing to copy; the target folder is used even though it
         // holds no file yet.
         if (source == null || !File.Exists(source))
-            return resolvedData;
+            return targetDirectory;
 
         // Copy, do not move: if the process dies mid-way nothing may be left without a cert.
         var temporary = targetFile + ".migrating";
         try
         {
-            Directory.CreateDirectory(resolvedData);
+            Directory.CreateDirectory(targetDirectory);
             // Overwrite replaces a side file left behind by an interrupted earlier run.
             File.Copy(source, temporary, overwrite: true);
 
@@ -84,15 +84,15 @@ public static class CertificateLocation
             // Only a verified copy appears under the final name, and the legacy file is left
             // untouched.
             File.Move(temporary, targetFile);
-            log?.Invoke($"Certificado TLS copiado de {legacyFull} a {resolvedData}; la huella no cambia.");
-            return resolvedData;
+            log?.Invoke($"Certificado TLS copiado de {legacyFull} a {targetDirectory}; la huella no cambia.");
+            return targetDirectory;
         }
         catch (Exception ex)
         {
             // Remove the orphan partial copy (the .migrating side file). These cleanup
             // failures are not logged: the migration problem is reported below.
             try { if (File.Exists(temporary)) File.Delete(temporary); } catch { }
-            log?.Invoke($"No se pudo copiar el certificado TLS a {resolvedData}; se sigue usando {legacyFull}: {ex.Message}");
+            log?.Invoke($"No se pudo copiar el certificado TLS a {targetDirectory}; se sigue usando {legacyFull}: {ex.Message}");
             // legacyFull cannot be null here, because reaching the copy required a legacy source
             // file.
             return legacyFull!;

@@ -133,8 +133,8 @@ internal sealed class LanHost : IAsyncDisposable
         {
             // Identidad TLS persistente: se carga o se crea aqui,
             // UNA vez, antes de Kestrel.
-            var (certificate, certificateSource) = _certificateStore.LoadOrCreate();
-            tlsCertificate = new LanTlsCertificate(certificate, certificateSource);
+            var (certificate, fingerprintSha256) = _certificateStore.LoadOrCreate();
+            tlsCertificate = new LanTlsCertificate(certificate, fingerprintSha256);
             // Captured in a local so the Kestrel callback uses this exact certificate instance.
             var startedCertificate = tlsCertificate.Certificate;
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions

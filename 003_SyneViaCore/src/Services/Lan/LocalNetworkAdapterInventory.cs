@@ -95,8 +95,8 @@ public static class WakeTargetResolver
         if ((mac[0] & 0x02) != 0) return false;
         // Name and description are joined and lowercased so one substring match in either rejects
         // the adapter, e.g. "vEthernet (WSL)" matches "vethernet".
-        string fingerprint = (adapter.Name + " " + adapter.Description).ToLowerInvariant();
-        return !VirtualKeywords.Any(fingerprint.Contains);
+        string searchText = (adapter.Name + " " + adapter.Description).ToLowerInvariant();
+        return !VirtualKeywords.Any(searchText.Contains);
     }
 
     public static IPAddress Broadcast(IPAddress address, IPAddress mask)

@@ -656,8 +656,8 @@ internal sealed class ApiV1AuthEndpoints
     {
         // The key is bucket, "|" and client address, so login and refresh from the same address
         // are counted separately.
-        var identity = bucket + "|" + LanHttp.GetRemoteAddress(context);
-        if (_rateLimiter.TryAcquire(identity, limit, TimeSpan.FromMinutes(1), out var retryAfter))
+        var key = bucket + "|" + LanHttp.GetRemoteAddress(context);
+        if (_rateLimiter.TryAcquire(key, limit, TimeSpan.FromMinutes(1), out var retryAfter))
             return true;
         // Writes 429 rate_limited with the limiter's retry-after and returns false so the calling
         // handler stops.

@@ -70,8 +70,8 @@ internal sealed class ApiV1ClientUpdateEndpoints
     {
         // The constant uses forward slashes, which are converted to the platform separator here; a
         // zero-length file counts as no installer.
-        var direct = new FileInfo(Path.Combine(_directory, InstallerRelativePath.Replace('/', Path.DirectorySeparatorChar)));
-        return direct.Exists && direct.Length > 0 ? direct : null;
+        var installer = new FileInfo(Path.Combine(_directory, InstallerRelativePath.Replace('/', Path.DirectorySeparatorChar)));
+        return installer.Exists && installer.Length > 0 ? installer : null;
     }
 
     /// <summary>Qué versión y qué tamaño tiene la descarga pública (para la página web).</summary>

@@ -147,7 +147,7 @@ internal sealed class ApiV1IrisBotEndpoints
         var (principal, services) = await RequireAccessAsync(context).ConfigureAwait(false);
         // Without a body, Section is null, which still goes through SectionAllowed and makes
         // PanelPathFor pick the panel entry.
-        var request = HasJsonBody(context)
+        var request = HasBody(context)
             ? ApiV1Json.ReadJson<ApiV1IrisBotPanelRequest>(context)
             : new ApiV1IrisBotPanelRequest(null);
         if (!IrisBotService.SectionAllowed(request.Section, services))
@@ -164,7 +164,7 @@ internal sealed class ApiV1IrisBotEndpoints
 
     /// <summary>¿La solicitud trae cuerpo JSON? (para no exigirlo en un endpoint cuyo cuerpo es opcional). Mira
     /// Content-Length o Transfer-Encoding.</summary>
-    private static bool HasJsonBody(HttpContext context)
+    private static bool HasBody(HttpContext context)
         => (context.Request.ContentLength ?? 0) > 0
            || context.Request.Headers.TransferEncoding.Count > 0;
 }

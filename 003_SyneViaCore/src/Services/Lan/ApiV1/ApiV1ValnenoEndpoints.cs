@@ -118,11 +118,11 @@ internal sealed class ApiV1ValnenoEndpoints
             .Select(MapStory)
             .ToList();
         // Reports the running story only if it belongs to the caller. For example, with running id
-        // 7, a user owning stories 3 and 7 gets busy = 7, while a user owning only 3 gets null.
-        var busy = ValnenoStoryService.RunningStoryId is { } id && stories.Any(s => s.Id == id)
+        // 7, a user owning stories 3 and 7 gets 7, while a user owning only 3 gets null.
+        var readingStoryId = ValnenoStoryService.RunningStoryId is { } id && stories.Any(s => s.Id == id)
             ? (long?)id
             : null;
-        await ApiV1Json.WriteJsonAsync(context, StatusCodes.Status200OK, new ApiV1ValnenoStoriesResponse(stories, busy)).ConfigureAwait(false);
+        await ApiV1Json.WriteJsonAsync(context, StatusCodes.Status200OK, new ApiV1ValnenoStoriesResponse(stories, readingStoryId)).ConfigureAwait(false);
     }
 
     /// <summary>Lee el chat para enseñar de quién es, sin crear nada: el diálogo cambia
@@ -392,12 +392,12 @@ internal sealed class ApiV1ValnenoEndpoints
             .ToList();
 
         // Sondeo sin gastar tokens de rotación.
-        var mustRotate = await _valneno.CheckBrainAsync(false, context.RequestAborted).ConfigureAwait(false);
+        var brainProblem = await _valneno.CheckBrainAsync(false, context.RequestAborted).ConfigureAwait(false);
 
-        // mustRotate comes from the probe above and is returned so the client can tell the user
-        // the brain needs rotating.
+        // brainProblem comes from the probe above (null when the brain answers) and is returned so
+        // the client can tell the user what is wrong with the brain.
         var response = new ApiV1ValnenoHistoryResponse(
-            messages, _valneno.CreateBrain().Label, mustRotate, ValnenoPower.Awake);
+            messages, _valneno.CreateBrain().Label, brainProblem, ValnenoPower.Awake);
         await ApiV1Json.WriteJsonAsync(context, StatusCodes.Status200OK, response).ConfigureAwait(false);
     }
 
