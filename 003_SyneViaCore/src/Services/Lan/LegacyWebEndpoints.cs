@@ -15,7 +15,6 @@ using SyneVia.Core.Services.IrisBot;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Primitives;
 using System.Collections.Concurrent;
 using System.Text.Json;
 
@@ -360,8 +359,7 @@ internal sealed class LegacyWebEndpoints
             var auth = _auth.Authenticate(context);
             if (auth == null)
                 return Results.Json(new { error = "Sesion no valida." }, statusCode: 401);
-            StringValues path = context.Request.Query["path"];
-            string relativePath = path.ToString();
+            string relativePath = context.Request.Query["path"].ToString();
             // A blank path is rejected here rather than being passed down to FileDetailsService.
             if (string.IsNullOrWhiteSpace(relativePath))
                 return Results.Json(new { error = "Falta indicar el archivo." }, statusCode: 400);

@@ -219,8 +219,7 @@ internal sealed class ApiV1ClientUpdateEndpoints
             if (!File.Exists(target))
             {
                 // A single missing listed file returns null rather than a partial zip.
-                var missing = files.Any(file => !File.Exists(Path.Combine(_directory, file)));
-                if (missing)
+                if (files.Any(file => !File.Exists(Path.Combine(_directory, file))))
                     return null;
                 Directory.CreateDirectory(_cacheDirectory);
                 // Removes older cached zips; the target does not exist yet here, and .tmp files do

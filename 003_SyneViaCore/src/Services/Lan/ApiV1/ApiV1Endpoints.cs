@@ -140,7 +140,6 @@ internal sealed class ApiV1Endpoints
         var tls = _tlsState.Snapshot();
         // The same static array is sent on every call; the limits below are fixed values and are
         // not read from settings.
-        var capabilities = BaseCapabilities;
         await ApiV1Json.WriteJsonAsync(context, StatusCodes.Status200OK,
             new ApiV1ServerInfoResponse(
                 serverName,
@@ -150,7 +149,7 @@ internal sealed class ApiV1Endpoints
                 IrisBootstrap.CurrentVersion,
                 "online",
                 new ApiV1TlsInfo(tls.Enabled, tls.Enabled ? tls.Fingerprint : null),
-                capabilities,
+                BaseCapabilities,
                 new ApiV1Limits(
                     1024L * 1024,
                     32,

@@ -104,9 +104,8 @@ internal static class ApiV1Idempotency
         if (statusCode is < 200 or > 299 or 204) return;
         if (!context.Items.TryGetValue(PendingItemKey, out var value) || value is not Pending pending)
             return;
-        var database = pending.Database;
         var now = DateTimeOffset.UtcNow;
-        using var connection = database.Open();
+        using var connection = pending.Database.Open();
         // Expired rows are removed only here; TryReplayAsync does not compare expires_at, so an
         // expired row can still be replayed until a later Capture deletes it.
         using (var purge = connection.CreateCommand())
@@ -146,9 +145,8 @@ internal static class ApiV1Idempotency
         if (statusCode is < 200 or > 299) return;
         if (!context.Items.TryGetValue(PendingItemKey, out var value) || value is not Pending pending)
             return;
-        var database = pending.Database;
         var now = DateTimeOffset.UtcNow;
-        using var connection = database.Open();
+        using var connection = pending.Database.Open();
         using var insert = connection.CreateCommand();
         insert.CommandText = """
             INSERT INTO api_idempotency(id, user_id, method, path, idempotency_key, request_hash,

@@ -41,7 +41,7 @@ internal sealed class ApiV1IrisBotEndpoints
         var principal = await ApiV1Auth.RequireAsync(context, _sessions, false).ConfigureAwait(false);
         // An inactive account becomes null without querying the service, so it gets the same 403
         // as an account with no access.
-        var resolved = principal.User.IsActive ? _bot.GetServices(principal.User.Id) : (IrisBotServices?)null;
+        var resolved = principal.User.IsActive ? _bot.GetServices(principal.User.Id) : null;
         if (resolved is null)
         {
             throw new ApiV1Exception(403, "irisbot_forbidden", "Tu cuenta no tiene acceso a Iris Bot.");

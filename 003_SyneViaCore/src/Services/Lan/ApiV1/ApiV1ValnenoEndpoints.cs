@@ -385,7 +385,7 @@ internal sealed class ApiV1ValnenoEndpoints
         // unchanged, including zero or negative numbers.
         var limit = int.TryParse(context.Request.Query["limit"], out var l) ? l : 60;
         // When before is absent or not a number it is null, and GetMessages receives no cursor.
-        long? before = long.TryParse(context.Request.Query["before"], out var b) ? (long?)b : null;
+        long? before = long.TryParse(context.Request.Query["before"], out var b) ? b : null;
 
         var messages = _valneno.GetMessages(principal.User.Id, limit, before)
             .Select(m => new ApiV1ValnenoMessageDto(m.Id, m.FromUser, m.Text, m.Source, m.Mood, m.CreatedAt.UtcDateTime))
