@@ -44,10 +44,10 @@ internal static class ApiV1Auth
         }
 
         string header = context.Request.Headers.Authorization.ToString();
-        if (string.IsNullOrWhiteSpace(header) || !header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
+        if (string.IsNullOrWhiteSpace(header) || !header.StartsWith(ApiV1Constants.BearerPrefix, StringComparison.OrdinalIgnoreCase))
             throw Unauthorized();
 
-        string token = header["Bearer ".Length..].Trim();
+        string token = header[ApiV1Constants.BearerPrefix.Length..].Trim();
         // Rejects oversized tokens and empty ones left after trimming, such as "Bearer   ".
         if (token.Length is > 512 or 0)
             throw Unauthorized();

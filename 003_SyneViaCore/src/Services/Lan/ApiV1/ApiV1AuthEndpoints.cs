@@ -76,7 +76,7 @@ internal sealed class ApiV1AuthEndpoints
     {
         // At most 5 registrations per client address per one-minute window; on refusal the 429 is
         // already written, so the handler only returns.
-        if (!await TryAcquireAsync(context, "auth.register", 5)) return;
+        if (!await TryAcquireAsync(context, "auth.register", ApiV1Constants.RegisterRateLimitPerMinute)) return;
         var request = ApiV1Json.ReadJson<ApiV1RegisterRequest>(context);
         // Missing fields become empty strings, so the validators below reject them with their own
         // messages instead of failing on null.
@@ -228,7 +228,7 @@ internal sealed class ApiV1AuthEndpoints
     {
         // 10 logins per address per minute; for example, the eleventh attempt from one address
         // within the window gets 429 with the limiter's retry-after.
-        if (!await TryAcquireAsync(context, "auth.login", 10)) return;
+        if (!await TryAcquireAsync(context, "auth.login", ApiV1Constants.LoginRateLimitPerMinute)) return;
         var request = ApiV1Json.ReadJson<ApiV1LoginRequest>(context);
         var username = request.Username?.Trim() ?? string.Empty;
         var password = request.Password ?? string.Empty;
@@ -342,7 +342,7 @@ internal sealed class ApiV1AuthEndpoints
     private async Task RefreshAsync(HttpContext context)
     {
         // 30 refreshes per address per minute.
-        if (!await TryAcquireAsync(context, "auth.refresh", 30)) return;
+        if (!await TryAcquireAsync(context, "auth.refresh", ApiV1Constants.RefreshRateLimitPerMinute)) return;
         var request = ApiV1Json.ReadJson<ApiV1RefreshRequest>(context);
         if (string.IsNullOrWhiteSpace(request.RefreshToken))
         {
@@ -462,11 +462,9 @@ internal sealed class ApiV1AuthEndpoints
     private async Task PutAvatarAsync(HttpContext context)
     {
         var principal = await ApiV1Auth.RequireAsync(context, _sessions).ConfigureAwait(false);
-        // 5 MiB, i.e. 5,242,880 bytes.
-        const long maxAvatarBytes = 5L * 1024 * 1024;
         // The declared length is checked first; when it is absent the comparison with null is
         // false, and only the read loop enforces the size.
-        if (context.Request.ContentLength > maxAvatarBytes)
+        if (context.Request.ContentLength > UserService.MaxAvatarBytes)
         {
             throw new ApiV1Exception(StatusCodes.Status413PayloadTooLarge, "payload_too_large",
                 "La foto de perfil no puede superar los 5 MB.");
@@ -479,7 +477,7 @@ internal sealed class ApiV1AuthEndpoints
         {
             // Checked before each write. With 5,200,000 bytes buffered, an 81,920-byte read would
             // reach 5,281,920 and is refused, so the buffer never exceeds the limit.
-            if (buffer.Length + read > maxAvatarBytes)
+            if (buffer.Length + read > UserService.MaxAvatarBytes)
             {
                 throw new ApiV1Exception(StatusCodes.Status413PayloadTooLarge, "payload_too_large",
                     "La foto de perfil no puede superar los 5 MB.");
@@ -642,9 +640,9 @@ internal sealed class ApiV1AuthEndpoints
 
         var header = context.Request.Headers.Authorization.ToString();
         // The scheme match ignores case, so "bearer abc" is accepted.
-        if (string.IsNullOrWhiteSpace(header) || !header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
+        if (string.IsNullOrWhiteSpace(header) || !header.StartsWith(ApiV1Constants.BearerPrefix, StringComparison.OrdinalIgnoreCase))
             return null;
-        var token = header["Bearer ".Length..].Trim();
+        var token = header[ApiV1Constants.BearerPrefix.Length..].Trim();
         // After trimming, the token must be 1 to 512 characters; anything else returns null
         // without touching the session store.
         if (token.Length is 0 or > 512) return null;

@@ -197,7 +197,7 @@ internal sealed class ApiV1ClientUpdateEndpoints
             return null;
         // The name changes when the version changes or the list file is rewritten; editing a
         // client file alone leaves the name, and so the cached zip, unchanged.
-        var sourceUtc = new FileInfo(Path.Combine(_directory, "cliente-archivos.txt")).LastWriteTimeUtc;
+        var sourceUtc = new FileInfo(Path.Combine(_directory, ClientInstall.FileListName)).LastWriteTimeUtc;
         var fileName = $"SyneVia-Cliente-{IrisVersion.Number}-{sourceUtc.Ticks:x}.zip";
         var target = Path.Combine(_cacheDirectory, fileName);
         var memory = _package;

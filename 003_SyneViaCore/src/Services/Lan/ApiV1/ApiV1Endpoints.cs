@@ -117,16 +117,16 @@ internal sealed class ApiV1Endpoints
     {
         // The rate check comes before validation, so rejected malformed requests still count
         // toward the 120-per-minute health bucket.
-        if (!await TryAcquireAsync(context, "health", 120)) return;
+        if (!await TryAcquireAsync(context, "health", ApiV1Constants.HealthRateLimitPerMinute)) return;
         if (await RejectUnexpectedRequestAsync(context)) return;
 
         await ApiV1Json.WriteJsonAsync(context, StatusCodes.Status200OK,
-            new ApiV1HealthResponse("ok", "v1", DateTime.UtcNow));
+            new ApiV1HealthResponse("ok", ApiV1Constants.ApiVersion, DateTime.UtcNow));
     }
 
     private async Task ServerInfoAsync(HttpContext context)
     {
-        if (!await TryAcquireAsync(context, "server.info", 60)) return;
+        if (!await TryAcquireAsync(context, "server.info", ApiV1Constants.ServerInfoRateLimitPerMinute)) return;
         if (await RejectUnexpectedRequestAsync(context)) return;
 
         // Trimmed, replaced by a default name when empty, and cut to 128 characters; a
@@ -144,21 +144,21 @@ internal sealed class ApiV1Endpoints
             new ApiV1ServerInfoResponse(
                 serverName,
                 _serverId,
-                "v1",
+                ApiV1Constants.ApiVersion,
                 IrisBootstrap.CurrentVersion,
                 IrisBootstrap.CurrentVersion,
                 "online",
                 new ApiV1TlsInfo(tls.Enabled, tls.Enabled ? tls.Fingerprint : null),
                 BaseCapabilities,
                 new ApiV1Limits(
-                    1024L * 1024,
-                    32,
-                    8192,
-                    120,
-                    60,
-                    50L * 1024 * 1024 * 1024,
-                    4 * 1024 * 1024,
-                    8 * 1024 * 1024),
+                    ApiV1Constants.MaxJsonBodyBytes,
+                    ApiV1Constants.MaxJsonDepth,
+                    ApiV1Constants.MaxUrlLength,
+                    ApiV1Constants.HealthRateLimitPerMinute,
+                    ApiV1Constants.ServerInfoRateLimitPerMinute,
+                    UploadSessionService.MaxUploadBytes,
+                    UploadSessionService.PreferredChunkBytes,
+                    UploadSessionService.MaxChunkBytes),
                 DateTime.UtcNow));
     }
 

@@ -42,7 +42,7 @@ internal static class ApiV1Errors
         if (context.Items.TryGetValue(CorrelationItemKey, out var value) && value is string existing)
             return existing;
 
-        var requested = context.Request.Headers["X-Correlation-Id"].ToString();
+        var requested = context.Request.Headers[ApiV1Constants.CorrelationIdHeader].ToString();
         var correlationId = IsValidCorrelationId(requested) ? requested : Guid.NewGuid().ToString("N");
         context.Items[CorrelationItemKey] = correlationId;
         return correlationId;
@@ -50,8 +50,8 @@ internal static class ApiV1Errors
 
     public static void ApplyHeaders(HttpContext context, string correlationId)
     {
-        context.Response.Headers["X-Correlation-Id"] = correlationId;
-        context.Response.Headers["X-Iris-Api-Version"] = "1";
+        context.Response.Headers[ApiV1Constants.CorrelationIdHeader] = correlationId;
+        context.Response.Headers[ApiV1Constants.ApiVersionHeader] = ApiV1Constants.ResponseApiVersion;
         context.Response.Headers["X-Content-Type-Options"] = "nosniff";
         context.Response.Headers["Cache-Control"] = "no-store";
     }

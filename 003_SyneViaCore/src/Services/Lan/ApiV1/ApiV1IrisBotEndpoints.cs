@@ -158,7 +158,7 @@ internal sealed class ApiV1IrisBotEndpoints
         var path = IrisBotService.PanelPathFor(request.Section);
         // Both values go through Uri.EscapeDataString so characters such as & or = in the ticket
         // or path cannot break the query string.
-        var entry = $"/iris-bot-entrar?ticket={Uri.EscapeDataString(ticket)}&destino={Uri.EscapeDataString(path)}";
+        var entry = $"{IrisBotWebEndpoints.EnterPath}?ticket={Uri.EscapeDataString(ticket)}&destino={Uri.EscapeDataString(path)}";
         await ApiV1Json.WriteJsonAsync(context, 200, new ApiV1IrisBotPanelResponse(entry, ExpiresInSeconds: 60)).ConfigureAwait(false);
     }
 

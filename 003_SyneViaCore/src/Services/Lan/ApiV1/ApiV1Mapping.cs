@@ -47,7 +47,7 @@ internal static class ApiV1Mapping
             name = "SYNEVIA";
         if (name.Length > 128)
             name = name[..128];
-        return new ApiV1ServerRefDto(name, "v1");
+        return new ApiV1ServerRefDto(name, ApiV1Constants.ApiVersion);
     }
 
     /// <summary>

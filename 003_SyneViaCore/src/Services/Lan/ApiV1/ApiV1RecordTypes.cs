@@ -41,7 +41,7 @@ internal sealed record ApiV1TrashResponse(
     long UsedBytes,
     long QuotaBytes);
 
-// ─── Tier 2 mutation request DTOs ──────────────────────────────────
+// ─── Mutation request DTOs ──────────────────────────────────
 //
 // Each mutation endpoint binds a typed request body. Using named parameter types instead
 // of OpenAPI 3.1's structural-array trick keeps the schemas self-documenting and lets

@@ -184,7 +184,7 @@ internal sealed class ApiV1UploadEndpoints
     /// Builds the session DTO. The two fixed values passed after ReceivedBytes are 4 MiB and 8 MiB,
     /// and ExpiresAt is converted to UTC.
     /// </summary>
-    private ApiV1UploadDto Map(UploadSessionRecord record) => new(record.Id, record.FileName, record.Size, record.ReceivedBytes, 4 * 1024 * 1024, 8 * 1024 * 1024, record.Status, record.ExpiresAt.UtcDateTime);
+    private ApiV1UploadDto Map(UploadSessionRecord record) => new(record.Id, record.FileName, record.Size, record.ReceivedBytes, UploadSessionService.PreferredChunkBytes, UploadSessionService.MaxChunkBytes, record.Status, record.ExpiresAt.UtcDateTime);
     private ApiV1FileItem Map(SyneVia.Core.Models.StorageItem item)
     {
         // A preview is offered only for files, never for directories, and only when a thumbnail
