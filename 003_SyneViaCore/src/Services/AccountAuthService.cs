@@ -63,7 +63,7 @@ public sealed class AccountAuthService
     /// compared case-insensitively. Each value holds the count of sends and the start time of the
     /// current window. The map lives in memory per service instance.
     /// </summary>
-    private readonly Dictionary<string, (int Count, DateTimeOffset Window)> _sendWindows =
+    private readonly Dictionary<string, (int Count, DateTimeOffset WindowStart)> _sendWindows =
         new(StringComparer.OrdinalIgnoreCase);
 
     public AccountAuthService(
@@ -367,7 +367,7 @@ VALUES ($id, $username, $displayName, $passwordHash, 'user', 1, $quota, 0, 0, 0,
                     insert.Parameters.AddWithValue("$passwordHash", pending.PasswordHash);
                     // This fixed starting value is written into quota_bytes, with quota_unlimited
                     // set to 0.
-                    insert.Parameters.AddWithValue("$quota", 10737418240L);
+                    insert.Parameters.AddWithValue("$quota", UserService.DefaultQuotaBytes);
                     insert.Parameters.AddWithValue("$createdAt", now.Fmt());
                     insert.Parameters.AddWithValue("$lastLoginAt", requireApproval ? DBNull.Value : now.Fmt());
                     insert.Parameters.AddWithValue("$email", normalizedEmail);
@@ -901,7 +901,7 @@ SYNEVIA";
             var now = DateTimeOffset.UtcNow;
             // A missing key, or a window older than 15 minutes, starts a new window with a count
             // of 1. At exactly 15 minutes the old window still applies.
-            if (!_sendWindows.TryGetValue(key, out var window) || now - window.Window > SendWindow)
+            if (!_sendWindows.TryGetValue(key, out var window) || now - window.WindowStart > SendWindow)
             {
                 _sendWindows[key] = (1, now);
                 return true;
@@ -911,12 +911,12 @@ SYNEVIA";
                 // The remaining time is truncated to whole seconds. Math.Max keeps the value at
                 // least 1, so a caller never receives 0 while still blocked.
                 retryAfterSeconds = Math.Max(
-                    1, (int)(SendWindow - (now - window.Window)).TotalSeconds);
+                    1, (int)(SendWindow - (now - window.WindowStart)).TotalSeconds);
                 return false;
             }
             // The count rises while the original start time is kept, which is what makes the
             // window fixed rather than sliding.
-            _sendWindows[key] = (window.Count + 1, window.Window);
+            _sendWindows[key] = (window.Count + 1, window.WindowStart);
             return true;
         }
     }

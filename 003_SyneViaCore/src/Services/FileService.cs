@@ -468,7 +468,7 @@ public sealed class FileService
         // The catalog is touched only after the disk move succeeded, so a failed move leaves every
         // row on its old path.
         UpdatePathPrefix(user.Id, normalized, newRelative, isDirectory);
-        MoveFavorites(user.Id, normalized, newRelative);
+        MoveStoredPaths(user.Id, normalized, newRelative);
         _activity.Log(user.Id, "file.rename", $"{normalized} -> {newRelative}", remote);
         return Task.CompletedTask;
     }
@@ -534,7 +534,7 @@ public sealed class FileService
 
         var newRelative = PathGuard.ToRelative(filesRoot, targetPath);
         UpdatePathPrefix(user.Id, normalized, newRelative, isDirectory);
-        MoveFavorites(user.Id, normalized, newRelative);
+        MoveStoredPaths(user.Id, normalized, newRelative);
         _activity.Log(user.Id, "file.move", $"{normalized} -> {newRelative}", remote);
         return Task.CompletedTask;
     }
@@ -849,8 +849,8 @@ public sealed class FileService
         // The container name is the UTC time to milliseconds, an underscore and part of a new
         // GUID: "yyyyMMdd_HHmmss_fff" is 19 characters, the underscore makes 20, and the
         // 40-character cut keeps 20 of the 32 hex digits.
-        var token = $"{DateTime.UtcNow:yyyyMMdd_HHmmss_fff}_{Guid.NewGuid():N}"[..40];
-        var containerPath = Path.Combine(trashRoot, token);
+        var containerName = $"{DateTime.UtcNow:yyyyMMdd_HHmmss_fff}_{Guid.NewGuid():N}"[..40];
+        var containerPath = Path.Combine(trashRoot, containerName);
         Directory.CreateDirectory(containerPath);
         var destination = Path.Combine(containerPath, name);
         // Size is measured before the move, while the item is still at its source path.
@@ -875,7 +875,7 @@ public sealed class FileService
             Id = Guid.NewGuid(),
             Name = name,
             OriginalPath = normalized,
-            TrashPath = token + "/" + name,
+            TrashPath = containerName + "/" + name,
             IsDirectory = isDirectory,
             Size = size,
             DeletedAt = now,
@@ -1729,7 +1729,7 @@ public sealed class FileService
             // before any row is touched; otherwise 0 is returned.
             if (string.IsNullOrWhiteSpace(storageRoot)
                 || !Directory.Exists(storageRoot)
-                || !File.Exists(Path.Combine(storageRoot, ".synevia.json"))
+                || !File.Exists(Path.Combine(storageRoot, IrisPaths.MarkerFileName))
                 || !Directory.Exists(_paths.UsersRoot))
             {
                 return 0;
@@ -1819,7 +1819,7 @@ public sealed class FileService
                         """
                         INSERT INTO files(id, user_id, relative_path, name, size, category, mime_type,
                                           created_at, modified_at, deleted_at, original_path)
-                        VALUES ($id, $userId, $path, $name, $size, $category, $mime, $now, $modified, NULL, NULL)
+                        VALUES ($id, $userId, $path, $name, $size, $category, $mime, $createdAt, $modified, NULL, NULL)
                         ON CONFLICT(user_id, relative_path) DO NOTHING
                         """;
                     insert.Parameters.AddWithValue("$id", Guid.NewGuid().ToString());
@@ -1829,7 +1829,7 @@ public sealed class FileService
                     insert.Parameters.AddWithValue("$size", disk.Size);
                     insert.Parameters.AddWithValue("$category", disk.Category.ToString());
                     insert.Parameters.AddWithValue("$mime", FileClassifier.GetMimeType(relative));
-                    insert.Parameters.AddWithValue("$now", disk.Modified.Fmt());
+                    insert.Parameters.AddWithValue("$createdAt", disk.Modified.Fmt());
                     insert.Parameters.AddWithValue("$modified", disk.Modified.Fmt());
                     insert.ExecuteNonQuery();
                     changed++;
@@ -1916,7 +1916,7 @@ public sealed class FileService
     /// its own try, so a failure in one is logged and the other still runs, and the caller's
     /// finished disk and catalog change is not undone.
     /// </summary>
-    private void MoveFavorites(Guid userId, string oldPath, string newPath)
+    private void MoveStoredPaths(Guid userId, string oldPath, string newPath)
     {
         try
         {

@@ -161,8 +161,8 @@ public sealed class GuestLinkService
 
         lock (_failures)
         {
-            var current = _failures.TryGetValue(link.Id, out var failures) ? failures : (0, now);
-            _failures[link.Id] = (current.Item1 + 1, current.Item2);
+            (int Count, DateTimeOffset Since) current = _failures.TryGetValue(link.Id, out var failures) ? failures : (0, now);
+            _failures[link.Id] = (current.Count + 1, current.Since);
         }
         return GuestPasswordResult.Wrong;
     }

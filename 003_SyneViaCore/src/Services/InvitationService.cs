@@ -97,7 +97,7 @@ public sealed class InvitationService
                     NULL, NULL, NULL, NULL)
                 """;
             cmd.Parameters.AddWithValue("$id", invitation.Id.ToString());
-            cmd.Parameters.AddWithValue("$hash", HashCode(code));
+            cmd.Parameters.AddWithValue("$hash", HashInvitationCode(code));
             cmd.Parameters.AddWithValue("$createdBy", invitation.CreatedByUserId.ToString());
             cmd.Parameters.AddWithValue("$createdByUsername", invitation.CreatedByUsername);
             cmd.Parameters.AddWithValue("$createdAt", now.Fmt());
@@ -112,11 +112,10 @@ public sealed class InvitationService
             $"Invitación Android creada: {QuotaBytes / 1024 / 1024 / 1024} GB, {Lifetime.TotalDays:0} días de validez.",
             remoteAddress);
 
-        var display = FormatCode(code);
         return new InvitationCreated
         {
             Invitation = invitation,
-            Code       = display,
+            Code       = FormatCode(code),
             QrPayload  = BuildQrPayload(code)
         };
     }
@@ -239,7 +238,7 @@ public sealed class InvitationService
             {
                 // Hashing the normalized code exactly as Create hashed the generated one lets the
                 // lookup find the original row.
-                var candidate = FindByHash(conn, tx, HashCode(normalizedCode));
+                var candidate = FindByHash(conn, tx, HashInvitationCode(normalizedCode));
                 if (candidate is null || candidate.UsedAt is not null || candidate.RevokedAt is not null || candidate.ExpiresAt <= now)
                 {
                     tx.Rollback();
@@ -451,7 +450,7 @@ public sealed class InvitationService
     /// The hash is deterministic, so the same normalized code always produces the same 64 lowercase
     /// hex characters, which is what lets FindByHash match a typed code to its stored row.
     /// </summary>
-    private static string HashCode(string normalizedCode)
+    private static string HashInvitationCode(string normalizedCode)
         => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
             System.Text.Encoding.UTF8.GetBytes(normalizedCode))).ToLowerInvariant();
 }
