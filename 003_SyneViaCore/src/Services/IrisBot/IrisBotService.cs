@@ -500,7 +500,7 @@ public sealed class IrisBotService
             // A migration is pending only while the bundled copy is in use and its home has no
             // data folder yet; once data exists this returns null, which limits the migration to a
             // single run.
-            if (!UsesBundled || HomeDirectory is not { } homeLocal || Directory.Exists(Path.Combine(homeLocal, "data")))
+            if (!UsesBundled || HomeDirectory is not { } home || Directory.Exists(Path.Combine(home, "data")))
             {
                 return null;
             }

@@ -27,9 +27,9 @@ public sealed class ValnenoStoryService(Data.Database database, ValnenoService v
     private const int ContextTokens = 16_384;
 
     // Una sola historia a la vez en toda la máquina.
-    private static CancellationTokenSource? _running;
+    private static CancellationTokenSource? _runningCancellation;
     /// <summary>
-    /// Read through RunningStoryId; it is set and cleared together with _running under Sync.
+    /// Read through RunningStoryId; it is set and cleared together with _runningCancellation under Sync.
     /// </summary>
     private static long? _runningStoryId;
     /// <summary>
@@ -439,11 +439,11 @@ public sealed class ValnenoStoryService(Data.Database database, ValnenoService v
         lock (Sync) {
             // The check and the claim happen under one lock, so two concurrent calls can't both
             // start a job.
-            if (_running is not null) {
+            if (_runningCancellation is not null) {
                 return false; // ya hay una historia en curso
             }
             cts = new CancellationTokenSource();
-            _running = cts;
+            _runningCancellation = cts;
             _runningStoryId = storyId;
         }
         // Marked processing before the task starts, so a listener that reads the row right after
@@ -477,7 +477,7 @@ public sealed class ValnenoStoryService(Data.Database database, ValnenoService v
                 // Cleared under the same lock as in Start, so a new job can start once this one's
                 // row has its final status.
                 lock (Sync) {
-                    _running = null;
+                    _runningCancellation = null;
                     _runningStoryId = null;
                 }
                 // Disposed only after the fields are cleared, so a later Pause no longer reaches
@@ -497,7 +497,7 @@ public sealed class ValnenoStoryService(Data.Database database, ValnenoService v
     public void Pause() {
         lock (Sync) {
             try {
-                _running?.Cancel();
+                _runningCancellation?.Cancel();
             } catch (ObjectDisposedException) {
                 // El trabajo terminó justo ahora, pausarlo ya no hace falta.
             }
@@ -578,8 +578,7 @@ public sealed class ValnenoStoryService(Data.Database database, ValnenoService v
         // The story itself is not saved part by part. A pause from here on reruns only this last
         // call, because the chunk and month rows are already stored.
         var months = MonthSummaries(storyId);
-        var lines = months.Select(m => $"{MonthName(m.Period)}: {m.Summary}").ToList();
-        string monthsText = string.Join("\n\n", lines);
+        string monthsText = string.Join("\n\n", months.Select(m => $"{MonthName(m.Period)}: {m.Summary}"));
         const int maxChars = 45_000; // cabe en el contexto con la historia y lo que salga
         // When the joined text is over the limit, non-detailed months whose summary is longer than
         // 500 characters are cut to 500 plus an ellipsis; detailed months stay whole. The length

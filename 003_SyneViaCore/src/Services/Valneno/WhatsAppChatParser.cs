@@ -12,7 +12,7 @@ namespace SyneVia.Core.Services.Valneno;
 public static partial class WhatsAppChatParser
 {
     [GeneratedRegex(@"^\u200e?\[?(\d{1,4})[/.-](\d{1,2})[/.-](\d{1,4}),?\s+(\d{1,2}):(\d{2})(?::(\d{2}))?\s*([aApP]\.?\s?[mM]\.?)?\]?\s*(?:-\s)?([^:]+?):\s(.*)$")]
-    private static partial Regex Line();
+    private static partial Regex ChatLineRegex();
 
     public static List<ChatEntry> ParseFiles(IEnumerable<string> paths)
     {
@@ -41,10 +41,10 @@ public static partial class WhatsAppChatParser
         var entries = new List<ChatEntry>();
         foreach (var raw in text.Replace("\r", string.Empty).Split('\n'))
         {
-            var m = Line().Match(raw);
+            var m = ChatLineRegex().Match(raw);
             if (m.Success && ToDate(m) is DateTime at)
             {
-                entries.Add(new ChatEntry(at, m.Groups[8].Value.Trim().Trim('\u200e', '\u202a', '\u202c'), Media(m.Groups[9].Value.Trim())));
+                entries.Add(new ChatEntry(at, m.Groups[8].Value.Trim().Trim('\u200e', '\u202a', '\u202c'), MediaPlaceholder(m.Groups[9].Value.Trim())));
             }
             else if (entries.Count > 0 && raw.Length > 0)
             {
@@ -55,7 +55,7 @@ public static partial class WhatsAppChatParser
     }
 
     /// <summary>Senders with their message counts, most active first.</summary>
-    public static IEnumerable<(string, int)> Senders(IEnumerable<ChatEntry> entries) =>
+    public static IEnumerable<(string Sender, int Count)> Senders(IEnumerable<ChatEntry> entries) =>
         entries.GroupBy(e => e.Sender).Select(g => (g.Key, g.Count())).OrderByDescending(s => s.Item2);
 
     /// <summary>Day first unless the first number is a year or cannot be a day's month partner.</summary>
@@ -76,7 +76,7 @@ public static partial class WhatsAppChatParser
         catch (ArgumentOutOfRangeException) { return null; }
     }
 
-    private static string Media(string text)
+    private static string MediaPlaceholder(string text)
     {
         var lower = text.ToLowerInvariant();
         if (!lower.Contains("omitid") && !lower.Contains("omitted")) return text;

@@ -133,11 +133,10 @@ internal sealed class ApiV1ValnenoEndpoints
         var principal = await ApiV1Auth.RequireFilesAsync(context, _sessions).ConfigureAwait(false);
         var request = ApiV1Json.ReadJson<ApiV1ValnenoStoryPreviewRequest>(context);
         var entries = await ReadChatAsync(principal.User.Id, request.Paths).ConfigureAwait(false);
-        // Lists at most the first 12 senders the parser yields, as name and count pairs taken from
-        // the tuple's two items.
+        // Lists at most the first 12 senders the parser yields, as name and count pairs.
         var senders = WhatsAppChatParser.Senders(entries)
             .Take(12)
-            .Select(s => new ApiV1ValnenoSenderDto(s.Item1, s.Item2))
+            .Select(s => new ApiV1ValnenoSenderDto(s.Sender, s.Count))
             .ToList();
         // FirstAt and LastAt come from the first and last entries in the concatenated file order,
         // so they are the chronological bounds only if the files were sent in order.
