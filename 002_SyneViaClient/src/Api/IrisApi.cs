@@ -51,7 +51,7 @@ public sealed class IrisApi : IDisposable
     /// Web defaults give camelCase names and case-insensitive reading, used for request bodies,
     /// responses and error bodies alike.
     /// </summary>
-    public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    public static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
     private readonly HttpClient _http;
     private readonly SemaphoreSlim _refreshGate = new(1, 1);
@@ -224,7 +224,7 @@ public sealed class IrisApi : IDisposable
     {
         using HttpResponseMessage response = await SendRawAsync(() => CreateJson(method, path, body), ct,
             authenticated, HttpCompletionOption.ResponseContentRead);
-        T? value = await response.Content.ReadFromJsonAsync<T>(Json, ct);
+        T? value = await response.Content.ReadFromJsonAsync<T>(JsonOptions, ct);
         return value ?? throw new IrisApiException((int)response.StatusCode, "empty", "El servidor no respondió nada.");
     }
 
@@ -292,7 +292,7 @@ public sealed class IrisApi : IDisposable
     private HttpRequestMessage CreateJson(HttpMethod method, string path, object? body)
     {
         HttpRequestMessage request = new(method, path);
-        if (body != null) request.Content = JsonContent.Create(body, body.GetType(), options: Json);
+        if (body != null) request.Content = JsonContent.Create(body, body.GetType(), options: JsonOptions);
         return request;
     }
 
@@ -300,7 +300,7 @@ public sealed class IrisApi : IDisposable
     /// Escapes a value for a URL path or query; null becomes empty, and "a b/c" becomes
     /// "a%20b%2Fc".
     /// </summary>
-    public static string Q(string? value) => Uri.EscapeDataString(value ?? string.Empty);
+    public static string Escape(string? value) => Uri.EscapeDataString(value ?? string.Empty);
 
     private static async Task<IrisApiException> ReadErrorAsync(HttpResponseMessage response, CancellationToken ct)
     {
@@ -312,7 +312,7 @@ public sealed class IrisApi : IDisposable
         {
             // The envelope is used only when its error text isn't blank. Otherwise, or when the
             // body isn't JSON, a message chosen by status is used, with a code like "http_500".
-            ErrorEnvelope? envelope = await response.Content.ReadFromJsonAsync<ErrorEnvelope>(Json, ct);
+            ErrorEnvelope? envelope = await response.Content.ReadFromJsonAsync<ErrorEnvelope>(JsonOptions, ct);
             if (envelope != null && !string.IsNullOrWhiteSpace(envelope.Error))
                 return new IrisApiException(status, envelope.Code, envelope.Error!, envelope.RetryAfterSeconds ?? retry);
         }

@@ -1,6 +1,6 @@
 /*
  * One method per call of the core's LAN API v1 that the pages use, on top of IrisApi: the route,
- * its query or JSON body, and the response record. Paths in queries are escaped with IrisApi.Q.
+ * its query or JSON body, and the response record. Paths in queries are escaped with IrisApi.Escape.
  */
 using System.IO;
 using System.Net.Http;
@@ -13,12 +13,12 @@ public static class IrisEndpoints
 
     public static Task<FileListResponse> ListAsync(IrisApi api, string path, string? category = null, string? search = null,
         string sort = "name", bool desc = false, int offset = 0, int limit = 100, CancellationToken ct = default)
-        => api.GetAsync<FileListResponse>($"/api/v1/files?path={IrisApi.Q(path)}&category={IrisApi.Q(category)}&search={IrisApi.Q(search)}" +
-            $"&sort={IrisApi.Q(sort)}&direction={(desc ? "desc" : "asc")}&offset={offset}&limit={limit}", ct);
+        => api.GetAsync<FileListResponse>($"/api/v1/files?path={IrisApi.Escape(path)}&category={IrisApi.Escape(category)}&search={IrisApi.Escape(search)}" +
+            $"&sort={IrisApi.Escape(sort)}&direction={(desc ? "desc" : "asc")}&offset={offset}&limit={limit}", ct);
 
     public static Task<SummaryResponse> SummaryAsync(IrisApi api) => api.GetAsync<SummaryResponse>("/api/v1/summary");
 
-    public static Task<FileDetails> DetailsAsync(IrisApi api, string path) => api.GetAsync<FileDetails>("/api/v1/files/details?path=" + IrisApi.Q(path));
+    public static Task<FileDetails> DetailsAsync(IrisApi api, string path) => api.GetAsync<FileDetails>("/api/v1/files/details?path=" + IrisApi.Escape(path));
 
     public static Task CreateFolderAsync(IrisApi api, string parent, string name, CancellationToken ct = default)
         => api.SendAsync(HttpMethod.Post, "/api/v1/folders", new { path = parent, name }, ct);
@@ -31,7 +31,7 @@ public static class IrisEndpoints
 
     /// <summary>Mueve a la papelera.</summary>
     public static Task TrashFileAsync(IrisApi api, string path)
-        => api.SendAsync(HttpMethod.Delete, "/api/v1/files?path=" + IrisApi.Q(path), null, default);
+        => api.SendAsync(HttpMethod.Delete, "/api/v1/files?path=" + IrisApi.Escape(path), null, default);
 
     /// <summary>
     /// Streams the file (or a shared file) to a side file and renames it when complete, reporting
@@ -40,8 +40,8 @@ public static class IrisEndpoints
     public static async Task DownloadAsync(IrisApi api, string path, string target, IProgress<long>? progress, CancellationToken ct, Guid? shareId = null)
     {
         var route = shareId is { } id
-            ? $"/api/v1/shares/{id}/content?path={IrisApi.Q(path)}"
-            : "/api/v1/files/content?path=" + IrisApi.Q(path);
+            ? $"/api/v1/shares/{id}/content?path={IrisApi.Escape(path)}"
+            : "/api/v1/files/content?path=" + IrisApi.Escape(path);
         using var response = await api.SendRawAsync(() => new HttpRequestMessage(HttpMethod.Get, route), ct,
             completion: HttpCompletionOption.ResponseHeadersRead);
         var folder = Path.GetDirectoryName(target);
@@ -83,7 +83,7 @@ public static class IrisEndpoints
         => api.SendAsync(HttpMethod.Post, "/api/v1/favorites", new { path, favorite }, default);
 
     public static Task<FileListResponse> GalleryAsync(IrisApi api, string kind, int offset, int limit)
-        => api.GetAsync<FileListResponse>($"/api/v1/gallery?kind={IrisApi.Q(kind)}&offset={offset}&limit={limit}");
+        => api.GetAsync<FileListResponse>($"/api/v1/gallery?kind={IrisApi.Escape(kind)}&offset={offset}&limit={limit}");
 
     public static Task<CleanupResponse> CleanupAsync(IrisApi api) => api.GetAsync<CleanupResponse>("/api/v1/cleanup");
 
@@ -116,7 +116,7 @@ public static class IrisEndpoints
     public static Task RemoveShareAsync(IrisApi api, Guid id) => api.SendAsync(HttpMethod.Delete, $"/api/v1/shares/{id}", null, default);
 
     public static Task<FileListResponse> ShareFilesAsync(IrisApi api, Guid id, string path)
-        => api.GetAsync<FileListResponse>($"/api/v1/shares/{id}/files?path={IrisApi.Q(path)}");
+        => api.GetAsync<FileListResponse>($"/api/v1/shares/{id}/files?path={IrisApi.Escape(path)}");
 
     // Música
 

@@ -3,7 +3,7 @@
  * dependency property. Each change of Mood runs ApplyMood, which shows or hides the open or closed
  * eyes, brows, mouth shapes and symbols, shifts the eyes, and calls UpdateMotion. UpdateMotion
  * runs the floating animation and the random blink timer only while the control is loaded and the
- * mood is not "dormido", and stops both otherwise. The _moving flag keeps Start from running
+ * mood is not "dormido", and stops both otherwise. The _moving flag keeps StartMotion from running
  * twice, and each blink stops the timer before scheduling the next random interval.
  */
 using System;
@@ -51,7 +51,7 @@ public sealed class ValnenoFace : UserControl
     private readonly DispatcherTimer _blinkTimer;
     private readonly Random _random;
     /// <summary>
-    /// _loaded mirrors Loaded/Unloaded; _moving records that Start has run, so UpdateMotion does
+    /// _loaded mirrors Loaded/Unloaded; _moving records that StartMotion has run, so UpdateMotion does
     /// not restart the float animation or reschedule the timer while already moving.
     /// </summary>
     private bool _loaded, _moving;
@@ -174,7 +174,7 @@ public sealed class ValnenoFace : UserControl
         // "dormido" halts motion even while loaded; any other mood restarts it.
         if (_loaded && Mood != "dormido")
         {
-            if (!_moving) Start();
+            if (!_moving) StartMotion();
         }
         else
         {
@@ -187,7 +187,7 @@ public sealed class ValnenoFace : UserControl
         }
     }
 
-    private void Start()
+    private void StartMotion()
     {
         _moving = true;
         // Moves from -5 to 5 over 2.4 s and back, a 4.8 s bob with smoothed turns.

@@ -30,7 +30,7 @@ public sealed class AudioPlayerService
 	/// Artwork tasks keyed by "path|size", ignoring case, so repeated requests for the same cover
 	/// share one fetch; entries are only ever added here.
 	/// </summary>
-	private readonly Dictionary<string, Task<ImageSource?>> _thumbs = new(StringComparer.OrdinalIgnoreCase);
+	private readonly Dictionary<string, Task<ImageSource?>> _artworkTasks = new(StringComparer.OrdinalIgnoreCase);
 	private readonly DispatcherTimer _volumeSaveTimer;
 	/// <summary>
 	/// The library load, pending or done, keyed by file path; null means TagsFor loads it again on
@@ -324,7 +324,7 @@ public sealed class AudioPlayerService
 			// Looked up by path, ignoring case; a track the library doesn't know yields null.
 			if (!tracks.TryGetValue(item.Path, out var track)) return null;
 			return new AudioTags(
-				Empty(track.Title), Empty(track.Artist), Empty(track.Album),
+				NullIfBlank(track.Title), NullIfBlank(track.Artist), NullIfBlank(track.Album),
 				track.DurationMs > 0 ? TimeSpan.FromMilliseconds(track.DurationMs) : null);
 		}
 		catch
@@ -338,10 +338,10 @@ public sealed class AudioPlayerService
 	public Task<ImageSource?> ArtworkFor(FileItem item, int size)
 	{
 		var key = item.Path + "|" + size;
-		if (!_thumbs.TryGetValue(key, out var task))
+		if (!_artworkTasks.TryGetValue(key, out var task))
 		{
 			task = _thumbnails.GetAsync(item, size);
-			_thumbs[key] = task;
+			_artworkTasks[key] = task;
 		}
 		return task;
 	}
@@ -447,7 +447,7 @@ public sealed class AudioPlayerService
 		});
 	}
 
-	private static string? Empty(string? value) => string.IsNullOrWhiteSpace(value) ? null : value;
+	private static string? NullIfBlank(string? value) => string.IsNullOrWhiteSpace(value) ? null : value;
 
 	private static bool SamePath(FileItem a, FileItem b) => string.Equals(a.Path, b.Path, StringComparison.OrdinalIgnoreCase);
 

@@ -34,7 +34,7 @@ public sealed class FolderBackupService : IDisposable
     /// <summary>
     /// Stops itself on its first tick, so it fires once per service.
     /// </summary>
-    private readonly DispatcherTimer _first = new() { Interval = TimeSpan.FromMinutes(2) };
+    private readonly DispatcherTimer _firstRunTimer = new() { Interval = TimeSpan.FromMinutes(2) };
     private bool _running;
 
     public FolderBackupService(IrisApi api, Guid serverId, TransferManager transfers)
@@ -48,11 +48,11 @@ public sealed class FolderBackupService : IDisposable
         // is not queued.
         _timer.Tick += async (_, _) => await RunAllAsync();
         _timer.Start();
-        _first.Tick += async (_, _) => { _first.Stop(); await RunAllAsync(); };
+        _firstRunTimer.Tick += async (_, _) => { _firstRunTimer.Stop(); await RunAllAsync(); };
         // Rules are checked only here; a rule enabled later waits for the repeating timer.
         if (Rules.Any(r => r.Enabled))
         {
-            _first.Start(); // Arranque, cuando ya hay red
+            _firstRunTimer.Start(); // Arranque, cuando ya hay red
         }
     }
 
@@ -161,14 +161,14 @@ public sealed class FolderBackupService : IDisposable
             }
 
             var failed = 0;
-            foreach (var pair in pending)
+            foreach (var upload in pending)
             {
                 // Only Done or Skipped record the new stamp; failed files keep their old stamp, or
                 // none, and are retried on the next pass.
-                var final = await pair.Item.Finished;
+                var final = await upload.Item.Finished;
                 if (final is TransferState.Done or TransferState.AlreadyThere)
                 {
-                    state[pair.Relative] = pair.Stamp;
+                    state[upload.Relative] = upload.Stamp;
                 }
                 else
                 {
@@ -263,7 +263,7 @@ public sealed class FolderBackupService : IDisposable
     /// </summary>
     public void Dispose()
     {
-        _first.Stop();
+        _firstRunTimer.Stop();
         _timer.Stop();
     }
 }
