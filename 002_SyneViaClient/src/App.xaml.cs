@@ -35,7 +35,7 @@ public partial class App : Application
     /// Held by the first copy until OnExit; a copy that finds another already running disposes it
     /// and sets it to null.
     /// </summary>
-    private System.Threading.Mutex? _instance;
+    private System.Threading.Mutex? _singleInstanceMutex;
     private System.Threading.EventWaitHandle? _showSignal;
     /// <summary>La sesión de la cuenta con la que se trabaja ahora (null si no hay).</summary>
     private ClientSession? _session;
@@ -76,7 +76,7 @@ public partial class App : Application
         var inicio = HasFlag(e.Args, "--inicio");
 
         // Una sola copia. Lanzarla otra vez a mano pide que se muestre la que ya hay; al arrancar con el sistema no se hace nada más.
-        _instance = new System.Threading.Mutex(true, InstanceName, out var created);
+        _singleInstanceMutex = new System.Threading.Mutex(true, InstanceName, out var created);
         // With initiallyOwned true, the first copy holds the mutex from here; created is false
         // when another process already has the name.
         if (!created)
@@ -94,8 +94,8 @@ public partial class App : Application
             }
             // This copy never owned the mutex, so it only drops the handle and shuts down before
             // any window or tray exists.
-            _instance.Dispose();
-            _instance = null;
+            _singleInstanceMutex.Dispose();
+            _singleInstanceMutex = null;
             Shutdown();
             return;
         }
@@ -346,7 +346,7 @@ public partial class App : Application
     {
         // Covers shutdowns that did not go through Quit; after Quit, _tray is already null.
         _tray?.Dispose();
-        _instance?.Dispose();
+        _singleInstanceMutex?.Dispose();
         base.OnExit(e);
     }
 }

@@ -39,7 +39,7 @@ public sealed class QrScanDialog : Window
     /// Holds 1 while OnFrameArrived is copying a frame and 0 otherwise; it is always changed
     /// through Interlocked because frames arrive off the UI thread.
     /// </summary>
-    private int _busy;
+    private int _copyingFrame;
     /// <summary>
     /// Holds 1 while a background decode is running, so slow decodes skip frames instead of piling
     /// up.
@@ -219,7 +219,7 @@ public sealed class QrScanDialog : Window
     {
         // Drops any frame that arrives while the previous one is still being copied. The flag is
         // released right after the copy, because decoding goes on elsewhere.
-        if (Interlocked.Exchange(ref _busy, 1) == 1) return;
+        if (Interlocked.Exchange(ref _copyingFrame, 1) == 1) return;
         try
         {
             using var holder = sender.TryAcquireLatestFrame();
@@ -244,7 +244,7 @@ public sealed class QrScanDialog : Window
             Decode(pixels, width, height);
         }
         catch { }
-        finally { Interlocked.Exchange(ref _busy, 0); }
+        finally { Interlocked.Exchange(ref _copyingFrame, 0); }
     }
 
     private void Show(byte[] pixels, int width, int height)

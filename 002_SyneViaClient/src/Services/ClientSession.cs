@@ -58,7 +58,7 @@ public sealed class ClientSession : IDisposable
 	public FolderBackupService Backups { get; }
 
 	/// <summary>Donde se guardan las copias locales de los archivos abiertos.</summary>
-	public string OpenFolder
+	public string OpenedFilesFolder
 	{
 		get
 		{
@@ -84,7 +84,7 @@ public sealed class ClientSession : IDisposable
 	/// through different shares gets separate copies.
 	/// </summary>
 	public string LocalCopyPath(FileItem item, Guid? shareId = null) =>
-		Path.Combine(OpenFolder, (shareId?.ToString("N")[..8] ?? "") +
+		Path.Combine(OpenedFilesFolder, (shareId?.ToString("N")[..8] ?? "") +
 			Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(item.Path)))[..12], item.Name);
 
 	/// <summary>

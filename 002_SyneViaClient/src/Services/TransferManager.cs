@@ -36,11 +36,11 @@ public sealed class TransferItem : INotifyPropertyChanged
     public string Name => Path.GetFileName(IsUpload ? LocalPath : RemotePath);
     public DateTime CreatedAt { get; } = DateTime.UtcNow;
     public long Size { get; private set; }
-    public long Done { get; private set; }
+    public long DoneBytes { get; private set; }
     public double BytesPerSecond { get; private set; }
     public TransferState State { get; private set; }
     public string? Error { get; private set; }
-    public double Percent => Size > 0 ? Math.Min(100, Done * 100.0 / Size) : 0;
+    public double Percent => Size > 0 ? Math.Min(100, DoneBytes * 100.0 / Size) : 0;
     public bool IsActive => State is TransferState.Waiting or TransferState.Running;
     public bool CanRetry => State is TransferState.Failed or TransferState.Canceled;
 
@@ -62,10 +62,10 @@ public sealed class TransferItem : INotifyPropertyChanged
 
     internal void Report(long done, double bytesPerSecond, long? size = null)
     {
-        Done = done;
+        DoneBytes = done;
         BytesPerSecond = bytesPerSecond;
         if (size is { } s) Size = s;
-        Changed(nameof(Done));
+        Changed(nameof(DoneBytes));
     }
 
     /// <summary>Deja el elemento listo para volver a la cola.</summary>
@@ -73,7 +73,7 @@ public sealed class TransferItem : INotifyPropertyChanged
     {
         Cancellation = new CancellationTokenSource();
         _finished = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        Done = 0;
+        DoneBytes = 0;
         BytesPerSecond = 0;
         SetState(TransferState.Waiting);
     }

@@ -179,7 +179,7 @@ public partial class SettingsView : UserControl
 
     private async Task LoadCacheSizesAsync()
     {
-        var opened = _session.OpenFolder;
+        var opened = _session.OpenedFilesFolder;
         // The session's open folder is read here on the UI thread, and the three sizes are
         // measured together on a thread-pool task so the recursive disk walk does not freeze the
         // page.
@@ -326,7 +326,7 @@ public partial class SettingsView : UserControl
                 + "Lo que esté en uso ahora se queda. Tus archivos del núcleo no se tocan.",
                 "Vaciar", danger: false)) return;
 
-        var opened = _session.OpenFolder;
+        var opened = _session.OpenedFilesFolder;
         var freed = await Task.Run(() =>
         {
             // "before" covers only the music and opened-file caches, because ClearAll reports the

@@ -91,8 +91,8 @@ public sealed class TransferItemViewModel : INotifyPropertyChanged, IDisposable
     /// for example 40 → "40" and 42.5 → "42.5".
     /// </summary>
     public string ProgressText => Item.Size > 0
-        ? $"{Ui.FormatBytes(Item.Done)} de {Ui.FormatBytes(Item.Size)} · {Item.Percent:0.#}%"
-        : Ui.FormatBytes(Item.Done) + " transferidos";
+        ? $"{Ui.FormatBytes(Item.DoneBytes)} de {Ui.FormatBytes(Item.Size)} · {Item.Percent:0.#}%"
+        : Ui.FormatBytes(Item.DoneBytes) + " transferidos";
     public string SpeedText => Item.State switch
     {
         TransferState.Running => Ui.FormatSpeed(Item.BytesPerSecond),
