@@ -69,10 +69,9 @@ public partial class IntroOverlay : UserControl
         ScaleLogo(16, 560, new PowerEase { Power = 4, EasingMode = EasingMode.EaseIn });
         Animate(Logo, UIElement.OpacityProperty, 0, 340, null);
         var easeInOut = new CubicEase { EasingMode = EasingMode.EaseInOut };
-        var expand = Task.WhenAll(
+        await Task.WhenAll(
             Animate(_hole, EllipseGeometry.RadiusXProperty, diagonal, 620, easeInOut),
             Animate(_hole, EllipseGeometry.RadiusYProperty, diagonal, 620, easeInOut));
-        await expand;
 
         Visibility = Visibility.Collapsed;
         // Clearing the clip lets a later Layout build a new veil when the overlay is shown again.

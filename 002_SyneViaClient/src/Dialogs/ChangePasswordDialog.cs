@@ -9,6 +9,7 @@ using System.Windows;
 using System.Windows.Controls;
 using SyneVia.Client.Api;
 using SyneVia.Client.Services;
+using SyneVia.Core.Security;
 
 namespace SyneVia.Client.Dialogs
 {
@@ -61,7 +62,7 @@ namespace SyneVia.Client.Dialogs
             }
             // The length counts characters, so a nine-character password such as 'abcdefghi' is
             // rejected here.
-            if (next.Length < 10)
+            if (next.Length < PasswordPolicy.MinLength)
             {
                 ErrorText.Text = "La nueva contraseña debe tener al menos 10 caracteres.";
                 NewPasswordBox.Focus();

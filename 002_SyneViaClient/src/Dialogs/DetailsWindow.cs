@@ -208,14 +208,13 @@ namespace SyneVia.Client.Dialogs
                 Style = (Style)FindResource("SectionTitleText"),
                 Margin = new Thickness(0, 0, 0, 8),
             });
-            var border = new Border
+            return new Border
             {
                 Style = (Style)FindResource("CardBorder"),
                 Padding = new Thickness(18, 14, 18, 14),
                 Margin = new Thickness(0, 0, 0, 12),
                 Child = stack,
             };
-            return border;
         }
 
         private Grid Row(string label, FrameworkElement value)

@@ -150,14 +150,12 @@ public partial class MoveDialog : Window
         };
         // Cancelling, or entering only whitespace, creates nothing.
         if (dialog.ShowDialog() != true || string.IsNullOrWhiteSpace(dialog.Value)) return;
-        var parent = _currentPath;
-        var value = dialog.Value;
         try
         {
             ErrorText.Text = "Creando carpeta…";
             // The folder is created inside the folder shown; the reload then clears this status
             // text and lists the new folder.
-            await IrisEndpoints.CreateFolderAsync(_session.Api, parent, value.Trim(), default);
+            await IrisEndpoints.CreateFolderAsync(_session.Api, _currentPath, dialog.Value.Trim(), default);
             await LoadFolderAsync(_currentPath);
         }
         catch (Exception ex)
