@@ -12,6 +12,7 @@ using System.Windows;
 using SyneVia.Client.Api;
 using SyneVia.Client.Services;
 using SyneVia.Client.Views;
+using SyneVia.Core.Installation;
 
 namespace SyneVia.Client;
 
@@ -57,7 +58,7 @@ public partial class App : Application
         SyneVia.App.Services.AppIcon.Initialize("cliente");
 
         // Aplicar una actualización va antes de cualquier otra cosa.
-        if (HasFlag(e.Args, "--aplicar-actualizacion"))
+        if (HasFlag(e.Args, ClientInstall.ApplyUpdateFlag))
         {
             // Both maintenance modes return before the mutex is taken, so they run even while
             // another copy holds it, and their result becomes the process exit code.
@@ -65,7 +66,7 @@ public partial class App : Application
             return;
         }
 
-        if (HasFlag(e.Args, "--desinstalar"))
+        if (HasFlag(e.Args, ClientInstall.UninstallFlag))
         {
             Shutdown(ClientUninstaller.Run());
             return;
@@ -73,7 +74,7 @@ public partial class App : Application
 
         // Marks a launch at system start: a second copy then stays silent, and the first copy
         // signs in in the background instead of showing a window.
-        var inicio = HasFlag(e.Args, "--inicio");
+        var inicio = HasFlag(e.Args, ClientInstall.AutostartFlag);
 
         // Una sola copia. Lanzarla otra vez a mano pide que se muestre la que ya hay; al arrancar con el sistema no se hace nada más.
         _singleInstanceMutex = new System.Threading.Mutex(true, InstanceName, out var created);

@@ -59,7 +59,7 @@ public static class ClientUninstaller
 		// only starts the same way.
 		var folder = Path.GetFullPath(ClientInstall.AppDirectory).TrimEnd('\\') + '\\';
 		var others = new List<Process>();
-		foreach (var process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension("SyneVia.Client.exe")))
+		foreach (var process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(ClientInstall.ExecutableName)))
 		{
 			string? path = null;
 			try { path = process.MainModule?.FileName; }
@@ -75,7 +75,7 @@ public static class ClientUninstaller
 			{
 				// Sets the per-process close event in the local session, if that process created
 				// one.
-				var name = "Local\\SyneVia.Client.Close." + process.Id;
+				var name = App.CloseEventPrefix + process.Id;
 				if (EventWaitHandle.TryOpenExisting(name, out var closing))
 					using (closing) closing.Set();
 			}

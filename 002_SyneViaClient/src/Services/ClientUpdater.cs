@@ -153,7 +153,7 @@ public static partial class ClientUpdater
 
             // A random suffix of 8 hex characters gives each attempt its own folder matching the
             // App.nuevo-* pattern that StartupMaintenance sweeps.
-            var staging = Path.Combine(root, "App.nuevo-" + Guid.NewGuid().ToString("N")[..8]);
+            var staging = Path.Combine(root, ClientInstall.StagingPrefix + Guid.NewGuid().ToString("N")[..8]);
             try
             {
                 // Extraction runs on the thread pool, off the calling thread; the token can only
@@ -161,7 +161,7 @@ public static partial class ClientUpdater
                 await Task.Run(() => Extract(zip, staging), ct);
                 // StartApply launches this executable from the staging folder, so a package
                 // without it is discarded.
-                if (!File.Exists(Path.Combine(staging, "SyneVia.Client.exe")))
+                if (!File.Exists(Path.Combine(staging, ClientInstall.ExecutableName)))
                 {
                     throw new InvalidDataException("La actualización no trae SYNEVIA para PC.");
                 }
@@ -229,9 +229,9 @@ public static partial class ClientUpdater
         // The --aplicar-actualizacion <pid> pair is exactly what ApplyFromStaging looks for. The
         // working directory is the staging folder, so the new process's current directory does not
         // lie inside the folder it will move.
-        var exe = Path.Combine(staging, "SyneVia.Client.exe");
+        var exe = Path.Combine(staging, ClientInstall.ExecutableName);
         var startInfo = new ProcessStartInfo(exe,
-            $"--aplicar-actualizacion {Environment.ProcessId}")
+            $"{ClientInstall.ApplyUpdateFlag} {Environment.ProcessId}")
         {
             UseShellExecute = false,
             WorkingDirectory = staging,
@@ -291,7 +291,7 @@ public static partial class ClientUpdater
         }
 
         var index = Array.FindIndex(args,
-            a => string.Equals(a, "--aplicar-actualizacion", StringComparison.OrdinalIgnoreCase));
+            a => string.Equals(a, ClientInstall.ApplyUpdateFlag, StringComparison.OrdinalIgnoreCase));
         // Without a valid pid argument it goes on at once; with one it waits up to 90 s for the
         // old process and continues even if that process has not exited.
         if (index >= 0 && index + 1 < args.Length && int.TryParse(args[index + 1], out var pid))
@@ -302,7 +302,7 @@ public static partial class ClientUpdater
         var appDir = ClientInstall.AppDirectory;
         // The installed folder is moved aside rather than deleted, so it can be moved back if
         // copying fails.
-        var backup = Path.Combine(ClientInstall.Root, "App.anterior-" + Guid.NewGuid().ToString("N")[..8]);
+        var backup = Path.Combine(ClientInstall.Root, ClientInstall.PreviousPrefix + Guid.NewGuid().ToString("N")[..8]);
         try
         {
             if (Directory.Exists(appDir))
@@ -342,7 +342,7 @@ public static partial class ClientUpdater
 
         // The relaunched copy gets this process id so it can wait for this staging process to exit
         // before deleting its folder.
-        Launch(ClientInstall.Executable, $"--actualizado {Environment.ProcessId}");
+        Launch(ClientInstall.Executable, $"{ClientInstall.UpdatedFlag} {Environment.ProcessId}");
         return 0;
     }
 
@@ -371,7 +371,7 @@ public static partial class ClientUpdater
 
         int? updaterPid = null;
         var index = Array.FindIndex(args,
-            a => string.Equals(a, "--actualizado", StringComparison.OrdinalIgnoreCase));
+            a => string.Equals(a, ClientInstall.UpdatedFlag, StringComparison.OrdinalIgnoreCase));
         if (index >= 0 && index + 1 < args.Length && int.TryParse(args[index + 1], out var pid))
         {
             updaterPid = pid;
@@ -396,8 +396,8 @@ public static partial class ClientUpdater
                 // The leftover list is enumerated again on each pass, so folders deleted on an
                 // earlier pass are not counted again.
                 var leftovers = Directory.Exists(root)
-                    ? Directory.EnumerateDirectories(root, "App.anterior-*")
-                        .Concat(Directory.EnumerateDirectories(root, "App.nuevo-*")).ToList()
+                    ? Directory.EnumerateDirectories(root, ClientInstall.PreviousPrefix + "*")
+                        .Concat(Directory.EnumerateDirectories(root, ClientInstall.StagingPrefix + "*")).ToList()
                     : [];
                 foreach (var dir in leftovers)
                 {
