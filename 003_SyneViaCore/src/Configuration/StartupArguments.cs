@@ -78,7 +78,7 @@ public static class StartupArguments
     {
         // Escapes XML special characters so that paths and user names containing &, < or quotes
         // stay valid inside the elements.
-        static string X(string value) => System.Security.SecurityElement.Escape(value) ?? string.Empty;
+        static string EscapeXml(string value) => System.Security.SecurityElement.Escape(value) ?? string.Empty;
         if (string.IsNullOrWhiteSpace(executable)) throw new ArgumentException("Falta el ejecutable.", nameof(executable));
         if (string.IsNullOrWhiteSpace(userId)) throw new ArgumentException("Falta el usuario.", nameof(userId));
 
@@ -99,13 +99,13 @@ public static class StartupArguments
   <Triggers>
     <LogonTrigger>
       <Enabled>true</Enabled>
-      <UserId>{{X(userId)}}</UserId>
+      <UserId>{{EscapeXml(userId)}}</UserId>
       <Delay>{{LogonDelay}}</Delay>
     </LogonTrigger>
   </Triggers>
   <Principals>
     <Principal id="Author">
-      <UserId>{{X(userId)}}</UserId>
+      <UserId>{{EscapeXml(userId)}}</UserId>
       <LogonType>InteractiveToken</LogonType>
       <RunLevel>LeastPrivilege</RunLevel>
     </Principal>
@@ -120,9 +120,9 @@ public static class StartupArguments
   </Settings>
   <Actions Context="Author">
     <Exec>
-      <Command>{{X(executable)}}</Command>
-      <Arguments>{{X(arguments)}}</Arguments>
-      <WorkingDirectory>{{X(workingDirectory)}}</WorkingDirectory>
+      <Command>{{EscapeXml(executable)}}</Command>
+      <Arguments>{{EscapeXml(arguments)}}</Arguments>
+      <WorkingDirectory>{{EscapeXml(workingDirectory)}}</WorkingDirectory>
     </Exec>
   </Actions>
 </Task>

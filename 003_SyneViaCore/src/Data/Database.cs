@@ -299,7 +299,7 @@ public sealed class Database
         EnsureColumn(connection, "users", "upload_suspended", "INTEGER NOT NULL DEFAULT 0");
         EnsureColumn(connection, "users", "must_change_password", "INTEGER NOT NULL DEFAULT 0");
 
-        // v7: correo (RF-3.1) y estado de verificación (RF-3.6). Migración
+        // v7: correo y estado de verificación. Migración
         // idempotente: las cuentas ya creadas conservan su sesión y quedan
         // marcadas como no verificadas en lugar de bloqueadas.
         EnsureColumn(connection, "users", "email", "TEXT NULL");
@@ -634,8 +634,8 @@ public sealed class Database
         EnsureColumn(connection, "files", "origin", "TEXT NULL");
         EnsureColumn(connection, "upload_sessions", "origin", "TEXT NULL");
 
-        // El login con Google se retira por completo (decision vigente 2026-07-10,
-        // corrigiendo el PBI-7 de la v7 y la RF-7.4 original): Google Business
+        // El login con Google se retira por completo (decision vigente 2026-07-10):
+        // Google Business
         // Verification exige un sitio web propio, y sin dominio no se puede
         // completar. Hasta tenerlo solo quedan el correo con codigo, el perfil
         // y la aprobacion manual.

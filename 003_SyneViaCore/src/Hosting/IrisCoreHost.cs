@@ -111,7 +111,7 @@ public sealed class IrisCoreHost : IAsyncDisposable
             // becomes a logged note instead of stopping startup.
             try
             {
-                var certificatePath = Path.Combine(certificateDirectory, "iris-lan.pfx");
+                var certificatePath = Path.Combine(certificateDirectory, CertificateLocation.CertificateFileName);
                 if (File.Exists(certificatePath))
                     PlatformFactory.CreateCertificateStore(certificateDirectory).ProtectPaths();
             }

@@ -231,18 +231,18 @@ public sealed class InstallationDetector : IInstallationDetector
         }
 
         // Both of these states mean the source found complete data.
-        var bStatus = bootstrapResult.State == InstallationStateKind.InstalacionSana ||
+        var bootstrapComplete = bootstrapResult.State == InstallationStateKind.InstalacionSana ||
                       bootstrapResult.State == InstallationStateKind.BootstrapPerdidoPeroDatosEncontrados;
-        var dStatus = dataResult.State == InstallationStateKind.InstalacionSana ||
+        var dataComplete = dataResult.State == InstallationStateKind.InstalacionSana ||
                       dataResult.State == InstallationStateKind.BootstrapPerdidoPeroDatosEncontrados;
 
-        if (bStatus && dStatus)
+        if (bootstrapComplete && dataComplete)
         {
-            var normalizedBootstrapDir = bootstrapResult.DataDirectory ?? string.Empty;
-            var normalizedDataDir = dataResult.DataDirectory ?? string.Empty;
+            var bootstrapDataDir = bootstrapResult.DataDirectory ?? string.Empty;
+            var dataDir = dataResult.DataDirectory ?? string.Empty;
             // The two data directories are compared as plain strings ignoring case, with no path
             // normalisation.
-            if (!string.Equals(normalizedBootstrapDir, normalizedDataDir, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(bootstrapDataDir, dataDir, StringComparison.OrdinalIgnoreCase))
             {
                 return new InstallationDetectionResult(
                     InstallationStateKind.MultiplesInstalaciones,

@@ -115,8 +115,7 @@ public static class InstallationValidator
     {
         using var cmd = connection.CreateCommand();
         cmd.CommandText = "PRAGMA user_version";
-        var scalar = cmd.ExecuteScalar();
-        return Convert.ToInt32(scalar);
+        return Convert.ToInt32(cmd.ExecuteScalar());
     }
 
     private static bool HasAdminUser(SqliteConnection connection)
@@ -125,8 +124,7 @@ public static class InstallationValidator
         // Only admins with is_active = 1 count, so a database whose admins are all deactivated
         // reports no admin.
         cmd.CommandText = "SELECT COUNT(*) FROM users WHERE role = 'admin' AND is_active = 1";
-        var scalar = cmd.ExecuteScalar();
-        return Convert.ToInt64(scalar) > 0;
+        return Convert.ToInt64(cmd.ExecuteScalar()) > 0;
     }
 
     private static bool GetSetupCompleted(SqliteConnection connection)
