@@ -394,7 +394,7 @@ public sealed class IrisCoreHost : IAsyncDisposable
         // later StartLanIfEnabledAsync return early.
         if (result.Success)
         {
-            // Restaurar sustituye storage.db y los objetos físicos del árbol activo:
+            // Restaurar sustituye iris.db y los objetos físicos del árbol activo:
             // el llamador debe reiniciar el núcleo.
             RestorePendingRestart = true;
             return result;
