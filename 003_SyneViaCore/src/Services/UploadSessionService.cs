@@ -277,23 +277,8 @@ public sealed class UploadSessionService
         {
             // Expirar toma los locks del upload y de la cuenta; debe pasar por el
             // protocolo de cierre como el resto de escrituras de subida.
-            var uploadLock = GetLock(uploadId);
-            uploadLock.Wait();
-            try
-            {
-                using (_writeGate.BeginWrite("expirar una sesión de subida"))
-                {
-                    // The row is reloaded after taking the lock, because it may have changed between
-                    // the first read and now.
-                    record = Load(userId, uploadId) ?? throw new UploadNotFoundException();
-                    if (record.Status == StatusActive && record.ExpiresAt <= DateTimeOffset.UtcNow)
-                        record = Expire(record, "La sesion de subida expiro.");
-                }
-            }
-            finally
-            {
-                uploadLock.Release();
-            }
+            using (_writeGate.BeginWrite("expirar una sesión de subida"))
+                record = ExpireIfDue(userId, uploadId) ?? throw new UploadNotFoundException();
         }
 
         if (record.Status == StatusExpired)
@@ -846,22 +831,31 @@ public sealed class UploadSessionService
         }
 
         foreach (var record in expired)
-        {
-            var uploadLock = GetLock(record.Id);
-            uploadLock.Wait();
-            try
-            {
-                var current = Load(record.UserId, record.Id);
-                if (current is not null && current.Status == StatusActive && current.ExpiresAt <= DateTimeOffset.UtcNow)
-                    Expire(current, "La sesion de subida expiro.");
-            }
-            finally
-            {
-                uploadLock.Release();
-            }
-        }
+            ExpireIfDue(record.UserId, record.Id);
 
         return expired.Count;
+    }
+
+    /// <summary>
+    /// Takes the upload's lock, so no chunk or completion holding it is cut short, and expires the
+    /// session only if it is still active and overdue. The row is reloaded after taking the lock,
+    /// because it may have changed since the caller read it. Returns null when the row is gone.
+    /// </summary>
+    private UploadSessionRecord? ExpireIfDue(Guid userId, Guid uploadId)
+    {
+        var uploadLock = GetLock(uploadId);
+        uploadLock.Wait();
+        try
+        {
+            var record = Load(userId, uploadId);
+            if (record is not null && record.Status == StatusActive && record.ExpiresAt <= DateTimeOffset.UtcNow)
+                record = Expire(record, "La sesion de subida expiro.");
+            return record;
+        }
+        finally
+        {
+            uploadLock.Release();
+        }
     }
 
     /// <summary>
